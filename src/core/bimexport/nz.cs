@@ -1,0 +1,80 @@
+using App.Resources;
+using GeometryGym.Ifc;
+using System;
+using System.Collections.Generic;
+
+namespace DxfExport;
+
+/// <summary>Creates an IfcGeographicElement for a terrain material region.</summary>
+public static class GeographicElementFactory {
+    public static IfcGeographicElement CreateGeographicElement(DatabaseIfc db, IfcBuildingStorey storey, Track track, double scale, IfcGeographicElementType elementType, Dictionary<Guid, IfcMaterial> materials, Dictionary<string, IfcClassificationReference> references, Dictionary<string, IfcClassification> classifications) {
+        if (track == null) {
+            return null;
+        }
+        MeshConverter.MeshResult meshResult = MeshConverter.BuildTerrainMesh(db, track.Samples, scale);
+        if (meshResult == null) {
+            return null;
+        }
+        ElementWriter.ApplyColorStyle(db, meshResult.Mesh, track.Source);
+        IfcGeographicElement element = new IfcGeographicElement(storey, MeshConverter.CreateDefaultPlacement(db), meshResult.ProductShape);
+        element.PredefinedType = IfcGeographicElementTypeEnum.USERDEFINED;
+        element.ObjectType = StringTable.CachedString710();
+        IfcGeographicElement target = element;
+        string name;
+        if (!string.IsNullOrEmpty(track.Caption)) {
+            name = string.Concat(StringTable.CachedString711(), track.Caption);
+        } else {
+            name = StringTable.CachedString712();
+        }
+        target.Name = name;
+        new IfcRelDefinesByType(element, elementType);
+        IfcMaterial material = GetOrCreateMaterial(db, track, materials);
+        IfcObjectDefinition[] materialTargets = new IfcObjectDefinition[1];
+        materialTargets[0] = element;
+        new IfcRelAssociatesMaterial(material, materialTargets);
+        if (!string.IsNullOrEmpty(track.Owner)) {
+            IfcClassificationReference reference = GetOrCreateClassificationReference(db, track, references, classifications);
+            if (reference is IfcClassificationReference classificationReference) {
+                IfcDefinitionSelect[] classifiedTargets = new IfcDefinitionSelect[1];
+                classifiedTargets[0] = element;
+                new IfcRelAssociatesClassification(classificationReference, classifiedTargets);
+            }
+        }
+        IfcPropertyWriter.AddGeographicElementDetails(db, element, track, scale);
+        IfcPropertyWriter.AddAreaQuantityIfPositive(db, element, track.Level);
+        return element;
+    }
+
+    private static IfcMaterial GetOrCreateMaterial(DatabaseIfc db, Track track, Dictionary<Guid, IfcMaterial> materials) {
+        if (materials.TryGetValue(track.Identifier, out IfcMaterial existing)) {
+            return existing;
+        }
+        string materialName = string.IsNullOrEmpty(track.Category) ? track.Caption : track.Category;
+        IfcMaterial material = new IfcMaterial(db, string.IsNullOrEmpty(materialName) ? StringTable.CachedString713() : materialName);
+        if (!string.IsNullOrEmpty(track.Unit)) {
+            material.Description = track.Unit;
+        }
+        if (!string.IsNullOrEmpty(track.Format)) {
+            material.Category = track.Format;
+        }
+        materials[track.Identifier] = material;
+        return material;
+    }
+
+    private static IfcClassificationReference GetOrCreateClassificationReference(DatabaseIfc db, Track track, Dictionary<string, IfcClassificationReference> references, Dictionary<string, IfcClassification> classifications) {
+        string key = track.Group + StringTable.GetString24() + track.Owner;
+        if (references.TryGetValue(key, out IfcClassificationReference existing)) {
+            return existing;
+        }
+        string systemName = string.IsNullOrEmpty(track.Group) ? StringTable.CachedString714() : track.Group;
+        if (!classifications.TryGetValue(systemName, out IfcClassification classification)) {
+            classification = new IfcClassification(db, systemName);
+            classifications[systemName] = classification;
+        }
+        IfcClassificationReference reference = new IfcClassificationReference(classification);
+        reference.Identification = track.Owner;
+        reference.Name = track.Caption;
+        references[key] = reference;
+        return reference;
+    }
+}

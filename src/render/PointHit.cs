@@ -1,0 +1,8 @@
+namespace App.Contours
+{
+    internal sealed class PointHit
+    {
+        public Rhino.Geometry.Point3d Point;
+        public int Index;
+    }
+}
