@@ -15,7 +15,7 @@ namespace App.Commands
             EdgeCursor cursor = default(EdgeCursor);
             EdgeCursor twin = default(EdgeCursor);
             EdgeCursor back = default(EdgeCursor);
-            CommandList log = CommandList.Instance();
+            CommandList log = CommandList.Instance;
             bool flag = am.xf();
             am.xe(false);
             int num = 0;
@@ -32,7 +32,7 @@ namespace App.Commands
                         Vertex2D third = cursor.ahy();
                         if (tester.aea((HullPoint)first, (HullPoint)second, (HullPoint)third) <= 0.0)
                         {
-                            if (CommandList.Enabled())
+                            if (CommandList.Enabled)
                             {
                                 log.AddPair(string.Format(StringTable.GetString129(), face.aii), StringTable.GetString130());
                             }
@@ -45,7 +45,7 @@ namespace App.Commands
                         twin.ahl(ref back);
                         if (!ReferenceEquals(cursor.ahh, back.ahh) || cursor.ahi != back.ahi)
                         {
-                            if (ReferenceEquals(cursor.ahh, back.ahh) && CommandList.Enabled())
+                            if (ReferenceEquals(cursor.ahh, back.ahh) && CommandList.Enabled)
                             {
                                 log.AddPair(StringTable.GetString131(), StringTable.GetString130());
                             }
@@ -55,7 +55,7 @@ namespace App.Commands
                         Vertex2D twinEnd = twin.ahx();
                         if ((HullPoint)first != (HullPoint)twinEnd || (HullPoint)second != (HullPoint)twinStart)
                         {
-                            if (CommandList.Enabled())
+                            if (CommandList.Enabled)
                             {
                                 log.AddPair(StringTable.GetString132(), StringTable.GetString130());
                             }
@@ -68,7 +68,7 @@ namespace App.Commands
             mesh.abg();
             foreach (Vertex2D vertex in mesh.aaa.Values)
             {
-                if (vertex.axz.ahh == null && CommandList.Enabled())
+                if (vertex.axz.ahh == null && CommandList.Enabled)
                 {
                     log.AddPair(StringTable.GetString133() + vertex.awn.ToString() + StringTable.GetString134(), StringTable.GetString130());
                 }
@@ -92,7 +92,7 @@ namespace App.Commands
             EdgeCursor cursor = default(EdgeCursor);
             EdgeCursor twin = default(EdgeCursor);
             EdgeState state = default(EdgeState);
-            CommandList log = CommandList.Instance();
+            CommandList log = CommandList.Instance;
             bool flag = am.xf();
             am.xe(false);
             int num = 0;
@@ -124,7 +124,7 @@ namespace App.Commands
                         }
                         if (flag2 && tester.aeb((HullPoint)first, (HullPoint)second, (HullPoint)third, (HullPoint)opposite) > 0.0)
                         {
-                            if (CommandList.Enabled())
+                            if (CommandList.Enabled)
                             {
                                 log.AddPair(string.Format(StringTable.GetString135(), cursor.ahh.aii, twin.ahh.aii), StringTable.GetString136());
                             }
@@ -143,7 +143,7 @@ namespace App.Commands
             tolerance = Math.Sqrt(tolerance);
             double[] array = new double[6];
             int i;
-            foreach (TriangleFace face in report.Groups())
+            foreach (TriangleFace face in report.Groups)
             {
                 for (i = 0; i < 3; i++)
                 {

@@ -32,7 +32,7 @@ namespace App.Contours
                 ? StringTable.CachedString400()
                 : StringTable.CachedString399() + label;
 
-            att.LayerIndex = LayerBuilder2.EnsureTerrainLayer(doc, Layer2.SpotHeight);
+            att.LayerIndex = LayerBuilder2.EnsureTerrainLayer(doc, Layer2.Terrain);
             return doc.Objects.Add(pt, att);
         }
     }

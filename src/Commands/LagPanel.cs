@@ -282,7 +282,7 @@ public class LagPanel : Panel, IPanel
 
     internal static void HandleCommand(string command, NameValueCollection query)
     {
-        if (ProgressTracker.IsRunning() && command != StringTable.CachedString816())
+        if (ProgressTracker.IsRunning && command != StringTable.CachedString816())
         {
             RhinoApp.WriteLine(StringTable.CachedString817() + command + StringTable.CachedString818());
             return;
@@ -432,11 +432,11 @@ public class LagPanel : Panel, IPanel
         }
 
         int retagged = 0;
-        foreach (var feature in TerrainFeatureManager.Instance.OtherFeatures())
+        foreach (var feature in TerrainFeatureManager.Instance.OtherFeatures)
         {
             if (feature.UserData is RegionData region && !(region.RegionId != materialId))
             {
-                var rhinoObject = doc.Objects.Find(feature.ObjectId);
+                var rhinoObject = doc.Objects.Find(feature.Id);
                 if (rhinoObject?.Geometry != null)
                 {
                     var geometry = rhinoObject.Geometry.Duplicate();
@@ -2318,7 +2318,7 @@ public class LagPanel : Panel, IPanel
 
         if (mesh == null)
         {
-            mesh = GradingGeometry2.BuildPathMesh(curve, path, feature?.Mode);
+            mesh = GradingGeometry2.BuildSurfaceMesh(curve, path, feature?.Mode);
         }
 
         uint undoRecord = doc.BeginUndoRecord(StringTable.CachedString1205());

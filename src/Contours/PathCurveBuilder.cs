@@ -21,9 +21,9 @@ namespace App.Contours
             curve.UserData.Add(pathData);
 
             var attributes = new ObjectAttributes();
-            attributes.Name = string.IsNullOrEmpty(pathData.Label())
+            attributes.Name = string.IsNullOrEmpty(pathData.Label)
                 ? StringTable.GetString279()
-                : StringTable.GetString369() + pathData.Label();
+                : StringTable.GetString369() + pathData.Label;
             ObjectAttributeExtensions.SetHexColor(attributes, PluginSettings.Instance.Path.Color);
             attributes.LayerIndex = LayerBuilder2.EnsureTerrainLayer(doc, Layer2.Path);
 

@@ -42,22 +42,22 @@ namespace DxfExport
             double[] centre = new double[count];
             double[] left = new double[count];
             double[] right = new double[count];
-            double halfWidth = path.Width() * scale / 2.0;
-            double crossfall = path.Offset() / 100.0;
-            double drop = path.Tolerance() * scale;
+            double halfWidth = path.Width * scale / 2.0;
+            double crossfall = path.Offset / 100.0;
+            double drop = path.Tolerance * scale;
 
             for (int i = 0; i < count; i++)
             {
                 centre[i] = points[i].Z;
-                if (path.Steps() == 2)
+                if (path.Steps == 2)
                 {
                     left[i] = centre[i] - drop;
                     right[i] = centre[i] - drop;
                 }
-                else if (path.Steps() == 1)
+                else if (path.Steps == 1)
                 {
                     double rise = halfWidth * crossfall;
-                    if (path.UseSmoothing())
+                    if (path.UseSmoothing)
                     {
                         left[i] = centre[i] - rise;
                         right[i] = centre[i] + rise;
@@ -93,7 +93,7 @@ namespace DxfExport
 
             double titleGap = textHeight * 2.5;
             double spacing = textHeight * 2.0;
-            double depth = path.Height() * scale;
+            double depth = path.Height * scale;
 
             var vertices = new List<Polyline2DVertex>(count * 2);
             for (int i = 0; i < count; i++)
@@ -112,7 +112,7 @@ namespace DxfExport
             };
             doc.Entities.Add(outline);
 
-            if (path.Steps() != 0)
+            if (path.Steps != 0)
             {
                 DimensionHelpers.AddOffsetPolyline(doc, stations, left, min, originY, outlineLayer, Linetype.Dashed);
                 DimensionHelpers.AddOffsetPolyline(doc, stations, right, min, originY, outlineLayer, Linetype.Dashed);
@@ -128,9 +128,9 @@ namespace DxfExport
             doc.Entities.Add(lengthDim);
 
             double detailX = totalLength + spacing * 5.0;
-            DimensionHelpers.DrawLevelDimension(doc, layers, dimStyle, textHeight, detailX, originY, path.Width(), path.Steps(), path.Offset(), path.Tolerance(), path.UseSmoothing(), path.Height(), scale);
+            DimensionHelpers.DrawLevelDimension(doc, layers, dimStyle, textHeight, detailX, originY, path.Width, path.Steps, path.Offset, path.Tolerance, path.UseSmoothing, path.Height, scale);
 
-            string title = string.IsNullOrEmpty(path.Label()) ? StringTable.CachedString568() : StringTable.CachedString567() + path.Label();
+            string title = string.IsNullOrEmpty(path.Label) ? StringTable.CachedString568() : StringTable.CachedString567() + path.Label;
             double titleY = originY - textHeight * 5.0;
             var titleText = new MText(title, new Vector2(0.0, titleY), textHeight * 1.2, 0.0)
             {

@@ -92,12 +92,12 @@ namespace DxfExport
 
             if (hasLandings)
             {
-                doc.Entities.Add(new Line(new Vector2(x1, originY + y1), new Vector2(x1, originY + y1 - thickness))
+                doc.Entities.Add(new netDxf.Entities.Line(new Vector2(x1, originY + y1), new Vector2(x1, originY + y1 - thickness))
                 {
                     Layer = rampLayer,
                     Linetype = Linetype.Dashed
                 });
-                doc.Entities.Add(new Line(new Vector2(x2, originY + y2), new Vector2(x2, originY + y2 - thickness))
+                doc.Entities.Add(new netDxf.Entities.Line(new Vector2(x2, originY + y2), new Vector2(x2, originY + y2 - thickness))
                 {
                     Layer = rampLayer,
                     Linetype = Linetype.Dashed
@@ -139,7 +139,7 @@ namespace DxfExport
             double detailX = totalLength + spacing * 5.0;
             DimensionHelpers.DrawSlopeDimension(doc, layers, dimStyle, textHeight, detailX, originY, ramp.Width, ramp.LandingLength, ramp.Smooth, ramp.Reversed ? ramp.Tolerance : 0.0, ramp.Offset, scale);
 
-            if (PresetLibrary.FindPreset(ramp.Layer).RequiresLandings() && ramp.LandingLength > 0.01)
+            if (PresetLibrary.FindPreset(ramp.Layer).IsClosed2 && ramp.LandingLength > 0.01)
             {
                 double noteX = detailX + ramp.Width * scale / 2.0;
                 double noteY = originY - ramp.Offset * scale - textHeight * 3.0;

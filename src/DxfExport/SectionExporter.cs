@@ -58,7 +58,7 @@ namespace DxfExport
             var doc = new DxfDocument(new HeaderVariables { AcadVer = DxfVersion.AutoCad2004 });
             doc.DrawingVariables.InsUnits = DxfExporter.ToDrawingUnits(snapshot.ModelUnits);
 
-            double scale = snapshot.UnitScale;
+            double scale = snapshot.MetersToDocScale;
             double textHeight = settings.TextHeight * scale;
             int decimals = settings.SpotHeightDecimals;
             double sectionGap = 10.0 * textHeight;

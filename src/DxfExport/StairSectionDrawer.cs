@@ -51,13 +51,13 @@ namespace DxfExport
             bool descending = rise < 0.0;
             double totalRise = Math.Abs(rise);
             double baseZ = descending ? endZ : startZ;
-            double targetRiser = stair.RiserHeight() * scale;
+            double targetRiser = stair.RiserHeight * scale;
             if (targetRiser <= 0.0)
             {
                 return 0.0;
             }
 
-            double treadSlope = stair.Landing() / 100.0;
+            double treadSlope = stair.Landing / 100.0;
             int stepCount = Math.Max(1, (int)Math.Round(Math.Abs(totalRise - treadSlope * length) / targetRiser));
             double riserHeight = totalRise / stepCount;
             double treadDepth = length / stepCount;
@@ -106,7 +106,7 @@ namespace DxfExport
             doc.Entities.Add(lengthDim);
 
             double detailX = length + spacing * 5.0;
-            double detailWidth = DimensionHelpers.DrawBoxedDimension(doc, layers, dimStyle, textHeight, detailX, originY, stair.Width(), stair.RiserHeight(), scale);
+            double detailWidth = DimensionHelpers.DrawBoxedDimension(doc, layers, dimStyle, textHeight, detailX, originY, stair.Width, stair.RiserHeight, scale);
 
             double detailScale = 0.25;
             double detailRiser = riserHeight * detailScale;
@@ -145,9 +145,9 @@ namespace DxfExport
             };
             doc.Entities.Add(treadDim);
 
-            if (Math.Abs(stair.Landing()) > 0.01)
+            if (Math.Abs(stair.Landing) > 0.01)
             {
-                string fallLabel = stair.Landing().ToString(StringTable.CachedString508()) + StringTable.GetString52();
+                string fallLabel = stair.Landing.ToString(StringTable.CachedString508()) + StringTable.GetString52();
                 double fallX = detailLeft + detailTread / 2.0;
                 double fallY = detailBase + detailRiser + detailFall / 2.0;
                 doc.Entities.Add(new MText(fallLabel, new Vector2(fallX, fallY + detailText * 1.5), detailText * 0.8, 0.0)
@@ -157,7 +157,7 @@ namespace DxfExport
                 });
             }
 
-            string title = string.IsNullOrEmpty(stair.Name()) ? StringTable.CachedString586() : StringTable.CachedString585() + stair.Name();
+            string title = string.IsNullOrEmpty(stair.Name) ? StringTable.CachedString586() : StringTable.CachedString585() + stair.Name;
             double titleY = originY - textHeight * 5.0;
             var titleText = new MText(title, new Vector2(0.0, titleY), textHeight * 1.2, 0.0)
             {

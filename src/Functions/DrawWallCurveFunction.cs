@@ -32,7 +32,7 @@ namespace App.Contours
             // 设置墙线颜色
             ObjectAttributeExtensions.SetHexColor(attr, LandArchGrade.Settings.PluginSettings.Instance.Wall.Color);
             // 将对象加入墙线图层
-            attr.LayerIndex = LayerBuilder2.EnsureTerrainLayer(doc, Layer2.WALL_LINE);
+            attr.LayerIndex = LayerBuilder2.EnsureTerrainLayer(doc, Layer2.Wall);
 
             var objId = doc.Objects.AddCurve(polylineCurve, attr);
             return objId;

@@ -27,11 +27,11 @@ namespace DxfExport
         public static void AddWallPropertySet(DatabaseIfc db, IfcWall wall, Channel data, double scale)
         {
             List<IfcProperty> properties = new() {
-                new IfcPropertySingleValue(db, StringTable.GetString317(), new IfcLabel(data.Name())),
-                new IfcPropertySingleValue(db, StringTable.GetString318(), new IfcLabel(data.Label())),
-                new IfcPropertySingleValue(db, StringTable.CachedString410(), new IfcLengthMeasure(data.Gain() * scale)),
-                new IfcPropertySingleValue(db, StringTable.CachedString409(), new IfcLengthMeasure(data.Pan() * scale)),
-                new IfcPropertySingleValue(db, StringTable.CachedString411(), new IfcLengthMeasure(data.Delay() * scale))
+                new IfcPropertySingleValue(db, StringTable.GetString317(), new IfcLabel(data.Name)),
+                new IfcPropertySingleValue(db, StringTable.GetString318(), new IfcLabel(data.Label)),
+                new IfcPropertySingleValue(db, StringTable.CachedString410(), new IfcLengthMeasure(data.Gain * scale)),
+                new IfcPropertySingleValue(db, StringTable.CachedString409(), new IfcLengthMeasure(data.Pan * scale)),
+                new IfcPropertySingleValue(db, StringTable.CachedString411(), new IfcLengthMeasure(data.Delay * scale))
             };
             IfcPropertySet pSet = new(StringTable.CachedString725(), properties);
             new IfcRelDefinesByProperties(wall, pSet);
@@ -40,12 +40,12 @@ namespace DxfExport
         public static void AddStairFlightPropertySet(DatabaseIfc db, IfcStairFlight stair, Lane data, double scale)
         {
             List<IfcProperty> properties = new() {
-                new IfcPropertySingleValue(db, StringTable.GetString317(), new IfcLabel(data.Name())),
-                new IfcPropertySingleValue(db, StringTable.GetString318(), new IfcLabel(data.Label())),
-                new IfcPropertySingleValue(db, StringTable.CachedString402(), new IfcLengthMeasure(data.Volume() * scale)),
-                new IfcPropertySingleValue(db, StringTable.CachedString403(), new IfcLengthMeasure(data.Balance() * scale)),
-                new IfcPropertySingleValue(db, StringTable.CachedString404(), new IfcReal(data.Attack())),
-                new IfcPropertySingleValue(db, StringTable.GetString348(), new IfcLengthMeasure(data.Release() * scale))
+                new IfcPropertySingleValue(db, StringTable.GetString317(), new IfcLabel(data.Name)),
+                new IfcPropertySingleValue(db, StringTable.GetString318(), new IfcLabel(data.Label)),
+                new IfcPropertySingleValue(db, StringTable.CachedString402(), new IfcLengthMeasure(data.Volume * scale)),
+                new IfcPropertySingleValue(db, StringTable.CachedString403(), new IfcLengthMeasure(data.Balance * scale)),
+                new IfcPropertySingleValue(db, StringTable.CachedString404(), new IfcReal(data.Attack)),
+                new IfcPropertySingleValue(db, StringTable.GetString348(), new IfcLengthMeasure(data.Release * scale))
             };
             IfcPropertySet pSet = new(StringTable.CachedString726(), properties);
             new IfcRelDefinesByProperties(stair, pSet);
@@ -54,12 +54,12 @@ namespace DxfExport
         public static void AddObjectPropertySet(DatabaseIfc db, IfcObjectDefinition basin, Region data, double scale)
         {
             List<IfcProperty> properties = new() {
-                new IfcPropertySingleValue(db, StringTable.GetString317(), new IfcLabel(data.Title())),
-                new IfcPropertySingleValue(db, StringTable.GetString318(), new IfcLabel(data.Subtitle())),
-                new IfcPropertySingleValue(db, StringTable.GetString345(), new IfcLengthMeasure(data.Start() * scale)),
-                new IfcPropertySingleValue(db, StringTable.GetString349(), new IfcLabel(data.Count() == 0 ? StringTable.CachedString513() : data.Count() == 1 ? StringTable.CachedString728() : StringTable.CachedString727())),
-                new IfcPropertySingleValue(db, StringTable.GetString350(), new IfcReal(data.Duration())),
-                new IfcPropertySingleValue(db, StringTable.GetString348(), new IfcLengthMeasure(data.Offset() * scale))
+                new IfcPropertySingleValue(db, StringTable.GetString317(), new IfcLabel(data.Title)),
+                new IfcPropertySingleValue(db, StringTable.GetString318(), new IfcLabel(data.Subtitle)),
+                new IfcPropertySingleValue(db, StringTable.GetString345(), new IfcLengthMeasure(data.Start * scale)),
+                new IfcPropertySingleValue(db, StringTable.GetString349(), new IfcLabel(data.Count == 0 ? StringTable.CachedString513() : data.Count == 1 ? StringTable.CachedString728() : StringTable.CachedString727())),
+                new IfcPropertySingleValue(db, StringTable.GetString350(), new IfcReal(data.Duration)),
+                new IfcPropertySingleValue(db, StringTable.GetString348(), new IfcLengthMeasure(data.Offset * scale))
             };
             IfcPropertySet pSet = new(StringTable.CachedString729(), properties);
             new IfcRelDefinesByProperties(basin, pSet);
@@ -68,14 +68,14 @@ namespace DxfExport
         public static void AddRampFlightPropertySet(DatabaseIfc db, IfcRampFlight ramp, Marker data, double scale)
         {
             List<IfcProperty> properties = new() {
-                new IfcPropertySingleValue(db, StringTable.GetString317(), new IfcLabel(data.Text())),
-                new IfcPropertySingleValue(db, StringTable.GetString318(), new IfcLabel(data.Note())),
-                new IfcPropertySingleValue(db, StringTable.GetString372(), new IfcLengthMeasure(data.Position() * scale)),
-                new IfcPropertySingleValue(db, StringTable.CachedString373(), new IfcReal(data.Tempo())),
-                new IfcPropertySingleValue(db, StringTable.CachedString374(), new IfcReal(data.Velocity())),
-                new IfcPropertySingleValue(db, StringTable.CachedString378(), new IfcLengthMeasure(data.Pitch() * scale)),
-                new IfcPropertySingleValue(db, StringTable.CachedString376(), new IfcLengthMeasure(data.Decay() * scale)),
-                new IfcPropertySingleValue(db, StringTable.GetString348(), new IfcLengthMeasure(data.Sustain() * scale))
+                new IfcPropertySingleValue(db, StringTable.GetString317(), new IfcLabel(data.Text)),
+                new IfcPropertySingleValue(db, StringTable.GetString318(), new IfcLabel(data.Note)),
+                new IfcPropertySingleValue(db, StringTable.GetString372(), new IfcLengthMeasure(data.Position * scale)),
+                new IfcPropertySingleValue(db, StringTable.CachedString373(), new IfcReal(data.Tempo)),
+                new IfcPropertySingleValue(db, StringTable.CachedString374(), new IfcReal(data.Velocity)),
+                new IfcPropertySingleValue(db, StringTable.CachedString378(), new IfcLengthMeasure(data.Pitch * scale)),
+                new IfcPropertySingleValue(db, StringTable.CachedString376(), new IfcLengthMeasure(data.Decay * scale)),
+                new IfcPropertySingleValue(db, StringTable.GetString348(), new IfcLengthMeasure(data.Sustain * scale))
             };
             IfcPropertySet pSet = new(StringTable.CachedString730(), properties);
             new IfcRelDefinesByProperties(ramp, pSet);
@@ -126,31 +126,31 @@ namespace DxfExport
         public static void AddGeographicElementDetails(DatabaseIfc db, IfcGeographicElement element, Track data, double scale)
         {
             List<IfcProperty> properties = new() {
-                new IfcPropertySingleValue(db, StringTable.CachedString552(), new IfcLabel(data.Caption() ?? string.Empty))
+                new IfcPropertySingleValue(db, StringTable.CachedString552(), new IfcLabel(data.Caption ?? string.Empty))
             };
-            if (!string.IsNullOrEmpty(data.Owner()))
+            if (!string.IsNullOrEmpty(data.Owner))
             {
-                properties.Add(new IfcPropertySingleValue(db, StringTable.CachedString553(), new IfcLabel(data.Group() + StringTable.GetString24() + data.Owner())));
+                properties.Add(new IfcPropertySingleValue(db, StringTable.CachedString553(), new IfcLabel(data.Group + StringTable.GetString24() + data.Owner)));
             }
-            if (data.Level() > 0)
+            if (data.Level > 0)
             {
-                properties.Add(new IfcPropertySingleValue(db, StringTable.CachedString732(), new IfcAreaMeasure(data.Level() * scale * scale)));
+                properties.Add(new IfcPropertySingleValue(db, StringTable.CachedString732(), new IfcAreaMeasure(data.Level * scale * scale)));
             }
-            if (data.Weight() > 0)
+            if (data.Weight > 0)
             {
-                properties.Add(new IfcPropertySingleValue(db, StringTable.CachedString741(), new IfcLengthMeasure(data.Weight())));
+                properties.Add(new IfcPropertySingleValue(db, StringTable.CachedString741(), new IfcLengthMeasure(data.Weight)));
             }
-            if (!string.IsNullOrEmpty(data.Kind()))
+            if (!string.IsNullOrEmpty(data.Kind))
             {
-                properties.Add(new IfcPropertySingleValue(db, StringTable.CachedString742(), new IfcLabel(data.Kind())));
+                properties.Add(new IfcPropertySingleValue(db, StringTable.CachedString742(), new IfcLabel(data.Kind)));
             }
-            if (!string.IsNullOrEmpty(data.Format()))
+            if (!string.IsNullOrEmpty(data.Format))
             {
-                properties.Add(new IfcPropertySingleValue(db, StringTable.CachedString743(), new IfcLabel(data.Format())));
+                properties.Add(new IfcPropertySingleValue(db, StringTable.CachedString743(), new IfcLabel(data.Format)));
             }
-            if (!string.IsNullOrEmpty(data.Unit()))
+            if (!string.IsNullOrEmpty(data.Unit))
             {
-                properties.Add(new IfcPropertySingleValue(db, StringTable.CachedString744(), new IfcText(data.Unit())));
+                properties.Add(new IfcPropertySingleValue(db, StringTable.CachedString744(), new IfcText(data.Unit)));
             }
             IfcPropertySet pSet = new(StringTable.CachedString745(), properties);
             new IfcRelDefinesByProperties(element, pSet);

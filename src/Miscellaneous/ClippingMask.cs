@@ -19,25 +19,25 @@ namespace App.Contours
         {
             var result = new List<List<List<(double X, double Y)>>>();
 
-            foreach (OverlayGeometry wall in features.Walls())
+            foreach (OverlayGeometry wall in features.Walls)
             {
-                if (wall.UserData is WallData wd && wd.IsInterior() && wall.Outline != null)
+                if (wall.UserData is WallData wd && wd.IsInterior && wall.Outline != null)
                 {
                     var poly = WallBuilder.WallUvPaths(wall.Outline, wd);
                     if (poly != null) result.Add(poly);
                 }
             }
 
-            foreach (OverlayGeometry stair in features.Stairs())
+            foreach (OverlayGeometry stair in features.Stairs)
             {
-                if (stair.UserData is StairData sd && sd.IsEnabled() && stair.Outline != null)
+                if (stair.UserData is StairData sd && sd.IsEnabled && stair.Outline != null)
                 {
                     var poly = StairBuilder.BuildOutlinePoints(stair.Outline, sd);
                     if (poly != null) result.Add(poly);
                 }
             }
 
-            foreach (OverlayGeometry path in features.Paths())
+            foreach (OverlayGeometry path in features.Paths)
             {
                 if (path.IsShaded)
                 {
@@ -45,14 +45,14 @@ namespace App.Contours
                         result.Add(path.ParameterSamples);
                     continue;
                 }
-                if (path.UserData is PathData pd && pd.Visible() && path.Outline != null)
+                if (path.UserData is PathData pd && pd.Visible && path.Outline != null)
                 {
-                    var poly = GradingGeometry2.BuildPathFootprint(path.Outline, pd, path.Mode);
+                    var poly = GradingGeometry2.BuildOutline2D(path.Outline, pd, path.Mode);
                     if (poly != null) result.Add(poly);
                 }
             }
 
-            foreach (OverlayGeometry ramp in features.Ramps())
+            foreach (OverlayGeometry ramp in features.Ramps)
             {
                 if (ramp.UserData is RampData rd && rd.Enabled && ramp.Outline != null)
                 {
@@ -80,7 +80,7 @@ namespace App.Contours
             if (footprints == null || footprints.Count == 0)
                 return mesh;
 
-            var exts = TerrainMeshBuilder.GetFootprintBounds(footprints);
+            var exts = TerrainMeshBuilder.BuildFootprintBounds(footprints);
             var cut = new Mesh();
             cut.Vertices.AddVertices(mesh.Vertices);
             if (mesh.Normals.Count == mesh.Vertices.Count)

@@ -235,12 +235,12 @@ namespace App.Contours
                     return false;
 
                 var idToPoint = new System.Collections.Generic.Dictionary<int, Rhino.Geometry.Point3d>();
-                foreach (Vertex2D v in res.Rows())
+                foreach (Vertex2D v in res.Rows)
                 {
                     idToPoint[v.GetId()] = Interpolate(v.GetX(), v.GetY(), orig0, orig1, orig2);
                 }
 
-                foreach (TriangleFace t in res.Groups())
+                foreach (TriangleFace t in res.Groups)
                 {
                     Rhino.Geometry.Point3d pA = idToPoint[t.GetVertex(0)];
                     Rhino.Geometry.Point3d pB = idToPoint[t.GetVertex(1)];

@@ -17,7 +17,7 @@ public static class PadCurveFactory
           pl.UserData.Add(new PadData(name, tag));
           var attr = new ObjectAttributes { Name = string.IsNullOrEmpty(name) ? GetString281() : GetString343() + name };
           ObjectAttributeExtensions.SetHexColor(attr, LandArchGrade.Settings.PluginSettings.Instance.Pad.Color);
-          attr.LayerIndex = LayerBuilder2.EnsureTerrainLayer(doc, Layer2.Pads);
+          attr.LayerIndex = LayerBuilder2.EnsureTerrainLayer(doc, Layer2.Pad);
           return doc.Objects.AddCurve(pl, attr);
      }
 }

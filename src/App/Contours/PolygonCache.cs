@@ -13,7 +13,7 @@ internal static class PolygonCache
 
     public static PolygonBounds Bounds()
     {
-        var a = TerrainFeatureManager.Instance.Revision();
+        var a = TerrainFeatureManager.Instance.Revision;
         if (a != cachedRevision)
         {
             cached = BuildBounds();
@@ -24,7 +24,7 @@ internal static class PolygonCache
 
     private static PolygonBounds BuildBounds()
     {
-        var a = TerrainFeatureManager.Instance.Boundaries();
+        var a = TerrainFeatureManager.Instance.Boundaries;
         if (a == null || a.Count == 0)
         {
             return null;

@@ -227,7 +227,7 @@ public class TerrainFeatureManager
         if (c == null || d == null || c.PointCount < 2)
             return;
 
-        a.Mode = GradingGeometry2.ComputeGradingResult(c, d, b);
+        a.Mode = GradingGeometry2.FindEndCaps(c, d, b);
         var (e, f, g, h) = GradingGeometry2.BuildEdgeCurves(c, d, a.Mode);
         a.InnerCurve = e;
         a.OuterCurve = f;
@@ -235,7 +235,7 @@ public class TerrainFeatureManager
         a.Silhouette = h;
 
         if (d.Visible)
-            a.ShadedMesh = GradingGeometry2.BuildShadedMesh(c, d, a.Mode);
+            a.ShadedMesh = GradingGeometry2.BuildSurfaceMesh(c, d, a.Mode);
     }
 
     /// <summary>Collect break line, pad, hole and boundary curves for terrain processing.</summary>
@@ -308,7 +308,7 @@ public class TerrainFeatureManager
         {
             a.WireMesh = RampBuilder.BuildRampMesh(b, c);
             var (mesh, sideMesh) = RampBuilder.BuildRampSideMeshes(b, c);
-            a.RampMesh = mesh;
+            a.MeshB = mesh;
             a.ProxyMesh = sideMesh;
         }
     }
@@ -432,7 +432,7 @@ public class TerrainFeatureManager
             {
                 if (!(j_.UserData as PathData is PathData pd) || j_.Outline == null)
                     continue;
-                GradingGeometry2.GradingResult regen = GradingGeometry2.ComputeGradingResult(j_.Outline, pd, brokenLineCurves);
+                GradingGeometry2.GradingResult regen = GradingGeometry2.FindEndCaps(j_.Outline, pd, brokenLineCurves);
                 if (regen?.LeftCurve == j_.Mode?.LeftCurve && regen?.RightCurve == j_.Mode?.RightCurve)
                     continue;
                 // stored data is stale → refresh it before merging

@@ -26,7 +26,7 @@ namespace App.Contours
 			topCurve.UserData.Add(stairData);
 
 			ObjectAttributes oa = new ObjectAttributes();
-			oa.Name = string.IsNullOrEmpty(stairData.Name) ? StringTable.GetString282() : StringTable.CachedString407 + stairData.Name;
+			oa.Name = string.IsNullOrEmpty(stairData.Name) ? StringTable.GetString282() : StringTable.CachedString407() + stairData.Name;
 			ObjectAttributeExtensions.SetHexColor(oa, PluginSettings.Instance.Stair.Color);
 			oa.LayerIndex = LayerBuilder2.EnsureTerrainLayer(doc, Layer2.Stair);
 			createdId = doc.Objects.AddCurve(topCurve, oa);

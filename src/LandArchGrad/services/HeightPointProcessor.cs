@@ -124,7 +124,7 @@ namespace App.Commands {
 
             GeometryBuffer result = new GeometryBuffer();
             result.ExtraPoints = boundary;
-            result.bip(source.UseExtraPoints());
+            result.UseExtraPoints = source.UseExtraPoints;
 
             foreach (System.ValueTuple<double, double, double> spot in spotHeights) {
                 result.Points.Add(spot);

@@ -38,7 +38,7 @@ internal static class FileNameHelper
         }
         string result = sb.ToString().Trim('_');
         if (!string.IsNullOrEmpty(result))
-            return StringTable.CachedString601 + result;
-        return StringTable.CachedString602;
+            return StringTable.CachedString601() + result;
+        return StringTable.CachedString602();
     }
 }

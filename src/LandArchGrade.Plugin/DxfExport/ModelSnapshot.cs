@@ -110,7 +110,7 @@ public static class ModelSnapshotFactory
         copy.FilledMesh = includeMeshes ? source.FilledMesh?.DuplicateMesh() : null;
         copy.ShadedMesh = includeMeshes ? source.ShadedMesh?.DuplicateMesh() : null;
         copy.WireMesh = includeMeshes ? source.WireMesh?.DuplicateMesh() : null;
-        copy.DisplayMesh = includeMeshes ? source.DisplayMesh?.DuplicateMesh() : null;
+        copy.MeshB = includeMeshes ? source.MeshB?.DuplicateMesh() : null;
         copy.ProxyMesh = includeMeshes ? source.ProxyMesh?.DuplicateMesh() : null;
         copy.IsShaded = source.IsShaded;
         copy.HasMesh = source.HasMesh;

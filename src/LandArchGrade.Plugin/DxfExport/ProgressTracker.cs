@@ -42,7 +42,7 @@ internal static class ProgressTracker
             if (_running)
             {
                 token = CancellationToken.None;
-                RhinoApp.WriteLine(StringTable.CachedString591);
+                RhinoApp.WriteLine(StringTable.CachedString591());
                 return false;
             }
             _cancellation = new CancellationTokenSource();
@@ -55,9 +55,9 @@ internal static class ProgressTracker
         }
         Post(new Dictionary<string, object>
         {
-            [StringTable.CachedString592] = true,
-            [StringTable.CachedString593] = 0d,
-            [StringTable.CachedString594] = StringTable.CachedString595
+            [StringTable.CachedString592()] = true,
+            [StringTable.CachedString593()] = 0d,
+            [StringTable.CachedString594()] = StringTable.CachedString595()
         });
         return true;
     }
@@ -77,7 +77,7 @@ internal static class ProgressTracker
             }
         }
         if (!wasRunning)
-            Post(new Dictionary<string, object> { [StringTable.CachedString592] = false });
+            Post(new Dictionary<string, object> { [StringTable.CachedString592()] = false });
     }
 
     public static void SendCompletion(bool success, int exportedCount, int skippedCount, List<string> messages)
@@ -85,19 +85,19 @@ internal static class ProgressTracker
         Reset();
         Post(new Dictionary<string, object>
         {
-            [StringTable.CachedString596] = true,
-            [StringTable.CachedString592] = false,
-            [StringTable.CachedString597] = success,
-            [StringTable.CachedString598] = exportedCount,
-            [StringTable.CachedString599] = skippedCount,
-            [StringTable.CachedString600] = messages ?? new List<string>()
+            [StringTable.CachedString596()] = true,
+            [StringTable.CachedString592()] = false,
+            [StringTable.CachedString597()] = success,
+            [StringTable.CachedString598()] = exportedCount,
+            [StringTable.CachedString599()] = skippedCount,
+            [StringTable.CachedString600()] = messages ?? new List<string>()
         });
     }
 
     public static void Finish()
     {
         Reset();
-        Post(new Dictionary<string, object> { [StringTable.CachedString592] = false });
+        Post(new Dictionary<string, object> { [StringTable.CachedString592()] = false });
     }
 
     private static void Reset()
@@ -136,9 +136,9 @@ internal static class ProgressTracker
             }
             Post(new Dictionary<string, object>
             {
-                [StringTable.CachedString592] = true,
-                [StringTable.CachedString593] = Math.Round(update.Fraction, 3),
-                [StringTable.CachedString594] = update.Message ?? StringTable.GetString128()
+                [StringTable.CachedString592()] = true,
+                [StringTable.CachedString593()] = Math.Round(update.Fraction, 3),
+                [StringTable.CachedString594()] = update.Message ?? StringTable.GetString128()
             });
         }
     }

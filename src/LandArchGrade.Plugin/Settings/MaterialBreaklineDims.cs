@@ -41,10 +41,10 @@ public static class WallSectionDrawer
         if (wall.Outline == null || wall.Outline.PointCount < 2) return 0;
         if (!(wall.UserData is WallData data)) return 0;
 
-        var outlineLayer = layerMap[StringTable.CachedString499];
-        var dimLayer = layerMap[StringTable.CachedString500];
-        var noteLayer = layerMap[StringTable.CachedString501];
-        var markerLayer = layerMap[StringTable.CachedString535];
+        var outlineLayer = layerMap[StringTable.CachedString499()];
+        var dimLayer = layerMap[StringTable.CachedString500()];
+        var noteLayer = layerMap[StringTable.CachedString501()];
+        var markerLayer = layerMap[StringTable.CachedString535()];
 
         var flat = DimensionHelpers.ComputeCumulativeLengths(wall.Outline, out Rhino.Geometry.Point3d[] ptsXYZ);
         int n = ptsXYZ.Length;
@@ -89,9 +89,9 @@ public static class WallSectionDrawer
         doc.Entities.Add(outline);
 
         DimensionHelpers.AddOffsetPolyline(doc, flat, yT, minLocalY, blockBaseY, outlineLayer, Linetype.Dashed);
-        DimensionHelpers.AddBlockInserts(doc, flat, yG, minLocalY, blockBaseY, dropBlock, markerLayer, markerColor, StringTable.CachedString565);
-        DimensionHelpers.AddBlockInserts(doc, flat, yT, minLocalY, blockBaseY, dropBlock, markerLayer, markerColor, StringTable.CachedString588);
-        DimensionHelpers.AddBlockInserts(doc, flat, yF, minLocalY, blockBaseY, dropBlock, markerLayer, markerColor, StringTable.CachedString566);
+        DimensionHelpers.AddBlockInserts(doc, flat, yG, minLocalY, blockBaseY, dropBlock, markerLayer, markerColor, StringTable.CachedString565());
+        DimensionHelpers.AddBlockInserts(doc, flat, yT, minLocalY, blockBaseY, dropBlock, markerLayer, markerColor, StringTable.CachedString588());
+        DimensionHelpers.AddBlockInserts(doc, flat, yF, minLocalY, blockBaseY, dropBlock, markerLayer, markerColor, StringTable.CachedString566());
 
         var dim = new AlignedDimension(
             new Vector2(0, blockBaseY),
@@ -104,7 +104,7 @@ public static class WallSectionDrawer
         DimensionHelpers.DrawHatchedSpan(doc, layerMap, dimStyle, textHeight, spanX, blockBaseY, data.WallThickness, data.WallHeight, data.Offset, inputScale);
 
         // Material label below the section.
-        string noteText = string.IsNullOrEmpty(data.MaterialName) ? StringTable.CachedString590 : StringTable.CachedString589 + data.MaterialName;
+        string noteText = string.IsNullOrEmpty(data.MaterialName) ? StringTable.CachedString590() : StringTable.CachedString589() + data.MaterialName;
         double noteY = blockBaseY - textHeight * 5.0;
         var noteMText = new MText(noteText, new Vector2(0, noteY), textHeight * 1.2, 0);
         noteMText.Layer = noteLayer;

@@ -129,7 +129,7 @@ public static class FnvHasher
             else
                 hash = MixInt(hash, -1);
 
-            hash = MixBool(hash, state.UseExtraPoints());
+            hash = MixBool(hash, state.UseExtraPoints);
             return hash;
         }
     }

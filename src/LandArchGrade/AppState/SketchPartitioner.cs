@@ -111,7 +111,7 @@ public static class SketchPartitioner
                 if (state.ExtraPoints == null && record.Strokes.Count > 0)
                 {
                     state.ExtraPoints = record.Strokes[0];
-                    state.SetUseExtraPoints(record.GetFlag());
+                    state.UseExtraPoints = record.GetFlag();
                 }
                 continue;
             }

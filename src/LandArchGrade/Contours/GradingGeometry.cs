@@ -166,8 +166,8 @@ public static class GradingGeometry
                     LeftCapped = !startsAtJunction[k] && entry.EdgeSettings.LeftCapped,
                     RightCapped = !endsAtJunction[k] && entry.EdgeSettings.RightCapped,
                 };
-                entry.EdgeSettings = caps.HasCurve() ? caps : null;
-                entry.GradedCenterline = GradingGeometry2.ApplyProfile(entry.RawCenterline, entry.Path, entry.EdgeSettings);
+                entry.EdgeSettings = caps.HasCurve ? caps : null;
+                entry.GradedCenterline = GradingGeometry2.TrimToCaps(entry.RawCenterline, entry.Path, entry.EdgeSettings);
                 entry.SlopeMetrics = GradingGeometry2.MeasureFlares(entry.GradedCenterline, entry.Path, scale);
             }
 
@@ -177,7 +177,7 @@ public static class GradingGeometry
                            (endsAtJunction[k] && (flares.RightNearFlare > 0 || flares.RightFarFlare > 0));
             if (rebuild)
             {
-                entry.Area = GradingGeometry2.BuildOffsetPaths(entry.GradedCenterline, entry.Path, entry.HalfWidth, scale, in flares, entry.EdgeSettings, startsAtJunction[k], endsAtJunction[k], out _, out _, out _);
+                entry.Area = GradingGeometry2.BuildOutline(entry.GradedCenterline, entry.Path, entry.HalfWidth, scale, in flares, entry.EdgeSettings, startsAtJunction[k], endsAtJunction[k], out _, out _, out _);
                 entry.Clipped = true;
                 entry.StartsAtTerminal = startsAtJunction[k];
                 entry.EndsAtTerminal = endsAtJunction[k];
@@ -233,7 +233,7 @@ public static class GradingGeometry
         return new GradingResult
         {
             Outline = outline,
-            BoundaryLines = GradingGeometry2.ExtractBoundaryLines(outline),
+            BoundaryLines = GradingGeometry2.ToCoordinateLists(outline),
             BoundaryContours = boundaryContours,
             HoleContours = holeContours,
             SegmentContours = segmentContours,
@@ -276,7 +276,7 @@ public static class GradingGeometry
                 Id = sketch.GetId(),
                 Curve = curve,
                 Data = data,
-                Profile = GradingGeometry2.BuildProfile(curve, data, boundaries),
+                Profile = GradingGeometry2.FindEndCaps(curve, data, boundaries),
             });
         }
 
@@ -350,7 +350,7 @@ public static class GradingGeometry
                     sketch.Strokes.Add(ToTuples(contour));
                 if (data.Visible)
                 {
-                    List<List<(double, double)>> holes = GradingGeometry2.BuildHoles(curve, data, profile);
+                    List<List<(double, double)>> holes = GradingGeometry2.BuildOutline2D(curve, data, profile);
                     if (holes != null)
                         sketch.Holes = holes;
                 }
@@ -455,7 +455,7 @@ public static class GradingGeometry
             options.SetMargin(margin);
             options.SetMinArea(minArea);
         }
-        return GradingGeometry2.BuildTerrainMesh(builder, SampleHeight, maxHeight, options, StringTable.GetString274());
+        return GradingGeometry2.TriangulateSolid(builder, SampleHeight, maxHeight, options, StringTable.GetString274());
 
         Vertex2D GetVertex(double x, double y, out bool created)
         {
@@ -490,14 +490,14 @@ public static class GradingGeometry
             return null;
 
         PolylineCurve rawCenterline = GradingGeometry2.FilletCorners(path.Curve, path.Data);
-        PolylineCurve centerline = GradingGeometry2.ApplyProfile(rawCenterline, path.Data, path.Profile);
+        PolylineCurve centerline = GradingGeometry2.TrimToCaps(rawCenterline, path.Data, path.Profile);
         GradingGeometry2.Flares flares = GradingGeometry2.MeasureFlares(centerline, path.Data, scale);
 
-        PathsD area = GradingGeometry2.BuildOffsetPaths(centerline, path.Data, halfWidth, scale, in flares, path.Profile, false, false, out _, out _, out bool clipped);
+        PathsD area = GradingGeometry2.BuildOutline(centerline, path.Data, halfWidth, scale, in flares, path.Profile, false, false, out _, out _, out bool clipped);
         if (area == null || area.Count == 0)
             return null;
 
-        PathsD outline = path.Profile == null ? area : GradingGeometry2.BuildOutline(rawCenterline, halfWidth, path.Data.Divisions, path.Data.Count);
+        PathsD outline = path.Profile == null ? area : GradingGeometry2.OffsetPolyline(rawCenterline, halfWidth, path.Data.Divisions, path.Data.Count);
 
         var graded = new GradedPath
         {
@@ -579,7 +579,7 @@ public static class GradingGeometry
             Point3d point = end == 0 ? a.RawCenterline.Point(0) : a.RawCenterline.Point(count - 1);
             if (IsNearPath(point, b, distanceTolerance, distanceTolerance))
             {
-                double height = GradingGeometry2.HeightAt(point.X, point.Y, b.RawCenterline);
+                double height = GradingGeometry2.ElevationAt(point.X, point.Y, b.RawCenterline);
                 if (Math.Abs(point.Z - height) <= heightTolerance)
                     return true;
             }
@@ -755,7 +755,7 @@ public static class GradingGeometry
             Point3d point = isStart ? path.RawCenterline.Point(0) : path.RawCenterline.Point(count - 1);
             if (!IsNearPath(point, other, centerTolerance, outlineTolerance)) continue;
 
-            double height = GradingGeometry2.HeightAt(point.X, point.Y, other.RawCenterline);
+            double height = GradingGeometry2.ElevationAt(point.X, point.Y, other.RawCenterline);
             if (Math.Abs(point.Z - height) > heightTolerance) continue;
 
             Point3d next = isStart ? path.RawCenterline.Point(1) : path.RawCenterline.Point(count - 2);
@@ -777,7 +777,7 @@ public static class GradingGeometry
 
     private static double HeightDifference(GradedPath a, GradedPath b, double x, double y)
     {
-        return Math.Abs(GradingGeometry2.HeightAt(x, y, a.RawCenterline) - GradingGeometry2.HeightAt(x, y, b.RawCenterline));
+        return Math.Abs(GradingGeometry2.ElevationAt(x, y, a.RawCenterline) - GradingGeometry2.ElevationAt(x, y, b.RawCenterline));
     }
 
     /// <summary>
@@ -884,7 +884,7 @@ public static class GradingGeometry
 
             if (sample.OffsetA > 0 || sample.OffsetB > 0)
             {
-                PathsD flare = GradingGeometry2.BuildEdgeFlare(path.GradedCenterline, sample.IsStart, reach, sample.OffsetA, sample.OffsetB, other.GradedCenterline, otherReach, otherFootprint);
+                PathsD flare = GradingGeometry2.BuildJunctionFlares(path.GradedCenterline, sample.IsStart, reach, sample.OffsetA, sample.OffsetB, other.GradedCenterline, otherReach, otherFootprint);
                 if (flare != null)
                     target.AddRange(flare);
             }
@@ -1236,8 +1236,8 @@ public static class GradingGeometry
         private double HeightOf(GradedPath path, double x, double y, bool smooth)
         {
             if (!smooth)
-                return GradingGeometry2.HeightAt(x, y, path.GradedCenterline);
-            return GradingGeometry2.GradedHeightAt(x, y, path.GradedCenterline, path.Path, path.HalfWidth, scale);
+                return GradingGeometry2.ElevationAt(x, y, path.GradedCenterline);
+            return GradingGeometry2.SurfaceElevationAt(x, y, path.GradedCenterline, path.Path, path.HalfWidth, scale);
         }
 
         private static double BlendWeight(double distance, double blend)

@@ -22,7 +22,7 @@ namespace App.Contours
 
     public enum SlopeKind
     {
-        Gentle = 0,
-        Steep = 1,
+        Visible = 0,
+        Hidden = 1,
     }
 }

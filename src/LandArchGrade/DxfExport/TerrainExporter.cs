@@ -51,7 +51,7 @@ public static class TerrainExporter
 			global::Rhino.Geometry.Mesh geometry = (settings.ExcludeUnderObjects ? FootprintMeshCutter.CutMesh(terrainMesh, features) : terrainMesh);
 			if (geometry != null)
 			{
-				if (features.OtherFeatures() != null && features.OtherFeatures().Count > 0)
+				if (features.OtherFeatures != null && features.OtherFeatures.Count > 0)
 				{
 					result.Rows += AddMaterialSplitMeshes(doc, geometry, progress);
 				}
@@ -78,7 +78,7 @@ public static class TerrainExporter
 		}
 		if (settings.IncludeSpotHeights)
 		{
-			foreach (OverlayGeometry spot in features.SpotHeights())
+			foreach (OverlayGeometry spot in features.SpotHeights)
 			{
 				if (!spot.Origin.HasValue)
 				{
@@ -105,7 +105,7 @@ public static class TerrainExporter
 		{
 			int wallDotLayer = layerMap[StringTable.CachedString539()];
 			int wallMeshLayer = layerMap[StringTable.CachedString611()];
-			foreach (OverlayGeometry wall in features.Walls())
+			foreach (OverlayGeometry wall in features.Walls)
 			{
 				WallData wallData = wall.UserData as WallData;
 				string name = GetLineworkTypeName(wall);
@@ -136,7 +136,7 @@ public static class TerrainExporter
 		{
 			int stairDotLayer = layerMap[StringTable.CachedString540()];
 			int stairMeshLayer = layerMap[StringTable.CachedString616()];
-			foreach (OverlayGeometry stair in features.Stairs())
+			foreach (OverlayGeometry stair in features.Stairs)
 			{
 				bool reportEmptyStair = stair.UserData is StairData stairData && stairData.IsEnabled;
 				ObjectAttributes stairAttributes = CreateTaggedAttributes(stairMeshLayer);
@@ -150,7 +150,7 @@ public static class TerrainExporter
 		{
 			int pathDotLayer = layerMap[StringTable.CachedString541()];
 			int pathMeshLayer = layerMap[StringTable.CachedString619()];
-			foreach (OverlayGeometry path in features.Paths())
+			foreach (OverlayGeometry path in features.Paths)
 			{
 				global::Rhino.Geometry.Mesh activeMesh = path.GetActiveMesh();
 				bool reportEmptyPath = ((!path.IsShaded) ? (path.UserData is PathData pathData && pathData.Visible) : (path.HasMesh && path.ParameterSamples != null));
@@ -172,7 +172,7 @@ public static class TerrainExporter
 		if (settings.IncludePads)
 		{
 			int padLayer = layerMap[StringTable.CachedString542()];
-			foreach (OverlayGeometry pad in features.Pads())
+			foreach (OverlayGeometry pad in features.Pads)
 			{
 				AddPointElevationTextDots(doc, pad, padLayer, ref result.Rows, progress);
 			}
@@ -180,7 +180,7 @@ public static class TerrainExporter
 		if (settings.IncludeBreaklines)
 		{
 			int breakLineLayer = layerMap[StringTable.CachedString543()];
-			foreach (OverlayGeometry breakLine in features.BreakLines())
+			foreach (OverlayGeometry breakLine in features.BreakLines)
 			{
 				AddPointElevationTextDots(doc, breakLine, breakLineLayer, ref result.Rows, progress);
 			}
@@ -188,14 +188,14 @@ public static class TerrainExporter
 		if (settings.IncludeHoles)
 		{
 			int holeLayer = layerMap[StringTable.CachedString544()];
-			foreach (OverlayGeometry hole in features.Holes())
+			foreach (OverlayGeometry hole in features.Holes)
 			{
 				AddPointElevationTextDots(doc, hole, holeLayer, ref result.Rows, progress);
 			}
 		}
 		if (settings.IncludeRamps)
 		{
-			foreach (OverlayGeometry ramp in features.Ramps())
+			foreach (OverlayGeometry ramp in features.Ramps)
 			{
 				int rampDotLayer = layerMap[StringTable.CachedString546()];
 				int rampMeshLayer = layerMap[StringTable.CachedString622()];
@@ -210,7 +210,7 @@ public static class TerrainExporter
 				ObjectAttributes secondaryAttributes = CreateTaggedAttributes(rampMeshLayer);
 				SetRampMetadata(secondaryAttributes, ramp);
 				secondaryAttributes.SetUserString(StringTable.CachedString612(), StringTable.CachedString625());
-				result.Rows += AddMeshSafe(doc, ramp.SecondaryMesh, secondaryAttributes, StringTable.CachedString626(), rampName + StringTable.CachedString627(), reportEmptySides, result, progress);
+				result.Rows += AddMeshSafe(doc, ramp.MeshB, secondaryAttributes, StringTable.CachedString626(), rampName + StringTable.CachedString627(), reportEmptySides, result, progress);
 				ObjectAttributes proxyAttributes = CreateTaggedAttributes(rampMeshLayer);
 				SetRampMetadata(proxyAttributes, ramp);
 				proxyAttributes.SetUserString(StringTable.CachedString612(), StringTable.CachedString628());
@@ -244,7 +244,7 @@ public static class TerrainExporter
 		int total = 0;
 		if (settings.IncludeTerrainMesh && terrainMesh != null)
 		{
-			total += 1 + (features.OtherFeatures()?.Count ?? 0);
+			total += 1 + (features.OtherFeatures?.Count ?? 0);
 		}
 		if (majorCurves != null)
 		{
@@ -262,50 +262,50 @@ public static class TerrainExporter
 		}
 		if (settings.IncludeSpotHeights)
 		{
-			total += features.SpotHeights().Count;
+			total += features.SpotHeights.Count;
 		}
 		if (settings.IncludeWalls)
 		{
-			foreach (OverlayGeometry wall in features.Walls())
+			foreach (OverlayGeometry wall in features.Walls)
 			{
 				total += 1 + 2 * (wall.Points?.Count ?? wall.Outline?.PointCount ?? 0);
 			}
 		}
 		if (settings.IncludeStairs)
 		{
-			foreach (OverlayGeometry stair in features.Stairs())
+			foreach (OverlayGeometry stair in features.Stairs)
 			{
 				total += 1 + (stair.Outline?.PointCount ?? 0);
 			}
 		}
 		if (settings.IncludePaths)
 		{
-			total += features.Paths().Count * 3;
+			total += features.Paths.Count * 3;
 		}
 		if (settings.IncludePads)
 		{
-			foreach (OverlayGeometry pad in features.Pads())
+			foreach (OverlayGeometry pad in features.Pads)
 			{
 				total += pad.Outline?.PointCount ?? 0;
 			}
 		}
 		if (settings.IncludeBreaklines)
 		{
-			foreach (OverlayGeometry breakLine in features.BreakLines())
+			foreach (OverlayGeometry breakLine in features.BreakLines)
 			{
 				total += breakLine.Outline?.PointCount ?? 0;
 			}
 		}
 		if (settings.IncludeHoles)
 		{
-			foreach (OverlayGeometry hole in features.Holes())
+			foreach (OverlayGeometry hole in features.Holes)
 			{
 				total += hole.Outline?.PointCount ?? 0;
 			}
 		}
 		if (settings.IncludeRamps)
 		{
-			foreach (OverlayGeometry ramp in features.Ramps())
+			foreach (OverlayGeometry ramp in features.Ramps)
 			{
 				total += 3 + (ramp.Outline?.PointCount ?? 0);
 			}

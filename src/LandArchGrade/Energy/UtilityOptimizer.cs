@@ -7,6 +7,7 @@ namespace App.Commands
         High = 2,
         Urgent = 3,
         Critical = 4,
+        Undead = 5,
     }
 
     public enum Direction
@@ -41,8 +42,8 @@ namespace App.Commands
 
     public enum Mode
     {
-        Manual = 0,
-        Automatic = 1,
-        Hybrid = 2,
+        Text = 0,
+        Pair = 1,
+        Link = 2,
     }
 }

@@ -94,7 +94,7 @@ namespace App.Contours
                         entry.Strokes.Add(bPts);
                         outlineCurves.Add((rhinoObj.Id, bPl));
                         var bData = rhinoObj.Geometry.UserData.Find(typeof(BoundaryData)) as BoundaryData;
-                        entry.SetFlag(bData?.IsLegacy() ?? false);
+                        entry.SetFlag(bData?.IsLegacy ?? false);
                     }
                 }
                 else if (surfaceType == StringTable.GetString276())
@@ -144,7 +144,7 @@ namespace App.Contours
                                 entry.Strokes.Add(wPts);
                             }
 
-                            if (wData.IsInterior() && wElev != null)
+                            if (wData.IsInterior && wElev != null)
                             {
                                 entry.Holes = wElev;
                             }
@@ -181,7 +181,7 @@ namespace App.Contours
                                 entry.Strokes.Add(sTuples);
                             }
 
-                            if (stairsData.IsEnabled())
+                            if (stairsData.IsEnabled)
                             {
                                 var stairsLanding = StairBuilder.BuildOutlinePoints(stairsPl, stairsData);
                                 if (stairsLanding != null)
@@ -293,7 +293,7 @@ namespace App.Contours
         {
             Mesh mesh = TranslateToMesh(triangulation, geometry.AllPoints);
             IntegrateBreaklines(mesh, geometry.PointGroups, weldTolerance);
-            if (geometry.ExtraPoints != null && !geometry.UseExtraPoints())
+            if (geometry.ExtraPoints != null && !geometry.UseExtraPoints)
             {
                 mesh = BoundaryClipper.ClipToBoundary(mesh, geometry.ExtraPoints, Math.Max(weldTolerance, 1e-10));
             }
@@ -348,7 +348,7 @@ namespace App.Contours
             MeshBuilder builder = new MeshBuilder();
             bool isConstrained = geometry.ExtraPoints != null
                 && geometry.ExtraPoints.Count >= 3
-                && geometry.UseExtraPoints();
+                && geometry.UseExtraPoints;
 
             if (isConstrained)
             {
@@ -484,9 +484,9 @@ namespace App.Contours
             }
 
             Mesh mesh = new Mesh();
-            Dictionary<int, int> indexMap = new Dictionary<int, int>(triangulation.Rows().Count);
+            Dictionary<int, int> indexMap = new Dictionary<int, int>(triangulation.Rows.Count);
 
-            foreach (Vertex2D v in triangulation.Rows())
+            foreach (Vertex2D v in triangulation.Rows)
             {
                 double z;
                 zLookup.TryGetValue(ToCellKey(v.GetX(), v.GetY()), out z);
@@ -494,7 +494,7 @@ namespace App.Contours
                 mesh.Vertices.Add(v.GetX(), v.GetY(), z);
             }
 
-            foreach (TriangleFace triangle in triangulation.Groups())
+            foreach (TriangleFace triangle in triangulation.Groups)
             {
                 mesh.Faces.AddFace(indexMap[triangle.GetVertexIndex(0)], indexMap[triangle.GetVertexIndex(1)], indexMap[triangle.GetVertexIndex(2)]);
             }

@@ -26,7 +26,7 @@ namespace App.Contours
             if (ground == null || design == null)
             {
                 var gco = new CutFillResult();
-                gco.csq(false); // Mark as invalid
+                gco.HasResult = false; // Mark as invalid
                 return gco;
             }
 
@@ -43,7 +43,7 @@ namespace App.Contours
             if (minX >= maxX || minY >= maxY)
             {
                 var gct = new CutFillResult();
-                gct.csq(false);
+                gct.HasResult = false;
                 return gct;
             }
 
@@ -103,20 +103,20 @@ namespace App.Contours
             // No triangle had valid samples on all corners: the surfaces don't overlap.
             if (zeroArea < 1e-10) {
                 var gcx = new CutFillResult();
-                gcx.csq(false);
+                gcx.HasResult = false;
                 return gcx;
             }
 
             var d = new CutFillResult();
-            d.csq(cutVol);
-            d.csr(fillVol);
-            d.css(cutVol - fillVol);
-            d.cst(cutArea);
-            d.csu(fillArea);
-            d.csw(zeroArea);
-            d.csx(minV);
-            d.csy(maxV);
-            d.csq(true); // Mark as valid
+            d.CutVolume = cutVol;
+            d.FillVolume = fillVol;
+            d.NetVolume = cutVol - fillVol;
+            d.CutArea = cutArea;
+            d.FillArea = fillArea;
+            d.TotalArea = zeroArea;
+            d.MaxCut = minV;
+            d.MaxFill = maxV;
+            d.HasResult = true; // Mark as valid
             return d;
         }
 

@@ -26,7 +26,7 @@ namespace DxfExport
                 return;
 
             CutFillResult comparison = DeviationMapper.CompareMeshes(existing, terrain, 0.25);
-            if (!comparison.HasResult())
+            if (!comparison.HasResult)
                 return;
 
             int vertexCount = terrain.Vertices.Count;
@@ -161,8 +161,8 @@ namespace DxfExport
             }
 
             // --- Scale region volumes so their sums match the mesh comparison totals ---
-            double cutScale = cutTotal > 1e-10 ? comparison.CutVolume() / cutTotal : 1.0;
-            double fillScale = fillTotal > 1e-10 ? comparison.FillVolume() / fillTotal : 1.0;
+            double cutScale = cutTotal > 1e-10 ? comparison.CutVolume / cutTotal : 1.0;
+            double fillScale = fillTotal > 1e-10 ? comparison.FillVolume / fillTotal : 1.0;
 
             string unitAbbreviation = LandArchGrade.Settings.PluginSettings.GetUnitAbbreviation(
                 RhinoDoc.ActiveDoc?.ModelUnitSystem ?? Rhino.UnitSystem.Meters);

@@ -49,18 +49,17 @@ public static class IfcExporter {
         created.Description = string.IsNullOrEmpty(model.ModelName) ? StringTable.CachedString681() : model.ModelName;
         created.Scale = model.DocToMetersScale;
         created.IsEnabled = settings.UseIfc4x3;
-        created.Priority = settings.ColorTerrain;
-        created.Width = settings.ColorWall;
-        created.Height = settings.ColorStair;
-        created.PathColor = settings.ColorPath;
-        created.RampColor = settings.ColorRamp;
+        created.Name = settings.ColorTerrain;
+        created.Label = settings.ColorWall;
+        created.Tag = settings.ColorStair;
+        created.Notes = settings.ColorPath;
+        created.Comment = settings.ColorRamp;
         Project project = created;
         if (model.Georeferencing != null) {
-            project.EpsgCode = model.Georeferencing.EpsgCode;
-            project.OriginEasting = model.Georeferencing.OriginEasting;
-            project.OriginNorthing = model.Georeferencing.OriginNorthing;
-            project.RotationDegrees = model.Georeferencing.RotationDegrees;
-            project.ScaleFactor = model.Georeferencing.ScaleFactor;
+            project.Priority = model.Georeferencing.EpsgCode;
+            project.Width = model.Georeferencing.OriginEasting;
+            project.Height = model.Georeferencing.OriginNorthing;
+            project.OffsetX = model.Georeferencing.RotationDegrees;
         }
         Mesh terrain = null;
         if (settings.IncludeTerrainMesh) {
@@ -97,17 +96,17 @@ public static class IfcExporter {
                         tracks.Add(track);
                     }
                 }
-                project.SplitByMaterial = true;
+                project.IsLocked = true;
             } else if (terrain != null) {
-                project.TerrainSamples = ToSampleData(terrain);
+                project.Data = ToSampleData(terrain);
             }
         }
         if (terrain != null && model.ExistingMesh != null) {
             ReportProgress(0.5, StringTable.CachedString715(), ref cancellationToken, progress);
-            double maxDeviation = 0.5 * model.ReferenceLength;
+            double maxDeviation = 0.5 * model.MetersToDocScale;
             CutFillResult cutFill = DeviationMapper.CompareMeshes(model.ExistingMesh, terrain, maxDeviation);
-            project.CutVolume = cutFill.CutVolume;
-            project.FillVolume = cutFill.FillVolume;
+            project.OffsetY = cutFill.CutVolume;
+            project.Rotation = cutFill.FillVolume;
         }
         if (settings.IncludeWalls && model.FillSections != null) {
             ReportProgress(0.7, StringTable.CachedString522(), ref cancellationToken, progress);
@@ -121,7 +120,7 @@ public static class IfcExporter {
                         channel.Label = wall.TextureName;
                         channel.Gain = wall.WallThickness;
                         channel.Pan = wall.WallHeight;
-                        channel.Offset = wall.Offset;
+                        channel.Delay = wall.Offset;
                         channel.Length = section.Outline?.GetLength() ?? 0.0;
                         channel.Samples = ToSampleData(section.SurfaceMesh);
                         walls.Add(channel);
@@ -141,8 +140,8 @@ public static class IfcExporter {
                         lane.Label = stair.Material;
                         lane.Volume = stair.RiserHeight;
                         lane.Balance = stair.Width;
-                        lane.Landing = stair.Landing;
-                        lane.TreadDepth = stair.TreadDepth;
+                        lane.Attack = stair.Landing;
+                        lane.Release = stair.TreadDepth;
                         lane.Samples = ToSampleData(section.FilledMesh);
                         stairs.Add(lane);
                     }
@@ -162,10 +161,10 @@ public static class IfcExporter {
                         region.Subtitle = path.Tag;
                         region.Start = path.Width;
                         region.Count = path.Steps;
-                        region.Offset = path.Offset;
-                        region.Height = path.Height;
+                        region.Duration = path.Offset;
+                        region.Offset = path.Height;
                         region.Samples = ToSampleData(activeMesh, out double area);
-                        region.Area = area;
+                        region.Amount = area;
                         paths.Add(region);
                     }
                 }
@@ -185,8 +184,8 @@ public static class IfcExporter {
                         marker.Tempo = ramp.MaxGrade;
                         marker.Velocity = ramp.LandingLength;
                         marker.Pitch = ramp.Tolerance;
-                        marker.SlopeFactor = ramp.SlopeFactor;
-                        marker.Offset = ramp.Offset;
+                        marker.Decay = ramp.SlopeFactor;
+                        marker.Sustain = ramp.Offset;
                         marker.Samples = BuildRampSamples(section);
                         ramps.Add(marker);
                     }
@@ -199,8 +198,8 @@ public static class IfcExporter {
     private static SampleData BuildRampSamples(OverlayGeometry section) {
         Mesh combined = new Mesh();
         combined.Append(section.WireMesh);
-        if (section.EdgeMesh != null) {
-            combined.Append(section.EdgeMesh);
+        if (section.MeshB != null) {
+            combined.Append(section.MeshB);
         }
         if (section.ProxyMesh != null) {
             combined.Append(section.ProxyMesh);

@@ -88,7 +88,7 @@ namespace App.Contours
             {
                 TerrainFeatureManager manager = TerrainFeatureManager.Instance;
                 double scale = PluginSettings.MetersToDocScale();
-                foreach (OverlayGeometry wallFeature in manager.Walls())
+                foreach (OverlayGeometry wallFeature in manager.Walls)
                 {
                     var outline = wallFeature.Outline;
                     var wall = wallFeature.UserData as WallData;
@@ -98,22 +98,22 @@ namespace App.Contours
                         {
                             var point = outline.Point(i);
                             e.IncludeBoundingBox(new BoundingBox(point,
-                                new Point3d(point.X, point.Y, point.Z + wall.WallHeight() * scale)));
+                                new Point3d(point.X, point.Y, point.Z + wall.WallHeight * scale)));
                         }
                         if (wallFeature.ControlPoints != null)
                             foreach (var top in wallFeature.ControlPoints)
                                 e.IncludeBoundingBox(new BoundingBox(top,
                                     new Point3d(top.X, top.Y,
-                                        top.Z + (wall.WallHeight() - wall.WallThickness()) * scale)));
+                                        top.Z + (wall.WallHeight - wall.WallThickness) * scale)));
                     }
                 }
-                foreach (OverlayGeometry stairFeature in manager.Stairs())
+                foreach (OverlayGeometry stairFeature in manager.Stairs)
                 {
                     var outline = stairFeature.Outline;
                     var stair = stairFeature.UserData as StairData;
                     if (outline != null && stair != null)
                     {
-                        double reach = (stair.Width() * scale) / 2 + stair.Length() * scale;
+                        double reach = (stair.Width * scale) / 2 + stair.Length * scale;
                         for (int i = 0; i < outline.PointCount; i++)
                         {
                             var point = outline.Point(i);
@@ -123,13 +123,13 @@ namespace App.Contours
                         }
                     }
                 }
-                foreach (OverlayGeometry pathFeature in manager.Paths())
+                foreach (OverlayGeometry pathFeature in manager.Paths)
                 {
                     var outline = pathFeature.Outline;
                     var path = pathFeature.UserData as PathData;
                     if (outline != null && path != null)
                     {
-                        double reach = (path.Width() * scale) / 2 + path.Spacing() * scale;
+                        double reach = (path.Width * scale) / 2 + path.Spacing * scale;
                         for (int i = 0; i < outline.PointCount; i++)
                         {
                             var point = outline.Point(i);
@@ -139,7 +139,7 @@ namespace App.Contours
                         }
                     }
                 }
-                foreach (OverlayGeometry rampFeature in manager.Ramps())
+                foreach (OverlayGeometry rampFeature in manager.Ramps)
                 {
                     // 坡道：平面方向按宽度与升高扩展，向下按容差深度扩展。
                     var outline = rampFeature.Outline;
@@ -188,19 +188,19 @@ namespace App.Contours
                 nodeFilter.Begin(minDistance, 1);
                 labelFilter.Begin(minDistance, 0.6);
 
-                DrawSpotHeights(e, manager.SpotHeights());
-                DrawCurves(e, manager.BreakLines(), styles.BreakLineStyle);
-                RunWithoutExclusion(() => DrawCurves(e, manager.Boundaries(), styles.BoundaryStyle));
-                DrawCurves(e, manager.Holes(), styles.HoleStyle);
-                DrawCurves(e, manager.Pads(), styles.PadStyle);
-                DrawRegions(e, manager.OtherFeatures());
+                DrawSpotHeights(e, manager.SpotHeights);
+                DrawCurves(e, manager.BreakLines, styles.BreakLineStyle);
+                RunWithoutExclusion(() => DrawCurves(e, manager.Boundaries, styles.BoundaryStyle));
+                DrawCurves(e, manager.Holes, styles.HoleStyle);
+                DrawCurves(e, manager.Pads, styles.PadStyle);
+                DrawRegions(e, manager.OtherFeatures);
                 // 编辑模式进行中只绘制简化轮廓，避免拖拽手柄时卡顿。
                 if (!GradingConduit.Instance.HasActiveMode())
                 {
-                    DrawWalls(e, manager.Walls());
-                    DrawStairs(e, manager.Stairs());
-                    DrawPaths(e, manager.Paths());
-                    DrawRamps(e, manager.Ramps());
+                    DrawWalls(e, manager.Walls);
+                    DrawStairs(e, manager.Stairs);
+                    DrawPaths(e, manager.Paths);
+                    DrawRamps(e, manager.Ramps);
                 }
                 else
                 {
@@ -223,17 +223,17 @@ namespace App.Contours
                         {
                             if (showAll)
                             {
-                                DrawSpotHeightLabels(e, manager.SpotHeights());
-                                DrawCurveLabels(e, manager.BreakLines(), styles.BreakLineStyle);
-                                List<OverlayGeometry> legacyBoundaries = GetLegacyBoundaries(manager.Boundaries());
+                                DrawSpotHeightLabels(e, manager.SpotHeights);
+                                DrawCurveLabels(e, manager.BreakLines, styles.BreakLineStyle);
+                                List<OverlayGeometry> legacyBoundaries = GetLegacyBoundaries(manager.Boundaries);
                                 if (legacyBoundaries.Count > 0)
                                     RunWithoutExclusion(() => DrawCurveLabels(e, legacyBoundaries, styles.BoundaryStyle));
-                                DrawCurveLabels(e, manager.Holes(), styles.HoleStyle);
-                                DrawCurveLabels(e, manager.Pads(), styles.PadStyle);
-                                DrawWallLabels(e, manager.Walls());
-                                DrawStairLabels(e, manager.Stairs());
-                                DrawPathLabels(e, manager.Paths());
-                                DrawRampLabels(e, manager.Ramps());
+                                DrawCurveLabels(e, manager.Holes, styles.HoleStyle);
+                                DrawCurveLabels(e, manager.Pads, styles.PadStyle);
+                                DrawWallLabels(e, manager.Walls);
+                                DrawStairLabels(e, manager.Stairs);
+                                DrawPathLabels(e, manager.Paths);
+                                DrawRampLabels(e, manager.Ramps);
                             }
                             else
                             {
@@ -422,7 +422,7 @@ namespace App.Contours
                     var spot = feature.UserData as SpotHeightData;
                     bool selected = selectedIds.Contains(feature.Id);
                     bool isLast = IsLastSelected(feature);
-                    bool isHidden = spot != null && spot.IsHidden();
+                    bool isHidden = spot != null && spot.IsHidden;
 
                     var baseColor = selected ? s.SpotHeightSelectedColor :
                         (isHidden ? s.SpotHeightFixedColor : s.SpotHeightColor);
@@ -482,10 +482,10 @@ namespace App.Contours
                 bool selected = selectedIds.Contains(feature.Id);
                 bool isLast = IsLastSelected(feature);
                 bool enabled = false;
-                if (feature.UserData is BreakLineData breakLine) enabled = breakLine.IsEnabled();
-                else if (feature.UserData is BoundaryData boundary) enabled = boundary.IsEnabled();
-                else if (feature.UserData is HoleData hole) enabled = hole.IsEnabled();
-                else if (feature.UserData is PadData pad) enabled = pad.IsEnabled();
+                if (feature.UserData is BreakLineData breakLine) enabled = breakLine.IsEnabled;
+                else if (feature.UserData is BoundaryData boundary) enabled = boundary.IsEnabled;
+                else if (feature.UserData is HoleData hole) enabled = hole.IsEnabled;
+                else if (feature.UserData is PadData pad) enabled = pad.IsEnabled;
                 Color color = selected ? style.SelectedColor :
                     (enabled ? style.TopColor : style.Color);
 
@@ -584,7 +584,7 @@ namespace App.Contours
                 }
                 else
                 {
-                    Guid regionId = (feature.UserData as RegionData)?.RegionId() ?? Guid.Empty;
+                    Guid regionId = (feature.UserData as RegionData)?.RegionId ?? Guid.Empty;
                     if (!materialColorCache.TryGetValue(regionId, out color))
                     {
                         string hex = table.TryGetColorHex(regionId);
@@ -618,8 +618,8 @@ namespace App.Contours
                 var wall = (feature.UserData as WallData) ?? new WallData();
                 bool selected = selectedIds.Contains(feature.Id);
                 bool isLast = IsLastSelected(feature);
-                bool useTop = wall.HasStartCap();
-                bool isClosed = wall.IsClosed();
+                bool useTop = wall.HasStartCap;
+                bool isClosed = wall.IsClosed;
                 var baseColor = selected ? s.WallSelectedColor :
                     (useTop ? s.WallTopColor : s.WallColor);
                 var offsetColor = selected ? s.WallSelectedColor :
@@ -662,7 +662,7 @@ namespace App.Contours
                 if (baseCurve != null)
                     e.Display.DrawCurve(baseCurve, baseColor, s.WallThickness);
                 DrawNodes(e, bases, gripIndex, subIndex, nodeRadius, ringRadius, baseColor,
-                    wall.PointIndices(), null);
+                    wall.PointIndices, null);
                 if (tops.Count >= 2)
                     e.Display.DrawCurve(
                         new PolylineCurve(tops), offsetColor, s.WallThickness);
@@ -708,7 +708,7 @@ namespace App.Contours
                 var stair = (feature.UserData as StairData) ?? new StairData();
                 bool selected = selectedIds.Contains(feature.Id);
                 bool isLast = IsLastSelected(feature);
-                bool useTop = stair.HasHandrail();
+                bool useTop = stair.HasHandrail;
                 var mainColor = selected ? s.StairSelectedColor :
                     (useTop ? s.StairTopColor : s.StairColor);
                 var edgeColor = selected ? s.StairSelectedColor :
@@ -773,7 +773,7 @@ namespace App.Contours
                     && feature.EdgeSegments != null)
                 {
                     double scale = PluginSettings.MetersToDocScale();
-                    double width = stair.Width() * scale;
+                    double width = stair.Width * scale;
 
                     lineBuffer.Clear();
                     foreach ((Point3d start, Point3d end) in feature.EdgeSegments)
@@ -878,9 +878,9 @@ namespace App.Contours
 
                 bool gripSelected = LagPanel.selectedObjectId == feature.Id && LagPanel.selectedGripIndex >= 0;
                 string elevation = PluginSettings.FormatElevation(point.Z);
-                string text = string.IsNullOrEmpty(spot.Label())
+                string text = string.IsNullOrEmpty(spot.Label)
                     ? elevation
-                    : spot.Label() + StringTable.CachedString452() + elevation;
+                    : spot.Label + StringTable.CachedString452() + elevation;
                 bool isLast = IsLastSelected(feature);
                 TryDrawLabel(e, point, text, gripSelected ? DisplayStyles.AccentDimColor : labelColor, Color.White,
                     gripSelected | isLast, MakeLabelKey(feature.Id, KeySpot, 0));
@@ -890,15 +890,15 @@ namespace App.Contours
         private static int[] GetIndices(object data)
         {
             if (data is BreakLineData breakLine)
-                return breakLine.Indices();
+                return breakLine.Indices;
             if (data is BoundaryData boundary)
-                return boundary.Indices();
+                return boundary.Indices;
             if (data is HoleData hole)
-                return hole.Indices();
+                return hole.Indices;
             if (data is PadData pad)
-                return pad.Indices();
+                return pad.Indices;
             if (data is PathData path)
-                return path.Indices();
+                return path.Indices;
             return null;
         }
 
@@ -936,7 +936,7 @@ namespace App.Contours
                 return result;
             foreach (OverlayGeometry feature in features)
             {
-                if ((feature.UserData as BoundaryData)?.IsLegacy() ?? false)
+                if ((feature.UserData as BoundaryData)?.IsLegacy ?? false)
                     result.Add(feature);
             }
             return result;
@@ -963,7 +963,7 @@ namespace App.Contours
                 DrawCurveLabels(e, items, styles.BreakLineStyle);
             else if (kind == StringTable.GetString275())
             {
-                if ((feature.UserData as BoundaryData)?.IsLegacy() ?? false)
+                if ((feature.UserData as BoundaryData)?.IsLegacy ?? false)
                     RunWithoutExclusion(() => DrawCurveLabels(e, items, styles.BoundaryStyle));
             }
             else if (kind == StringTable.GetString276())
@@ -1047,8 +1047,8 @@ namespace App.Contours
                 int outlineCount = outline.PointCount;
                 var wall = feature.UserData as WallData;
                 double scale = PluginSettings.MetersToDocScale();
-                double defaultHeight = (wall?.WallHeight() ?? 1.5) * scale;
-                bool hasHeights = wall?.Path() != null && wall.Path().Length == outlineCount;
+                double defaultHeight = (wall?.WallHeight ?? 1.5) * scale;
+                bool hasHeights = wall?.Path != null && wall.Path.Length == outlineCount;
 
                 bool isEdited = LagPanel.selectedObjectId == feature.Id;
                 bool isLast = IsLastSelected(feature);
@@ -1058,8 +1058,8 @@ namespace App.Contours
                 var bases = feature.Points ?? new List<Point3d>();
                 int count = Math.Min(outlineCount, bases.Count);
                 int last = count - 1;
-                int[] pointIndices = wall?.PointIndices();
-                int[] faceIndices = wall?.FaceIndices();
+                int[] pointIndices = wall?.PointIndices;
+                int[] faceIndices = wall?.FaceIndices;
 
                 for (int i = 0; i < count; i++)
                 {
@@ -1087,7 +1087,7 @@ namespace App.Contours
                         && IsPriorityNode(i, last, gripIndex, subIndex, faceIndices, null))
                     {
                         var topPoint = tops[i];
-                        double topZ = basePoint.Z + (hasHeights ? wall.Path()[i] : defaultHeight);
+                        double topZ = basePoint.Z + (hasHeights ? wall.Path[i] : defaultHeight);
                         var labelPoint = new Point3d(topPoint.X, topPoint.Y + offset, topZ);
                         string text = StringTable.CachedString455()
                                    + PluginSettings.FormatElevation(topZ);
@@ -1119,7 +1119,7 @@ namespace App.Contours
                         && !IsPriorityNode(i, last, gripIndex, subIndex, faceIndices, null))
                     {
                         var topPoint = tops[i];
-                        double topZ = basePoint.Z + (hasHeights ? wall.Path()[i] : defaultHeight);
+                        double topZ = basePoint.Z + (hasHeights ? wall.Path[i] : defaultHeight);
                         var labelPoint = new Point3d(topPoint.X, topPoint.Y + offset, topZ);
                         string text = StringTable.CachedString455()
                                    + PluginSettings.FormatElevation(topZ);
@@ -1145,7 +1145,7 @@ namespace App.Contours
                 var path = (feature.UserData as PathData) ?? new PathData();
                 bool selected = selectedIds.Contains(feature.Id);
                 bool isLast = IsLastSelected(feature);
-                bool useTop = path.ShowGrid();
+                bool useTop = path.ShowGrid;
                 var mainColor = selected ? s.PathSelectedColor :
                     (useTop ? s.PathTopColor : s.PathColor);
                 var edgeColor = selected ? s.PathSelectedColor :
@@ -1196,7 +1196,7 @@ namespace App.Contours
                         s.PathThickness + 4);
 
                 e.Display.DrawCurve(outline, mainColor, s.PathThickness);
-                DrawNodes(e, outline, gripIndex, subIndex, nodeRadius, ringRadius, mainColor, path.Indices(), null);
+                DrawNodes(e, outline, gripIndex, subIndex, nodeRadius, ringRadius, mainColor, path.Indices, null);
                 if (inner != null)
                     e.Display.DrawCurve(inner, edgeColor, s.PathThickness);
                 if (outer != null)
@@ -1246,7 +1246,7 @@ namespace App.Contours
                 return s.PathSelectedColor;
             if (LagPanel.lastSelectionId == id)
                 return Color.White;
-            bool useTop = (TerrainFeatureManager.Instance.GetFeature(id)?.UserData as PathData)?.ShowGrid() ?? false;
+            bool useTop = (TerrainFeatureManager.Instance.GetFeature(id)?.UserData as PathData)?.ShowGrid ?? false;
             return offset
                 ? (useTop ? s.PathOffsetTopColor : s.PathOffsetColor)
                 : (useTop ? s.PathEdgeTopColor : s.PathEdgeColor);
@@ -1316,7 +1316,7 @@ namespace App.Contours
                 int gripIndex = isEdited ? LagPanel.selectedGripIndex : -1;
                 int subIndex = isEdited ? LagPanel.selectedSubIndex : -1;
                 int last = curve.PointCount - 1;
-                int[] indices = (feature.UserData as PathData)?.Indices();
+                int[] indices = (feature.UserData as PathData)?.Indices;
                 var nodes = new List<(int Index, bool Marked)> { (0, false), (last, false) };
                 if (indices != null)
                 {
@@ -1419,8 +1419,8 @@ namespace App.Contours
 
                     if (feature.WireMesh != null)
                         e.Display.DrawMeshShaded(feature.WireMesh, useTop ? s.RampTopMaterial : s.RampMaterial);
-                    if (feature.CapMesh != null)
-                        e.Display.DrawMeshShaded(feature.CapMesh, useTop ? s.RampTopMaterial : s.RampMaterial);
+                    if (feature.MeshB != null)
+                        e.Display.DrawMeshShaded(feature.MeshB, useTop ? s.RampTopMaterial : s.RampMaterial);
                     if (feature.ProxyMesh != null)
                         e.Display.DrawMeshShaded(feature.ProxyMesh, useTop ? s.RampTopMaterial : s.RampMaterial);
                 }
@@ -1437,7 +1437,7 @@ namespace App.Contours
             try
             {
                 var s = styles;
-                foreach (OverlayGeometry wall in manager.Walls())
+                foreach (OverlayGeometry wall in manager.Walls)
                 {
                     if (wall.Outline != null && wall.Outline.PointCount >= 2)
                     {
@@ -1446,9 +1446,9 @@ namespace App.Contours
                             e.Display.DrawPolyline(wall.ControlPoints, s.WallOffsetColor, 4);
                     }
                 }
-                DrawOutlines(manager.Stairs(), s.StairColor, s.StairEdgeColor);
-                DrawOutlines(manager.Paths(), s.PathColor, s.PathEdgeColor);
-                DrawOutlines(manager.Ramps(), s.RampColor, s.RampEdgeColor);
+                DrawOutlines(manager.Stairs, s.StairColor, s.StairEdgeColor);
+                DrawOutlines(manager.Paths, s.PathColor, s.PathEdgeColor);
+                DrawOutlines(manager.Ramps, s.RampColor, s.RampEdgeColor);
             }
             catch (Exception ex)
             {

@@ -390,7 +390,7 @@ namespace App.Contours
 
             var centerline = ShiftCenterline(curve, wall);
             var offsetPaths = InflateOffset(centerline, halfWidth);
-            var closedPath = GradingGeometry2.GetBestPath(offsetPaths);
+            var closedPath = GradingGeometry2.LargestPath(offsetPaths);
             if (closedPath == null || closedPath.Count < 3)
                 return (null, null, null, null, null);
 
@@ -598,7 +598,7 @@ namespace App.Contours
                 ProjectClipperPathToWorldZ(leftBase, top, wall),
                 ApplySideOffsets(rightTop, top, wall)
             };
-            var normalizedSides = GradingGeometry2.NormalizePaths(offsetPaths);
+            var normalizedSides = GradingGeometry2.ToCoordinateLists(offsetPaths);
 
             return (sides, normalizedSides);
         }
@@ -610,7 +610,7 @@ namespace App.Contours
             if (top == null || wall == null || top.PointCount < 2)
                 return null;
 
-            return GradingGeometry2.NormalizePaths(ComputeWallOutline(top, wall).offsetPaths);
+            return GradingGeometry2.ToCoordinateLists(ComputeWallOutline(top, wall).offsetPaths);
         }
 
         /// <summary>底面点、顶面点、墙体网格及带高度的侧边点</summary>

@@ -426,7 +426,7 @@ public static class RampBuilder
         double num7 = num6 / num;
         RampInput rampInput = CreateSlopeInfo(num5, num7);
         var rule = RuleRegistry.Find(ramp.Layer);
-        return rule.Evaluate(rampInput, ramp);
+        return rule.Build(rampInput, ramp);
     }
 
     public static RampInput CreateSlopeInfo(double totalLengthM, double widthM)

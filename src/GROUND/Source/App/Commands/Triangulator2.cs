@@ -137,7 +137,7 @@ namespace App.Commands
                 SetErrorMessage(StringTable.GetString250());
                 return;
             }
-            if (source.ExtraPoints != null && source.UseExtraPoints())
+            if (source.ExtraPoints != null && source.UseExtraPoints)
             {
                 SetErrorMessage(StringTable.GetString251());
                 return;
@@ -479,7 +479,7 @@ namespace App.Commands
 
             points.AddRange(newPoints);
             var buffer = new GeometryBuffer { ExtraPoints = input.ExtraPoints };
-            buffer.SetUseExtraPoints(input.UseExtraPoints());
+            buffer.UseExtraPoints = input.UseExtraPoints;
             var updated = buffer;
             updated.Points.AddRange(points);
             foreach (var group in input.PointGroups)

@@ -65,7 +65,7 @@ namespace DxfExport
 
             exp.Document = new DxfDocument(new netDxf.Header.HeaderVariables { AcadVer = netDxf.Header.DxfVersion.AutoCad2004 });
             exp.Document.DrawingVariables.InsUnits = ToDrawingUnits(exp.Source.ModelUnits);
-            exp.UnitScale = exp.Source.ModelToMillimeters;
+            exp.UnitScale = exp.Source.MetersToDocScale;
 
             exp.TextHeight = exp.Settings.TextHeight * exp.UnitScale;
             exp.ContourLabelSpacingMm = exp.Settings.ContourLabelSpacing * exp.UnitScale;
@@ -79,7 +79,7 @@ namespace DxfExport
             exp.Document.Blocks.Add(exp.SymbolBlock);
 
             exp.ContourSmoothing = exp.Settings.ContourSmoothing;
-            exp.DivisionScale = exp.Source.ContourPolylineDouglasDistance * exp.UnitScale * 0.3;
+            exp.DivisionScale = exp.Source.ContourInterval * exp.UnitScale * 0.3;
 
             if (exp.Settings.IncludeMinorContours)
                 exp.RunStep(StringTable.CachedString519(), exp.AddMinorContours);

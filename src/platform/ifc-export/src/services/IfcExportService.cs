@@ -230,7 +230,7 @@ public static class IfcModelBuilder
         database.Factory.Options.GenerateOwnerHistory = false;
 
         var site = new GeometryGym.Ifc.IfcSite(database, project.Description);
-        new GeometryGym.Ifc.IfcProject(site, project.Title, GeometryGym.Ifc.IfcUnitAssignment.Length.Millimetre);
+        new GeometryGym.Ifc.IfcProject(site, project.Title, GeometryGym.Ifc.IfcUnitAssignment.Length.Metre);
         var building = new GeometryGym.Ifc.IfcBuilding(site, IfcExportNames.SiteSurface);
         var storey = new GeometryGym.Ifc.IfcBuildingStorey(building, "Site Surface", 0);
 

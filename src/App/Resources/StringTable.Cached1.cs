@@ -1,0 +1,374 @@
+// Texts of the StringTable members CachedString373 to CachedString743 that the plug-in calls.
+namespace App.Resources
+{
+	internal partial class StringTable
+	{
+		// Ramp data: archive keys (also IFC ramp flight property names), archive name
+		public static string CachedString373() => "MaxGrade";
+		public static string CachedString374() => "LandingLength";
+		public static string CachedString375() => "Closed";
+		public static string CachedString376() => "SlopeFactor";
+		public static string CachedString377() => "Reversed";
+		public static string CachedString378() => "Tolerance";
+		public static string CachedString379() => "Standard";
+		public static string CachedString380() => "Material";
+		public static string CachedString381() => "Radius";
+		public static string CachedString382() => "Margin";
+		public static string CachedString383() => "Enabled";
+		public static string CachedString384() => "RampData";
+		public static string CachedString385() => "Ramp: ";
+
+		// Ramp rules and presets: names and descriptions
+		public static string CachedString386() => "Two sets of run length and drop limits, chosen by ramp type.";
+		public static string CachedString387() => "Banded";
+		public static string CachedString388() => "Drop limit interpolated from the run length; minimum width by surface type.";
+		public static string CachedString389() => "Simple";
+		public static string CachedString390() => "Basic limits: 1:12 maximum, 0.76 m rise per run, 0.915 m width, 1.525 m landings.";
+		public static string CachedString391() => "Accessible";
+		public static string CachedString392() => "Accessible ramp; a width of at least 1.5 m allows a larger drop.";
+		public static string CachedString393() => "Slope bands";
+		public static string CachedString394() => "Slope bands for two ramp types, each band with its own run length limit.";
+		public static string CachedString395() => "Threshold";
+		public static string CachedString396() => "Maximum slope chosen by the rise, for short threshold ramps.";
+		public static string CachedString435() => "Custom";
+
+		// Spot height, stair and wall data
+		public static string CachedString397() => "LandArchGrade spot height";
+		public static string CachedString398() => "SpotHeightData";
+		public static string CachedString399() => "Spot height: ";
+		public static string CachedString400() => "Spot height";
+		public static string CachedString401() => "LandArchGrade stair";
+		public static string CachedString402() => "RiserHeight";
+		public static string CachedString403() => "Width";
+		public static string CachedString404() => "Landing";
+		public static string CachedString405() => "Enabled";
+		public static string CachedString406() => "StairData";
+		public static string CachedString407() => "Stair: ";
+		public static string CachedString408() => "LandArchGrade wall";
+		public static string CachedString409() => "WallHeight";
+		public static string CachedString410() => "WallThickness";
+		public static string CachedString411() => "Offset";
+		public static string CachedString412() => "Visible";
+		public static string CachedString413() => "Interior";
+		public static string CachedString414() => "Curved";
+		public static string CachedString415() => "Closed";
+		public static string CachedString416() => "Profile";
+		public static string CachedString417() => "Path";
+		public static string CachedString418() => "PointIndices";
+		public static string CachedString419() => "SegmentIndices";
+		public static string CachedString420() => "FaceIndices";
+		public static string CachedString421() => "[LandArchGrade] Wall data: cannot read ";
+		public static string CachedString422() => " value '";
+		public static string CachedString423() => "'";
+		public static string CachedString424() => "; the list is ignored.";
+		public static string CachedString425() => "WallData";
+		public static string CachedString427() => "Wall: ";
+
+		// Probe, measure and ramp check texts
+		public static string CachedString428() => "Elevation: ";
+		public static string CachedString429() => "0.00";
+		public static string CachedString430() => " minimum applies (not checked).";
+		public static string CachedString431() => "Landing length: ";
+		public static string CachedString432() => " mm";
+		public static string CachedString433() => "#,##0";
+
+		// Display conduits and labels
+		public static string CachedString437() => "R";
+		public static string CachedString438() => "[LandArchGrade] Grading preview failed: ";
+		public static string CachedString439() => "[LandArchGrade] Grading labels failed: ";
+		public static string CachedString440() => "0.##";
+		public static string CachedString441() => "Flat";
+		public static string CachedString442() => "[LandArchGrade] Mesh preview failed: ";
+		public static string CachedString444() => "#808080";
+		public static string CachedString448() => "[LandArchGrade] Grading display failed: ";
+		public static string CachedString449() => "[LandArchGrade] Grading overlay failed: ";
+		public static string CachedString450() => "[LandArchGrade] Terrain display bounds failed: ";
+		public static string CachedString451() => "[LandArchGrade] Terrain display failed: ";
+		public static string CachedString452() => " | ";
+		public static string CachedString453() => "* ";
+		public static string CachedString454() => "BW ";
+		public static string CachedString455() => "TW ";
+		public static string CachedString456() => "BS ";
+		public static string CachedString457() => "TS ";
+		public static string CachedString458() => "[LandArchGrade] Ramp display failed: ";
+		public static string CachedString459() => "[LandArchGrade] Simplified display failed: ";
+		public static string CachedString460() => "BR ";
+		public static string CachedString461() => "TR ";
+		public static string CachedString462() => "[LandArchGrade] Overlay display failed: ";
+		public static string CachedString463() => "[LandArchGrade] Path overlap grouping failed: ";
+		public static string CachedString464() => "[LandArchGrade] Path grading failed: ";
+		public static string CachedString465() => "[LandArchGrade] Path mesh failed: ";
+		public static string CachedString466() => "Object added";
+		public static string CachedString467() => "Object deleted";
+		public static string CachedString468() => "Object replaced";
+		public static string CachedString469() => "Object modified";
+		public static string CachedString470() => "[LandArchGrade] Boundary clip failed: ";
+		public static string CachedString471() => "6F1C2A7E-3B94-4D58-A0E2-5C7B19D4E803";
+
+		// License payload for the panel (JSON pieces)
+		public static string CachedString472() => "****-";
+		public static string CachedString473() => "active";
+		public static string CachedString474() => "grace";
+		public static string CachedString475() => "invalid";
+		public static string CachedString476() => "inactive";
+		public static string CachedString477() => "null";
+		public static string CachedString478() => "\"periodic\"";
+		public static string CachedString479() => "\"activation\"";
+		public static string CachedString480() => "{\"state\":\"";
+		public static string CachedString481() => "\",\"revalidationReason\":";
+		public static string CachedString482() => ",\"pendingMessage\":";
+		public static string CachedString483() => ",\"pendingDetail\":";
+		public static string CachedString484() => ",\"graceDays\":";
+		public static string CachedString485() => ",\"message\":";
+		public static string CachedString486() => ",\"limitReached\":";
+		public static string CachedString487() => ",\"activeInstances\":";
+		public static string CachedString488() => ",\"maxInstances\":";
+		public static string CachedString489() => ",\"key\":\"";
+		public static string CachedString492() => "/";
+
+		// DXF: spot block, formats, section layers and styles
+		public static string CachedString495() => "ELEV";
+		public static string CachedString498() => "F";
+		public static string CachedString499() => "L-SECT-WALL";
+		public static string CachedString500() => "L-SECT-DIMS";
+		public static string CachedString501() => "L-SECT-TEXT";
+		public static string CachedString502() => "LAG-DIM-SMALL";
+		public static string CachedString503() => "DOTS";
+		public static string CachedString504() => "Typical detail, not to scale";
+		public static string CachedString505() => "L-SECT-STRS";
+		public static string CachedString506() => "L-SECT-RAMP";
+		public static string CachedString507() => "L-SECT-ANNO";
+		public static string CachedString508() => "0.0";
+		public static string CachedString509() => "L-SECT-WALK";
+		public static string CachedString510() => "Crown ";
+		public static string CachedString511() => "0";
+		public static string CachedString512() => "Slope ";
+		public static string CachedString513() => "Flat";
+		public static string CachedString514() => "\u00B3";
+		public static string CachedString515() => "[LandArchGrade] DXF export: ";
+		public static string CachedString516() => " step(s) skipped because of errors.";
+
+		// DXF site plan: layers and export steps
+		public static string CachedString517() => "L-SITE-SPOT";
+		public static string CachedString518() => "L-SITE-SPOT-TEXT";
+		public static string CachedString519() => "Minor contours";
+		public static string CachedString520() => "Major contours";
+		public static string CachedString521() => "Spot heights";
+		public static string CachedString522() => "Walls";
+		public static string CachedString523() => "Stairs";
+		public static string CachedString524() => "Paths";
+		public static string CachedString525() => "Pads";
+		public static string CachedString526() => "Break lines";
+		public static string CachedString527() => "Holes";
+		public static string CachedString528() => "Ramps";
+		public static string CachedString529() => "Curve spot heights";
+		public static string CachedString530() => "Terrain boundary";
+		public static string CachedString531() => "Mesh boundary";
+		public static string CachedString532() => "Material regions";
+		public static string CachedString533() => "Cut and fill areas";
+		public static string CachedString534() => "NONE";
+		public static string CachedString535() => "L-SECT-SPOT";
+		public static string CachedString536() => "L-SITE-CNTR-MAJR";
+		public static string CachedString537() => "L-SITE-CNTR-MINR";
+		public static string CachedString538() => "L-SITE-CNTR-TEXT";
+		public static string CachedString539() => "L-SITE-WALL";
+		public static string CachedString540() => "L-SITE-STRS";
+		public static string CachedString541() => "L-SITE-WALK";
+		public static string CachedString542() => "L-SITE-PAD";
+		public static string CachedString543() => "L-SITE-BRKL";
+		public static string CachedString544() => "L-SITE-HOLE";
+		public static string CachedString545() => "DASHED";
+		public static string CachedString546() => "L-SITE-RAMP";
+		public static string CachedString547() => "L-SITE-BNDY";
+		public static string CachedString548() => "L-SITE-CUT";
+		public static string CachedString549() => "L-SITE-FILL";
+		public static string CachedString550() => "L-SITE-CFVL";
+
+		// Panel command; also the DXF application name of the material XData
+		public static string CachedString551() => "LagPanel";
+
+		// Material XData tags / IFC property names, hatch pattern names
+		public static string CachedString552() => "MaterialName";
+		public static string CachedString553() => "Classification";
+		public static string CachedString554() => "SOLID";
+		public static string CachedString555() => "LINE";
+		public static string CachedString556() => "NET";
+		public static string CachedString557() => "GRID";
+		public static string CachedString558() => "HATCH1";
+		public static string CachedString559() => "HATCH3";
+		public static string CachedString560() => "HATCH2";
+		public static string CachedString561() => "LINE";
+		public static string CachedString562() => "NET";
+		public static string CachedString563() => "NET";
+		public static string CachedString564() => "DOTS";
+
+		// Section drawings
+		public static string CachedString565() => "BW";
+		public static string CachedString566() => "TW";
+		public static string CachedString567() => "Path section: ";
+		public static string CachedString568() => "Path section";
+		public static string CachedString569() => "Flat";
+		public static string CachedString570() => " (";
+		public static string CachedString571() => "%)";
+		public static string CachedString572() => "TR";
+		public static string CachedString573() => "BR";
+		public static string CachedString574() => "Landings required at the top and bottom of each run";
+		public static string CachedString575() => "Ramp section: ";
+		public static string CachedString576() => "Ramp section";
+		public static string CachedString577() => "LAG-DIM-SECTION";
+		public static string CachedString578() => "Drawing wall sections";
+		public static string CachedString579() => "Drawing stair sections";
+		public static string CachedString580() => "Drawing ramp sections";
+		public static string CachedString581() => "Drawing path sections";
+		public static string CachedString582() => "BS";
+		public static string CachedString583() => "TS";
+		public static string CachedString584() => "LAG-DIM-DETAIL";
+		public static string CachedString585() => "Stair section: ";
+		public static string CachedString586() => "Stair section";
+		public static string CachedString587() => "Step detail";
+		public static string CachedString588() => "TF";
+		public static string CachedString589() => "Wall material: ";
+		public static string CachedString590() => "Wall material: unspecified";
+
+		// Export progress and completion messages for the panel (JSON keys)
+		public static string CachedString591() => "[LandArchGrade] An export is already running.";
+		public static string CachedString592() => "running";
+		public static string CachedString593() => "fraction";
+		public static string CachedString594() => "message";
+		public static string CachedString595() => "Starting export...";
+		public static string CachedString596() => "done";
+		public static string CachedString597() => "success";
+		public static string CachedString598() => "exported";
+		public static string CachedString599() => "skipped";
+		public static string CachedString600() => "messages";
+
+		// Material layer names
+		public static string CachedString601() => "L-SITE-MATL-";
+		public static string CachedString602() => "L-SITE-MATL";
+
+		// Export to Rhino: layers, user-string keys and values, messages
+		public static string CachedString603() => "L-SITE-MESH";
+		public static string CachedString604() => "LAG:Type";
+		public static string CachedString605() => "TerrainMesh";
+		public static string CachedString606() => "Terrain mesh";
+		public static string CachedString607() => "Terrain";
+		public static string CachedString608() => "MajorContour";
+		public static string CachedString609() => "MinorContour";
+		public static string CachedString610() => "LAG:Elevation";
+		public static string CachedString611() => "L-SITE-WALL-MESH";
+		public static string CachedString612() => "LAG:Mesh";
+		public static string CachedString613() => "WallBody";
+		public static string CachedString614() => "Wall mesh";
+		public static string CachedString615() => "0.00";
+		public static string CachedString616() => "L-SITE-STRS-MESH";
+		public static string CachedString617() => "StairBody";
+		public static string CachedString618() => "Stair mesh";
+		public static string CachedString619() => "L-SITE-WALK-MESH";
+		public static string CachedString620() => "PathSurface";
+		public static string CachedString621() => "Path mesh";
+		public static string CachedString622() => "L-SITE-RAMP-MESH";
+		public static string CachedString623() => "RampSurface";
+		public static string CachedString624() => "Ramp mesh";
+		public static string CachedString625() => "RampSideLeft";
+		public static string CachedString626() => "Ramp side mesh";
+		public static string CachedString627() => " (left)";
+		public static string CachedString628() => "RampSideRight";
+		public static string CachedString629() => " (right)";
+		public static string CachedString630() => "L-SITE-GRAD";
+		public static string CachedString631() => "GradeLabel";
+		public static string CachedString632() => "LAG:Slope";
+		public static string CachedString633() => "[LandArchGrade] Skipped empty ";
+		public static string CachedString634() => " '";
+		public static string CachedString635() => "' (no faces).";
+		public static string CachedString636() => "[LandArchGrade] Could not add ";
+		public static string CachedString637() => "': ";
+		public static string CachedString638() => "Unnamed";
+		public static string CachedString639() => "ElevationDot";
+		public static string CachedString640() => "LAG:Baked";
+		public static string CachedString641() => "[LandArchGrade] No layer for material '";
+		public static string CachedString642() => "'; its region is skipped.";
+		public static string CachedString643() => "Terrain: ";
+		public static string CachedString644() => "MaterialRegion";
+		public static string CachedString645() => "LAG:MaterialId";
+		public static string CachedString646() => "LAG:Material";
+		public static string CachedString647() => "LAG:Classification";
+		public static string CachedString648() => "[LandArchGrade] Could not add the mesh of material '";
+		public static string CachedString649() => "ContourLabel";
+		public static string CachedString650() => "LAG:Name";
+		public static string CachedString651() => "LAG:Group";
+		public static string CachedString652() => "LAG:Flag";
+		public static string CachedString653() => "LAG:WallHeight";
+		public static string CachedString654() => "LAG:WallThickness";
+		public static string CachedString655() => "LAG:WallOffset";
+		public static string CachedString656() => "LAG:Visible";
+		public static string CachedString657() => "LAG:Interior";
+		public static string CachedString658() => "LAG:RiserHeight";
+		public static string CachedString659() => "LAG:Width";
+		public static string CachedString660() => "LAG:Landing";
+		public static string CachedString661() => "LAG:Length";
+		public static string CachedString662() => "LAG:Depth";
+		public static string CachedString663() => "LAG:Enabled";
+		public static string CachedString664() => "LAG:Width";
+		public static string CachedString665() => "LAG:Steps";
+		public static string CachedString666() => "LAG:Offset";
+		public static string CachedString667() => "LAG:Tolerance";
+		public static string CachedString668() => "LAG:Smooth";
+		public static string CachedString669() => "LAG:Divisions";
+		public static string CachedString670() => "LAG:Count";
+		public static string CachedString671() => "LAG:Visible";
+		public static string CachedString672() => "LAG:Width";
+		public static string CachedString673() => "LAG:MaxGrade";
+		public static string CachedString674() => "LAG:LandingLength";
+		public static string CachedString675() => "LAG:SlopeFactor";
+		public static string CachedString676() => "LAG:Tolerance";
+		public static string CachedString677() => "LAG:Standard";
+		public static string CachedString678() => "LAG:Radius";
+		public static string CachedString679() => "LAG:Margin";
+		public static string CachedString680() => "LAG:Enabled";
+
+		// IFC export: project defaults, names, property and quantity sets
+		public static string CachedString681() => "Site";
+		public static string CachedString696() => "Preparing the IFC model";
+		public static string CachedString703() => " flight";
+		public static string CachedString704() => "LandArchGrade project";
+		public static string CachedString705() => "#868e96";
+		public static string CachedString706() => "#fcc419";
+		public static string CachedString707() => "#339af0";
+		public static string CachedString708() => "#51cf66";
+		public static string CachedString709() => "#9775fa";
+		public static string CachedString710() => "GradedTerrainRegion";
+		public static string CachedString711() => "Terrain: ";
+		public static string CachedString712() => "Terrain region";
+		public static string CachedString713() => "Unnamed material";
+		public static string CachedString714() => "Unspecified";
+		public static string CachedString715() => "Cut and fill volumes";
+		public static string CachedString716() => "Source";
+		public static string CachedString717() => "LandArchGrade";
+		public static string CachedString718() => "MinElevation";
+		public static string CachedString719() => "MaxElevation";
+		public static string CachedString720() => "GroundArea";
+		public static string CachedString721() => "CutVolume";
+		public static string CachedString722() => "FillVolume";
+		public static string CachedString723() => "NetVolume";
+		public static string CachedString724() => "LAG_Terrain";
+		public static string CachedString725() => "LAG_Wall";
+		public static string CachedString726() => "LAG_StairFlight";
+		public static string CachedString727() => "Crowned";
+		public static string CachedString728() => "Single slope";
+		public static string CachedString729() => "LAG_PavedArea";
+		public static string CachedString730() => "LAG_RampFlight";
+		public static string CachedString731() => "LAG_TerrainQuantities";
+		public static string CachedString732() => "GrossArea";
+		public static string CachedString733() => "LAG_WallQuantities";
+		public static string CachedString734() => "Length";
+		public static string CachedString735() => "Height";
+		public static string CachedString736() => "LAG_StairFlightQuantities";
+		public static string CachedString737() => "RiserHeight";
+		public static string CachedString738() => "LAG_PavedAreaQuantities";
+		public static string CachedString739() => "Width";
+		public static string CachedString740() => "LAG_RampFlightQuantities";
+		public static string CachedString741() => "Thickness";
+		public static string CachedString742() => "Manufacturer";
+		public static string CachedString743() => "Category";
+	}
+}
