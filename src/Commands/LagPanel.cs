@@ -3531,7 +3531,7 @@ public class LagPanel : Panel, IPanel
         }
         else if (key == StringTable.CachedString993())
         {
-            TerrainOverlayConduit.Instance.Enabled = enabled;
+            TerrainDisplayConduit.Instance.Enabled = enabled;
         }
         else if (key == StringTable.CachedString994())
         {

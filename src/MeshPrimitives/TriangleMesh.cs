@@ -603,7 +603,7 @@ namespace App.Commands
                     continue;
                 if (predicates.InCircle(n.V[0], n.V[1], n.V[2], across.Apex()) <= 0)
                     continue;
-                Flip(n, 2);
+                Flip(n, 2); Flips++;
                 stack.Push(n);
                 stack.Push(across.Triangle);
             }
@@ -679,15 +679,15 @@ namespace App.Commands
 
         // Makes a→b an edge of the mesh and marks it as a segment, splitting it at vertices it passes
         // through and at segments it crosses.
-        private void InsertSegment(Vertex2D from, Vertex2D to, int label, bool throwOnCrossing)
+        private void InsertSegment(Vertex2D from, Vertex2D to, int segmentLabel, bool throwOnCrossing)
         {
-            var work = new Stack<(Vertex2D, Vertex2D)>();
-            work.Push((from, to));
+            var work = new Stack<(Vertex2D, Vertex2D, int)>();
+            work.Push((from, to, segmentLabel));
             for (int guard = 0; work.Count > 0; guard++)
             {
                 if (guard > 100000 + 10 * Vertices.Count)
                     throw new InvalidOperationException("Segment insertion does not terminate.");
-                var (a, b) = work.Pop();
+                var (a, b, label) = work.Pop();
                 if (ReferenceEquals(a, b))
                     continue;
                 if (FindEdge(a, b, out EdgeCursor existing))
@@ -715,16 +715,12 @@ namespace App.Commands
                 }
                 if (on is not null)
                 {
-                    work.Push((on, b));
-                    work.Push((a, on));
+                    work.Push((on, b, label));
+                    work.Push((a, on, label));
                     continue;
                 }
                 if (x.Triangle is null)
-                {
-                    var sb = new System.Text.StringBuilder($"a={a.X},{a.Y} id{a.Id} b={b.X},{b.Y}\n");
-                    foreach (EdgeCursor c in Star(a)) sb.Append($"  d={c.Dest().X},{c.Dest().Y} ap={c.Apex().X},{c.Apex().Y} ccw1={Ccw(a, c.Dest(), b)} ccw2={Ccw(a, c.Apex(), b)} org={c.Org().X},{c.Org().Y}\n");
-                    throw new InvalidOperationException("A segment leaves the triangulation.\n" + sb);
-                }
+                    throw new InvalidOperationException("A segment leaves the triangulation.");
 
                 // Walk along a→b; x runs from the right side of a→b to its left side.
                 var cavity = new List<TriangleFace> { x.Triangle };
@@ -738,15 +734,35 @@ namespace App.Commands
                     {
                         if (throwOnCrossing)
                             throw new InvalidOperationException("Constraint segments cross.");
-                        HullPoint at = Intersection(a, b, x.Org(), x.Dest());
-                        Vertex2D p = at == x.Org() ? x.Org() : at == x.Dest() ? x.Dest() : null;
+                        // The crossing becomes a vertex (an existing one if it rounds onto one) that both
+                        // segments are led through.
+                        Vertex2D c = x.Org(), d = x.Dest();
+                        FaceRecord old = x.Triangle.Segments[x.Orient];
+                        HullPoint at = Intersection(a, b, c, d);
+                        var (where, e) = Locate(at, x, false);
+                        Vertex2D p = where == Where.OnVertex ? e.Org() : null;
                         if (p is null)
                         {
                             p = AddSteiner(at.X, at.Y);
-                            Insert(p, Where.OnEdge, x);
+                            Insert(p, where, e);
                         }
-                        work.Push((p, b));
-                        work.Push((a, p));
+                        if (ReferenceEquals(p, a) || ReferenceEquals(p, b))
+                        {
+                            work.Push((a, b, label));
+                        }
+                        else
+                        {
+                            work.Push((p, b, label));
+                            work.Push((a, p, label));
+                        }
+                        if (SubSegments.Remove(old.Id))
+                        {
+                            FindEdge(c, d, out EdgeCursor kept);
+                            SetSegment(kept.Triangle, kept.Orient, null);
+                            LegalizeAll(new List<TriangleFace> { kept.Triangle });
+                            work.Push((p, d, old.Label));
+                            work.Push((c, p, old.Label));
+                        }
                         restarted = true;
                         break;
                     }
@@ -761,7 +777,7 @@ namespace App.Commands
                     if (side == 0)
                     {
                         stop = q;
-                        work.Push((q, b));
+                        work.Push((q, b, label));
                         break;
                     }
                     (side > 0 ? left : right).Add(q);
@@ -901,6 +917,7 @@ namespace App.Commands
             }
         }
 
+        public static long Steps, Flips;
         private (Where, EdgeCursor) Locate(HullPoint p, EdgeCursor start, bool stopAtSegments)
         {
             TriangleFace t = start.Triangle;
@@ -909,6 +926,7 @@ namespace App.Commands
             int limit = triangles.Count + 16;
             for (int step = 0; step < limit; step++)
             {
+                Steps++;
                 int exit = -1;
                 for (int k = 0; k < 3 && exit < 0; k++)
                 {

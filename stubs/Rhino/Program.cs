@@ -10,75 +10,75 @@ using Rhino.UI;
 
 namespace RhinoHost
 {
-  static class Program
-  {
-    internal static bool Exiting;
-
-    static int Main(string[] args)
+    static class Program
     {
-      var doc = RhinoDoc.Create(null);
-      foreach (var builtIn in new Command[] { new PointCommand(), new PolylineCommand(), new ImportCommand(), new ExitCommand() })
-        Command.Register(builtIn);
-      var plugIn = Load(Path.Combine(AppContext.BaseDirectory, "LandArchGrade.dll"));
-      while (!Exiting)
-      {
-        var line = CommandLine.ReadLine("Command");
-        if (line == null) break;
-        try
-        {
-          if (line.Contains(':') && Uri.TryCreate(line, UriKind.Absolute, out var uri)) Navigate(uri);
-          else if (line.Length > 0) RhinoApp.RunScript(line, false);
-        }
-        catch (Exception ex)
-        {
-          Console.Error.WriteLine("Error: " + ex);
-        }
-      }
-      doc.Close();
-      plugIn?.Shutdown();
-      return 0;
-    }
+        internal static bool Exiting;
 
-    /// <summary>Creates the plug-in object and each command, registers the commands, then calls OnLoad.</summary>
-    static PlugIn Load(string path)
-    {
-      Type[] types;
-      try
-      {
-        types = Assembly.LoadFrom(path).GetTypes();
-      }
-      catch (ReflectionTypeLoadException ex)
-      {
-        types = ex.Types.Where(t => t != null).ToArray();
-      }
-      var concrete = types.Where(t => t.IsClass && !t.IsAbstract).ToList();
-      var plugInType = concrete.FirstOrDefault(t => t.IsSubclassOf(typeof(PlugIn)));
-      var plugIn = plugInType == null ? null : (PlugIn)Activator.CreateInstance(plugInType, nonPublic: true);
-      int count = 0;
-      foreach (var type in concrete.Where(t => t.IsSubclassOf(typeof(Command)) && t.GetConstructor(Type.EmptyTypes) != null))
-      {
-        try
+        static int Main(string[] args)
         {
-          if (Command.Register((Command)Activator.CreateInstance(type))) count++;
-          else Console.Error.WriteLine("Command name already in use: " + type.FullName);
+            var doc = RhinoDoc.Create(null);
+            foreach (var builtIn in new Command[] { new PointCommand(), new PolylineCommand(), new ImportCommand(), new ExitCommand() })
+                Command.Register(builtIn);
+            var plugIn = Load(Path.Combine(AppContext.BaseDirectory, "LandArchGrade.dll"));
+            while (!Exiting)
+            {
+                var line = CommandLine.ReadLine("Command");
+                if (line == null) break;
+                try
+                {
+                    if (line.Contains(':') && Uri.TryCreate(line, UriKind.Absolute, out var uri)) Navigate(uri);
+                    else if (line.Length > 0) RhinoApp.RunScript(line, false);
+                }
+                catch (Exception ex)
+                {
+                    Console.Error.WriteLine("Error: " + ex);
+                }
+            }
+            doc.Close();
+            plugIn?.Shutdown();
+            return 0;
         }
-        catch (Exception ex)
-        {
-          Console.Error.WriteLine("Command " + type.FullName + " not loaded: " + (ex.InnerException ?? ex).Message);
-        }
-      }
-      if (plugIn != null && plugIn.Load(out var error) != LoadReturnCode.Success)
-        Console.Error.WriteLine("Plug-in " + plugIn.Name + " failed to load: " + error);
-      Console.WriteLine($"Loaded {Path.GetFileName(path)}: {(plugInType?.FullName ?? "no plug-in class")}, {count} commands");
-      return plugIn;
-    }
 
-    /// <summary>Hands the URI to each open panel's web view, as a click in the page would.</summary>
-    static void Navigate(Uri uri)
-    {
-      var views = Panels.OpenPanels.OfType<Eto.Forms.Panel>().Select(p => p.Content).OfType<Eto.Forms.WebView>().ToList();
-      if (views.Count == 0) RhinoApp.WriteLine("No panel is open.");
-      foreach (var view in views) view.Navigate(uri);
+        /// <summary>Creates the plug-in object and each command, registers the commands, then calls OnLoad.</summary>
+        static PlugIn Load(string path)
+        {
+            Type[] types;
+            try
+            {
+                types = Assembly.LoadFrom(path).GetTypes();
+            }
+            catch (ReflectionTypeLoadException ex)
+            {
+                types = ex.Types.Where(t => t != null).ToArray();
+            }
+            var concrete = types.Where(t => t.IsClass && !t.IsAbstract).ToList();
+            var plugInType = concrete.FirstOrDefault(t => t.IsSubclassOf(typeof(PlugIn)));
+            var plugIn = plugInType == null ? null : (PlugIn)Activator.CreateInstance(plugInType, nonPublic: true);
+            int count = 0;
+            foreach (var type in concrete.Where(t => t.IsSubclassOf(typeof(Command)) && t.GetConstructor(Type.EmptyTypes) != null))
+            {
+                try
+                {
+                    if (Command.Register((Command)Activator.CreateInstance(type))) count++;
+                    else Console.Error.WriteLine("Command name already in use: " + type.FullName);
+                }
+                catch (Exception ex)
+                {
+                    Console.Error.WriteLine("Command " + type.FullName + " not loaded: " + (ex.InnerException ?? ex).Message);
+                }
+            }
+            if (plugIn != null && plugIn.Load(out var error) != LoadReturnCode.Success)
+                Console.Error.WriteLine("Plug-in " + plugIn.Name + " failed to load: " + error);
+            Console.WriteLine($"Loaded {Path.GetFileName(path)}: {(plugInType?.FullName ?? "no plug-in class")}, {count} commands");
+            return plugIn;
+        }
+
+        /// <summary>Hands the URI to each open panel's web view, as a click in the page would.</summary>
+        static void Navigate(Uri uri)
+        {
+            var views = Panels.OpenPanels.OfType<Eto.Forms.Panel>().Select(p => p.Content).OfType<Eto.Forms.WebView>().ToList();
+            if (views.Count == 0) RhinoApp.WriteLine("No panel is open.");
+            foreach (var view in views) view.Navigate(uri);
+        }
     }
-  }
 }

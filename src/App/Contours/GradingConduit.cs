@@ -196,7 +196,7 @@ namespace App.Contours
                 return;
             }
 
-            if (LandArchGradePlugin.sk())
+            if (LandArchGradePlugin.IsTurningOff())
             {
                 return;
             }
@@ -297,7 +297,7 @@ namespace App.Contours
                 return;
             }
 
-            if (LandArchGradePlugin.sk())
+            if (LandArchGradePlugin.IsTurningOff())
             {
                 return;
             }

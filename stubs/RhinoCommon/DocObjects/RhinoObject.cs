@@ -4,133 +4,133 @@ using Rhino.Geometry;
 
 namespace Rhino.DocObjects
 {
-  public abstract class ModelComponent
-  {
-    public Guid Id { get; internal set; }
-    public string Name { get; set; }
-  }
-
-  public class RhinoObject : ModelComponent
-  {
-    bool m_selected;
-    GripObject[] m_grips;
-
-    internal RhinoObject(RhinoDoc doc, Guid id, GeometryBase geometry, ObjectAttributes attributes)
+    public abstract class ModelComponent
     {
-      Document = doc;
-      Id = id;
-      Geometry = geometry;
-      Attributes = attributes;
+        public Guid Id { get; internal set; }
+        public string Name { get; set; }
     }
 
-    public RhinoDoc Document { get; }
-    public GeometryBase Geometry { get; }
-    public ObjectAttributes Attributes { get; internal set; }
-
-    /// <summary>Selects or deselects; locked and hidden objects cannot be selected. Returns 1 when selected.</summary>
-    public int Select(bool on)
+    public class RhinoObject : ModelComponent
     {
-      if (on && Attributes.Mode != ObjectMode.Normal) return 0;
-      if (m_selected != on)
-      {
-        m_selected = on;
-        Document.OnSelect(this, on);
-      }
-      return on ? 1 : 0;
-    }
+        bool m_selected;
+        GripObject[] m_grips;
 
-    public int IsSelected(bool checkSubObjects) => m_selected ? 1 : 0;
-
-    /// <summary>Grips are the vertices of a polyline curve, or the location of a point.</summary>
-    public bool GripsOn
-    {
-      get => m_grips != null;
-      set
-      {
-        if (!value) m_grips = null;
-        else if (m_grips == null)
+        internal RhinoObject(RhinoDoc doc, Guid id, GeometryBase geometry, ObjectAttributes attributes)
         {
-          var points = Geometry switch
-          {
-            PolylineCurve c => Enumerable.Range(0, c.PointCount).Select(c.Point).ToArray(),
-            Point p => new[] { p.Location },
-            _ => Array.Empty<Point3d>(),
-          };
-          m_grips = points.Select(p => new GripObject(this, p)).ToArray();
+            Document = doc;
+            Id = id;
+            Geometry = geometry;
+            Attributes = attributes;
         }
-      }
+
+        public RhinoDoc Document { get; }
+        public GeometryBase Geometry { get; }
+        public ObjectAttributes Attributes { get; internal set; }
+
+        /// <summary>Selects or deselects; locked and hidden objects cannot be selected. Returns 1 when selected.</summary>
+        public int Select(bool on)
+        {
+            if (on && Attributes.Mode != ObjectMode.Normal) return 0;
+            if (m_selected != on)
+            {
+                m_selected = on;
+                Document.OnSelect(this, on);
+            }
+            return on ? 1 : 0;
+        }
+
+        public int IsSelected(bool checkSubObjects) => m_selected ? 1 : 0;
+
+        /// <summary>Grips are the vertices of a polyline curve, or the location of a point.</summary>
+        public bool GripsOn
+        {
+            get => m_grips != null;
+            set
+            {
+                if (!value) m_grips = null;
+                else if (m_grips == null)
+                {
+                    var points = Geometry switch
+                    {
+                        PolylineCurve c => Enumerable.Range(0, c.PointCount).Select(c.Point).ToArray(),
+                        Point p => new[] { p.Location },
+                        _ => Array.Empty<Point3d>(),
+                    };
+                    m_grips = points.Select(p => new GripObject(this, p)).ToArray();
+                }
+            }
+        }
+
+        public GripObject[] GetGrips() => m_grips;
+
+        internal bool SelectedState { get => m_selected; set => m_selected = value; }
     }
 
-    public GripObject[] GetGrips() => m_grips;
-
-    internal bool SelectedState { get => m_selected; set => m_selected = value; }
-  }
-
-  public class GripObject : RhinoObject
-  {
-    internal GripObject(RhinoObject owner, Point3d location)
-      : base(owner.Document, Guid.NewGuid(), new Point(location), new ObjectAttributes()) { }
-  }
-
-  public class ObjRef
-  {
-    readonly RhinoDoc m_doc;
-
-    public ObjRef(RhinoDoc doc, Guid id)
+    public class GripObject : RhinoObject
     {
-      m_doc = doc;
-      ObjectId = id;
+        internal GripObject(RhinoObject owner, Point3d location)
+            : base(owner.Document, Guid.NewGuid(), new Point(location), new ObjectAttributes()) { }
     }
 
-    public Guid ObjectId { get; }
-    public RhinoObject Object() => m_doc?.Objects.FindId(ObjectId);
-    public Curve Curve() => Object()?.Geometry as Curve;
-  }
-
-  public class Layer : ModelComponent
-  {
-    public System.Drawing.Color Color { get; set; } = System.Drawing.Color.Black;
-    public Guid ParentLayerId { get; set; }
-  }
-
-  public class RhinoObjectEventArgs : EventArgs
-  {
-    internal RhinoObjectEventArgs(RhinoObject obj) { TheObject = obj; }
-    public RhinoObject TheObject { get; }
-  }
-
-  public class RhinoReplaceObjectEventArgs : EventArgs
-  {
-    internal RhinoReplaceObjectEventArgs(RhinoObject oldObject, RhinoObject newObject)
+    public class ObjRef
     {
-      OldRhinoObject = oldObject;
-      NewRhinoObject = newObject;
-    }
-    public RhinoObject OldRhinoObject { get; }
-    public RhinoObject NewRhinoObject { get; }
-  }
+        readonly RhinoDoc m_doc;
 
-  public class RhinoObjectSelectionEventArgs : EventArgs
-  {
-    internal RhinoObjectSelectionEventArgs(RhinoDoc doc, bool selected, RhinoObject obj)
-    {
-      Document = doc;
-      Selected = selected;
-      RhinoObjects = new[] { obj };
-    }
-    public RhinoDoc Document { get; }
-    public bool Selected { get; }
-    public RhinoObject[] RhinoObjects { get; }
-  }
+        public ObjRef(RhinoDoc doc, Guid id)
+        {
+            m_doc = doc;
+            ObjectId = id;
+        }
 
-  public class RhinoDeselectAllObjectsEventArgs : EventArgs
-  {
-    internal RhinoDeselectAllObjectsEventArgs(RhinoDoc doc, int count)
-    {
-      Document = doc;
-      ObjectCount = count;
+        public Guid ObjectId { get; }
+        public RhinoObject Object() => m_doc?.Objects.FindId(ObjectId);
+        public Curve Curve() => Object()?.Geometry as Curve;
     }
-    public RhinoDoc Document { get; }
-    public int ObjectCount { get; }
-  }
+
+    public class Layer : ModelComponent
+    {
+        public System.Drawing.Color Color { get; set; } = System.Drawing.Color.Black;
+        public Guid ParentLayerId { get; set; }
+    }
+
+    public class RhinoObjectEventArgs : EventArgs
+    {
+        internal RhinoObjectEventArgs(RhinoObject obj) { TheObject = obj; }
+        public RhinoObject TheObject { get; }
+    }
+
+    public class RhinoReplaceObjectEventArgs : EventArgs
+    {
+        internal RhinoReplaceObjectEventArgs(RhinoObject oldObject, RhinoObject newObject)
+        {
+            OldRhinoObject = oldObject;
+            NewRhinoObject = newObject;
+        }
+        public RhinoObject OldRhinoObject { get; }
+        public RhinoObject NewRhinoObject { get; }
+    }
+
+    public class RhinoObjectSelectionEventArgs : EventArgs
+    {
+        internal RhinoObjectSelectionEventArgs(RhinoDoc doc, bool selected, RhinoObject obj)
+        {
+            Document = doc;
+            Selected = selected;
+            RhinoObjects = new[] { obj };
+        }
+        public RhinoDoc Document { get; }
+        public bool Selected { get; }
+        public RhinoObject[] RhinoObjects { get; }
+    }
+
+    public class RhinoDeselectAllObjectsEventArgs : EventArgs
+    {
+        internal RhinoDeselectAllObjectsEventArgs(RhinoDoc doc, int count)
+        {
+            Document = doc;
+            ObjectCount = count;
+        }
+        public RhinoDoc Document { get; }
+        public int ObjectCount { get; }
+    }
 }

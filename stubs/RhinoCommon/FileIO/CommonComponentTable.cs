@@ -4,13 +4,13 @@ using System.Collections;
 
 namespace Rhino.FileIO
 {
-  public abstract class CommonComponentTable<T> : IEnumerable<T>
-  {
-    internal abstract IEnumerable<T> Items { get; }
+    public abstract class CommonComponentTable<T> : IEnumerable<T>
+    {
+        internal abstract IEnumerable<T> Items { get; }
 
-    /// <summary>Enumerates a snapshot, so the table may change while it is walked.</summary>
-    public IEnumerator<T> GetEnumerator() => Items.ToList().GetEnumerator();
+        /// <summary>Enumerates a snapshot, so the table may change while it is walked.</summary>
+        public IEnumerator<T> GetEnumerator() => Items.ToList().GetEnumerator();
 
-    IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-  }
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
 }

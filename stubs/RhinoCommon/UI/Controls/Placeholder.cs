@@ -2,5 +2,5 @@
 // with nothing used from it; a namespace exists in an assembly only with a type in it.
 namespace Rhino.UI.Controls
 {
-  public abstract class CollapsibleSectionHolder { }
+    public abstract class CollapsibleSectionHolder { }
 }
