@@ -8,7 +8,7 @@ namespace App.Commands
 {
     public static class ModelValidator
     {
-        private static InCircleTester tester = InCircleTester.aea();
+        private static InCircleTester tester = InCircleTester.GetDefault();
 
         public static bool Validate(TriangleMesh mesh)
         {
@@ -16,43 +16,43 @@ namespace App.Commands
             EdgeCursor twin = default(EdgeCursor);
             EdgeCursor back = default(EdgeCursor);
             CommandList log = CommandList.Instance;
-            bool flag = am.xf();
-            am.xe(false);
+            bool flag = InCircleTester.NoExact;
+            InCircleTester.NoExact = false;
             int num = 0;
-            foreach (TriangleFace face in mesh.zy)
+            foreach (TriangleFace face in mesh.Triangles)
             {
-                cursor.ahh = face;
-                cursor.ahi = 0;
-                while (cursor.ahi < 3)
+                cursor.Triangle = face;
+                cursor.Orient = 0;
+                while (cursor.Orient < 3)
                 {
-                    Vertex2D first = cursor.ahw();
-                    Vertex2D second = cursor.ahx();
-                    if (cursor.ahi == 0)
+                    Vertex2D first = cursor.Org();
+                    Vertex2D second = cursor.Dest();
+                    if (cursor.Orient == 0)
                     {
-                        Vertex2D third = cursor.ahy();
-                        if (tester.aea((HullPoint)first, (HullPoint)second, (HullPoint)third) <= 0.0)
+                        Vertex2D third = cursor.Apex();
+                        if (tester.CounterClockwise((HullPoint)first, (HullPoint)second, (HullPoint)third) <= 0.0)
                         {
                             if (CommandList.Enabled)
                             {
-                                log.AddPair(string.Format(StringTable.GetString129(), face.aii), StringTable.GetString130());
+                                log.AddPair(string.Format(StringTable.GetString129(), face.Id), StringTable.GetString130());
                             }
                             num++;
                         }
                     }
-                    cursor.ahl(ref twin);
-                    if (twin.ahh.aii != -1)
+                    cursor.Sym(ref twin);
+                    if (twin.Triangle.Id != -1)
                     {
-                        twin.ahl(ref back);
-                        if (!ReferenceEquals(cursor.ahh, back.ahh) || cursor.ahi != back.ahi)
+                        twin.Sym(ref back);
+                        if (!ReferenceEquals(cursor.Triangle, back.Triangle) || cursor.Orient != back.Orient)
                         {
-                            if (ReferenceEquals(cursor.ahh, back.ahh) && CommandList.Enabled)
+                            if (ReferenceEquals(cursor.Triangle, back.Triangle) && CommandList.Enabled)
                             {
                                 log.AddPair(StringTable.GetString131(), StringTable.GetString130());
                             }
                             num++;
                         }
-                        Vertex2D twinStart = twin.ahw();
-                        Vertex2D twinEnd = twin.ahx();
+                        Vertex2D twinStart = twin.Org();
+                        Vertex2D twinEnd = twin.Dest();
                         if ((HullPoint)first != (HullPoint)twinEnd || (HullPoint)second != (HullPoint)twinStart)
                         {
                             if (CommandList.Enabled)
@@ -62,18 +62,18 @@ namespace App.Commands
                             num++;
                         }
                     }
-                    cursor.ahi++;
+                    cursor.Orient++;
                 }
             }
-            mesh.abg();
-            foreach (Vertex2D vertex in mesh.aaa.Values)
+            mesh.MakeVertexMap();
+            foreach (Vertex2D vertex in mesh.Vertices.Values)
             {
-                if (vertex.axz.ahh == null && CommandList.Enabled)
+                if (vertex.Edge.Triangle == null && CommandList.Enabled)
                 {
-                    log.AddPair(StringTable.GetString133() + vertex.awn.ToString() + StringTable.GetString134(), StringTable.GetString130());
+                    log.AddPair(StringTable.GetString133() + vertex.Id.ToString() + StringTable.GetString134(), StringTable.GetString130());
                 }
             }
-            am.xe(flag);
+            InCircleTester.NoExact = flag;
             return num == 0;
         }
 
@@ -93,48 +93,48 @@ namespace App.Commands
             EdgeCursor twin = default(EdgeCursor);
             EdgeState state = default(EdgeState);
             CommandList log = CommandList.Instance;
-            bool flag = am.xf();
-            am.xe(false);
+            bool flag = InCircleTester.NoExact;
+            InCircleTester.NoExact = false;
             int num = 0;
-            Vertex2D superA = mesh.aaq;
-            Vertex2D superB = mesh.aar;
-            Vertex2D superC = mesh.aas;
-            using (var enumerator = mesh.zy.GetEnumerator())
+            Vertex2D superA = mesh.InfVertex1;
+            Vertex2D superB = mesh.InfVertex2;
+            Vertex2D superC = mesh.InfVertex3;
+            using (var enumerator = mesh.Triangles.GetEnumerator())
             {
                 while (enumerator.MoveNext())
                 {
                     TriangleFace face = enumerator.Current;
-                    cursor.ahh = face;
-                    cursor.ahi = 0;
-                    while (cursor.ahi < 3)
+                    cursor.Triangle = face;
+                    cursor.Orient = 0;
+                    while (cursor.Orient < 3)
                     {
-                        Vertex2D first = cursor.ahw();
-                        Vertex2D second = cursor.ahx();
-                        Vertex2D third = cursor.ahy();
-                        cursor.ahl(ref twin);
-                        Vertex2D opposite = twin.ahy();
-                        bool flag2 = cursor.ahh.aii < twin.ahh.aii && !EdgeCursor.ahn(twin.ahh) && twin.ahh.aii != -1 && (HullPoint)first != (HullPoint)superA && (HullPoint)first != (HullPoint)superB && (HullPoint)first != (HullPoint)superC && (HullPoint)second != (HullPoint)superA && (HullPoint)second != (HullPoint)superB && (HullPoint)second != (HullPoint)superC && (HullPoint)third != (HullPoint)superA && (HullPoint)third != (HullPoint)superB && (HullPoint)third != (HullPoint)superC && (HullPoint)opposite != (HullPoint)superA && (HullPoint)opposite != (HullPoint)superB && (HullPoint)opposite != (HullPoint)superC;
-                        if (checkConstraints && mesh.aao && flag2)
+                        Vertex2D first = cursor.Org();
+                        Vertex2D second = cursor.Dest();
+                        Vertex2D third = cursor.Apex();
+                        cursor.Sym(ref twin);
+                        Vertex2D opposite = twin.Apex();
+                        bool flag2 = cursor.Triangle.Id < twin.Triangle.Id && !EdgeCursor.IsDead(twin.Triangle) && twin.Triangle.Id != -1 && (HullPoint)first != (HullPoint)superA && (HullPoint)first != (HullPoint)superB && (HullPoint)first != (HullPoint)superC && (HullPoint)second != (HullPoint)superA && (HullPoint)second != (HullPoint)superB && (HullPoint)second != (HullPoint)superC && (HullPoint)third != (HullPoint)superA && (HullPoint)third != (HullPoint)superB && (HullPoint)third != (HullPoint)superC && (HullPoint)opposite != (HullPoint)superA && (HullPoint)opposite != (HullPoint)superB && (HullPoint)opposite != (HullPoint)superC;
+                        if (checkConstraints && mesh.CheckSegments && flag2)
                         {
-                            cursor.ahl(ref state);
-                            if (state.agy.aic != -1)
+                            cursor.Pivot(ref state);
+                            if (state.Segment.Id != -1)
                             {
                                 flag2 = false;
                             }
                         }
-                        if (flag2 && tester.aeb((HullPoint)first, (HullPoint)second, (HullPoint)third, (HullPoint)opposite) > 0.0)
+                        if (flag2 && tester.InCircle((HullPoint)first, (HullPoint)second, (HullPoint)third, (HullPoint)opposite) > 0.0)
                         {
                             if (CommandList.Enabled)
                             {
-                                log.AddPair(string.Format(StringTable.GetString135(), cursor.ahh.aii, twin.ahh.aii), StringTable.GetString136());
+                                log.AddPair(string.Format(StringTable.GetString135(), cursor.Triangle.Id, twin.Triangle.Id), StringTable.GetString136());
                             }
                             num++;
                         }
-                        cursor.ahi++;
+                        cursor.Orient++;
                     }
                 }
             }
-            am.xe(flag);
+            InCircleTester.NoExact = flag;
             return num == 0;
         }
 
@@ -149,7 +149,7 @@ namespace App.Commands
                 {
                     if (face.Slice(i) == null)
                     {
-                        cp.amr(face, array);
+                        face.ComputeAngles(array);
                         if (Math.Abs(1.0 - array[1]) < tolerance)
                         {
                             yield return face;

@@ -603,7 +603,7 @@ namespace App.Commands
                     continue;
                 if (predicates.InCircle(n.V[0], n.V[1], n.V[2], across.Apex()) <= 0)
                     continue;
-                Flip(n, 2); Flips++;
+                Flip(n, 2);
                 stack.Push(n);
                 stack.Push(across.Triangle);
             }
@@ -917,7 +917,6 @@ namespace App.Commands
             }
         }
 
-        public static long Steps, Flips;
         private (Where, EdgeCursor) Locate(HullPoint p, EdgeCursor start, bool stopAtSegments)
         {
             TriangleFace t = start.Triangle;
@@ -926,7 +925,6 @@ namespace App.Commands
             int limit = triangles.Count + 16;
             for (int step = 0; step < limit; step++)
             {
-                Steps++;
                 int exit = -1;
                 for (int k = 0; k < 3 && exit < 0; k++)
                 {

@@ -1,0 +1,73 @@
+using App.Contours;
+using DxfExport;
+using LandArchGrade.Terrain;
+using Rhino;
+using Rhino.DocObjects;
+using Rhino.Geometry;
+using Xunit;
+
+namespace LandArchGrade.Tests;
+
+public class TerrainPipelineTests
+{
+    static bool HasVertexAt(Mesh mesh, double x, double y, double z) =>
+        mesh.Vertices.Any(v => Math.Abs(v.X - x) < 1e-6 && Math.Abs(v.Y - y) < 1e-6 && Math.Abs(v.Z - z) < 1e-4);
+
+    [Fact]
+    public void FeaturesReachTheIndexAndTheGradedMeshFollowsTheirEdits()
+    {
+        RhinoDoc doc = TestHost.NewDocument();
+        Assert.False(LicenseManager.GetInstance().IsLicensed());
+
+        var corners = new[] { new Point3d(0, 0, 0), new Point3d(20, 0, 1), new Point3d(20, 20, 2), new Point3d(0, 20, 1) };
+        foreach (var corner in corners)
+            SpotHeightBuilder.AddSpotHeight(doc, corner);
+        Guid middle = SpotHeightBuilder.AddSpotHeight(doc, new Point3d(10, 10, 5));
+        var site = new[] { new Point3d(2, 2, 0), new Point3d(18, 2, 0), new Point3d(18, 18, 0), new Point3d(2, 18, 0), new Point3d(2, 2, 0) };
+        BoundaryCurveFactory.AddBoundaryCurve(doc, site);
+
+        Assert.Equal(5, TerrainFeatureManager.Instance.SpotHeights.Count);
+        Assert.Single(TerrainFeatureManager.Instance.Boundaries);
+
+        TestHost.Idle();
+        Mesh mesh = GradingConduit.Instance.GetBaseMesh();
+        Assert.NotNull(mesh);
+        Assert.True(HasVertexAt(mesh, 10, 10, 5));
+        Assert.NotNull(GradingConduit.Instance.GetGradePoints());
+        Assert.All(mesh.Vertices, v => Assert.InRange(v.X, 2 - 1e-6, 18 + 1e-6));
+
+        // Contours are built in the background from the same mesh.
+        for (int i = 0; i < 100 && ContourConduit.Instance.GetMinorCurves() == null && ContourConduit.Instance.GetMajorCurves() == null; i++)
+            Thread.Sleep(50);
+        Assert.True(ContourConduit.Instance.GetMinorCurves() != null || ContourConduit.Instance.GetMajorCurves() != null);
+
+        // Moving the middle spot height updates the mesh once the host is idle.
+        doc.Objects.Transform(new ObjRef(doc, middle), Transform.Translation(0, 0, -3), true);
+        TestHost.Idle();
+        mesh = GradingConduit.Instance.GetBaseMesh();
+        Assert.True(HasVertexAt(mesh, 10, 10, 2));
+        Assert.False(HasVertexAt(mesh, 10, 10, 5));
+    }
+
+    [Fact]
+    public void TurningTheTerrainOffClearsTheMeshAndSkipsDrawing()
+    {
+        RhinoDoc doc = TestHost.NewDocument();
+        foreach (var p in new[] { new Point3d(0, 0, 0), new Point3d(5, 0, 0), new Point3d(0, 5, 1) })
+            SpotHeightBuilder.AddSpotHeight(doc, p);
+        LandArchGradePlugin.Recalculate(doc, false);
+        Assert.NotNull(GradingConduit.Instance.GetBaseMesh());
+
+        try
+        {
+            LandArchGradePlugin.SetTerrainFlag(false);
+            Assert.Null(GradingConduit.Instance.GetBaseMesh());
+            Assert.True(LandArchGradePlugin.IsTurningOff());
+        }
+        finally
+        {
+            LandArchGradePlugin.SetTerrainFlag(true);
+        }
+        Assert.NotNull(GradingConduit.Instance.GetBaseMesh());
+    }
+}
