@@ -137,6 +137,7 @@ namespace LandArchGrade
                 grading.SetSectionMesh(null);
                 ContourConduit.Instance.SetGradingNodes(null);
                 ContourRunner.StartContour(null, doc);
+                MeshContourBuilder.Start(null, doc);
                 doc.Views.Redraw();
                 return;
             }
@@ -159,6 +160,7 @@ namespace LandArchGrade
             grading.SetSectionMesh(existing != null ? DeviationMapper.ColorizeDeviation(existing, mesh) : null);
             ContourConduit.Instance.SetGradingNodes(graded.Grade);
             ContourRunner.StartContour(mesh, doc);
+            MeshContourBuilder.Start(mesh, doc);
             doc.Views.Redraw();
         }
 

@@ -97,18 +97,6 @@ namespace App.Commands
         }
     }
 
-    public sealed class SiteRegion
-    {
-        public SiteRegion(HullPoint point, int label)
-        {
-            Point = point;
-            Label = label;
-        }
-
-        public HullPoint Point { get; }
-        public int Label { get; }
-    }
-
     public sealed class SiteSummary
     {
         public double Left { get; private set; } = double.MaxValue;
@@ -125,7 +113,8 @@ namespace App.Commands
         }
     }
 
-    // Named only by the unused interfaces IGeometryBuilder and ISegmentCollection.
+    // Named only by interfaces: regions are never added, and IGeometryBuilder and ISegmentCollection are unused.
+    public sealed class SiteRegion { }
     public sealed class DxfPoint { }
     public sealed class ExtendResult { }
     public sealed class MeasureResult { }

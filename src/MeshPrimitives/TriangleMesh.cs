@@ -265,7 +265,7 @@ namespace App.Commands
                 InsertSegment(a, b, label, options.ThrowOnCrossing);
             }
             Holes.AddRange(model.Features);
-            Carve(!options.Convex, model.Regions);
+            Carve(!options.Convex);
             Behavior.SetSplitMode(options.SplitBoundary ? 0 : 1);
 
             Vertex2D Register(Vertex2D v)
@@ -840,8 +840,8 @@ namespace App.Commands
             Fill(u, c, chain.GetRange(best + 1, chain.Count - best - 1), created);
         }
 
-        // Removes the triangles outside the constraint boundary (unless convex) and inside holes; labels regions.
-        private void Carve(bool eatHull, List<SiteRegion> regions)
+        // Removes the triangles outside the constraint boundary (unless convex) and inside holes.
+        private void Carve(bool eatHull)
         {
             var stack = new Stack<TriangleFace>();
             if (eatHull && SubSegments.Count > 0)
@@ -855,26 +855,6 @@ namespace App.Commands
                 var (where, e) = Locate(hole, default, false);
                 if (where == Where.InTriangle || where == Where.OnEdge)
                     Infect(e.Triangle);
-            }
-            foreach (SiteRegion region in regions)
-            {
-                var (where, e) = Locate(region.Point, default, false);
-                if (where != Where.InTriangle && where != Where.OnEdge)
-                    continue;
-                var todo = new Stack<TriangleFace>();
-                var done = new HashSet<TriangleFace> { e.Triangle };
-                todo.Push(e.Triangle);
-                while (todo.Count > 0)
-                {
-                    TriangleFace t = todo.Pop();
-                    t.Label = region.Label;
-                    for (int i = 0; i < 3; i++)
-                    {
-                        TriangleFace n = t.Neighbors[i].Triangle;
-                        if (n != Dummy && t.Segments[i] is null && done.Add(n))
-                            todo.Push(n);
-                    }
-                }
             }
 
             var doomed = new List<TriangleFace>();

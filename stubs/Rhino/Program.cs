@@ -54,12 +54,13 @@ namespace RhinoHost
             var concrete = types.Where(t => t.IsClass && !t.IsAbstract).ToList();
             var plugInType = concrete.FirstOrDefault(t => t.IsSubclassOf(typeof(PlugIn)));
             var plugIn = plugInType == null ? null : (PlugIn)Activator.CreateInstance(plugInType, nonPublic: true);
-            int count = 0;
+            var names = new List<string>();
             foreach (var type in concrete.Where(t => t.IsSubclassOf(typeof(Command)) && t.GetConstructor(Type.EmptyTypes) != null))
             {
                 try
                 {
-                    if (Command.Register((Command)Activator.CreateInstance(type))) count++;
+                    var command = (Command)Activator.CreateInstance(type);
+                    if (Command.Register(command)) names.Add(command.EnglishName);
                     else Console.Error.WriteLine("Command name already in use: " + type.FullName);
                 }
                 catch (Exception ex)
@@ -69,7 +70,7 @@ namespace RhinoHost
             }
             if (plugIn != null && plugIn.Load(out var error) != LoadReturnCode.Success)
                 Console.Error.WriteLine("Plug-in " + plugIn.Name + " failed to load: " + error);
-            Console.WriteLine($"Loaded {Path.GetFileName(path)}: {(plugInType?.FullName ?? "no plug-in class")}, {count} commands");
+            Console.WriteLine($"Loaded {Path.GetFileName(path)} ({plugInType?.FullName ?? "no plug-in class"}), commands: {string.Join(" ", names)}");
             return plugIn;
         }
 

@@ -36,10 +36,11 @@ public class TerrainPipelineTests
         Assert.NotNull(GradingConduit.Instance.GetGradePoints());
         Assert.All(mesh.Vertices, v => Assert.InRange(v.X, 2 - 1e-6, 18 + 1e-6));
 
-        // Contours are built in the background from the same mesh.
-        for (int i = 0; i < 100 && ContourConduit.Instance.GetMinorCurves() == null && ContourConduit.Instance.GetMajorCurves() == null; i++)
+        // Contours and flow lines are built in the background from the same mesh.
+        for (int i = 0; i < 100 && (ContourConduit.Instance.GetMinorCurves() == null || TerrainHost.Current.Sections == null); i++)
             Thread.Sleep(50);
-        Assert.True(ContourConduit.Instance.GetMinorCurves() != null || ContourConduit.Instance.GetMajorCurves() != null);
+        Assert.NotNull(ContourConduit.Instance.GetMinorCurves());
+        Assert.NotNull(TerrainHost.Current.Sections);
 
         // Moving the middle spot height updates the mesh once the host is idle.
         doc.Objects.Transform(new ObjRef(doc, middle), Transform.Translation(0, 0, -3), true);
