@@ -1535,12 +1535,18 @@ public class LagPanel : Panel, IPanel
 
     private static void CopyTerrainUserData(GeometryBase source, GeometryBase target)
     {
-        foreach (var type in new[] { typeof(BreakLineData), typeof(BoundaryData), typeof(HoleData), typeof(PadData), typeof(WallData), typeof(StairData), typeof(PathData), typeof(RampData) })
+        foreach (var type in new[] { typeof(BreakLineData), typeof(BoundaryData), typeof(HoleData), typeof(PadData), typeof(WallData), typeof(StairData), typeof(PathData), typeof(RampData), typeof(RegionData) })
         {
             var userData = source.UserData.Find(type);
             if (userData == null)
             {
                 continue;
+            }
+
+            if (userData is RegionData region)
+            {
+                target.UserData.Add(region.CreateCopy());
+                return;
             }
 
             if (userData is BreakLineData breakLine)
@@ -1595,6 +1601,8 @@ public class LagPanel : Panel, IPanel
                     IsVisible = wall.IsVisible,
                     IsInterior = wall.IsInterior,
                     HasStartCap = wall.HasStartCap,
+                    IsCurved = wall.IsCurved,
+                    IsClosed = wall.IsClosed,
                     Profile = wall.Profile != null ? (double[])wall.Profile.Clone() : null,
                     Path = wall.Path != null ? (double[])wall.Path.Clone() : null,
                     PointIndices = wall.PointIndices != null ? (int[])wall.PointIndices.Clone() : null,

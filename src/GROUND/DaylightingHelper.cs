@@ -93,7 +93,7 @@ namespace DxfExport
         {
             IfcElementQuantity pSet = new(StringTable.CachedString733(), new IfcPhysicalQuantity[] {
                 new IfcQuantityLength(db, StringTable.CachedString734(), length * scale),
-                new IfcQuantityLength(db, StringTable.CachedString735(), area * scale)
+                new IfcQuantityLength(db, StringTable.CachedString735(), area)
             });
             new IfcRelDefinesByProperties(wall, pSet);
         }
@@ -110,7 +110,7 @@ namespace DxfExport
         {
             IfcElementQuantity pSet = new(StringTable.CachedString738(), new IfcPhysicalQuantity[] {
                 new IfcQuantityArea(db, StringTable.CachedString732(), area * scale * scale),
-                new IfcQuantityLength(db, StringTable.CachedString739(), depth * scale)
+                new IfcQuantityLength(db, StringTable.CachedString739(), depth)
             });
             new IfcRelDefinesByProperties(basin, pSet);
         }

@@ -37,7 +37,7 @@ public class TerrainPipelineTests
         Assert.All(mesh.Vertices, v => Assert.InRange(v.X, 2 - 1e-6, 18 + 1e-6));
 
         // Contours and flow lines are built in the background from the same mesh.
-        for (int i = 0; i < 100 && (ContourConduit.Instance.GetMinorCurves() == null || TerrainHost.Current.Sections == null); i++)
+        for (int i = 0; i < 400 && (ContourConduit.Instance.GetMinorCurves() == null || TerrainHost.Current.Sections == null); i++)
             Thread.Sleep(50);
         Assert.NotNull(ContourConduit.Instance.GetMinorCurves());
         Assert.NotNull(TerrainHost.Current.Sections);

@@ -26,8 +26,13 @@ static class TestHost
         return doc;
     }
 
-    /// <summary>Answers the next prompts of the command line with these lines.</summary>
-    public static void Answer(params string[] lines) => CommandLine.In = new StringReader(string.Join("\n", lines) + "\n");
+    /// <summary>Answers the next prompts of the command line (and of the file dialogs) with these lines.</summary>
+    public static void Answer(params string[] lines)
+    {
+        var reader = new StringReader(string.Join("\n", lines) + "\n");
+        CommandLine.In = reader;
+        Console.SetIn(reader);
+    }
 
     /// <summary>Runs the host's Idle handlers, as the host does while it waits for input.</summary>
     public static void Idle() => RhinoApp.RaiseIdle();

@@ -191,14 +191,14 @@ namespace App.Resources
 		public static string CachedString552() => "MaterialName";
 		public static string CachedString553() => "Classification";
 		public static string CachedString554() => "SOLID";
-		public static string CachedString555() => "LINE";
-		public static string CachedString556() => "NET";
+		public static string CachedString555() => "EARTH";
+		public static string CachedString556() => "GRASS";
 		public static string CachedString557() => "GRID";
 		public static string CachedString558() => "HATCH1";
-		public static string CachedString559() => "HATCH3";
-		public static string CachedString560() => "HATCH2";
-		public static string CachedString561() => "LINE";
-		public static string CachedString562() => "NET";
+		public static string CachedString559() => "GRID60";
+		public static string CachedString560() => "PLANK";
+		public static string CachedString561() => "ANSI31";
+		public static string CachedString562() => "ANSI37";
 		public static string CachedString563() => "NET";
 		public static string CachedString564() => "DOTS";
 
@@ -237,7 +237,7 @@ namespace App.Resources
 		public static string CachedString594() => "message";
 		public static string CachedString595() => "Starting export...";
 		public static string CachedString596() => "done";
-		public static string CachedString597() => "success";
+		public static string CachedString597() => "cancelled";
 		public static string CachedString598() => "exported";
 		public static string CachedString599() => "skipped";
 		public static string CachedString600() => "messages";

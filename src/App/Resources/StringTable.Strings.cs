@@ -227,7 +227,7 @@ namespace App.Resources
 		public static string GetString362() => "Scale";
 		public static string GetString363() => "Filled";
 		public static string GetString364() => "Samples";
-		public static string GetString370() => "Standard";
+		public static string GetString370() => "AU";
 		public static string GetString372() => "ClearWidth";
 
 		// License

@@ -25,7 +25,7 @@ namespace DxfExport
             if (doc == null || terrain == null || existing == null)
                 return;
 
-            CutFillResult comparison = DeviationMapper.CompareMeshes(existing, terrain, 0.25);
+            CutFillResult comparison = DeviationMapper.CompareMeshes(existing, terrain, 0.25 * PluginSettings.MetersToDocScale());
             if (!comparison.HasResult)
                 return;
 

@@ -41,7 +41,7 @@ public static class GeographicElementFactory {
             }
         }
         IfcPropertyWriter.AddGeographicElementDetails(db, element, track, scale);
-        IfcPropertyWriter.AddAreaQuantityIfPositive(db, element, track.Level);
+        IfcPropertyWriter.AddAreaQuantityIfPositive(db, element, track.Level * scale * scale);
         return element;
     }
 

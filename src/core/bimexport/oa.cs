@@ -105,8 +105,8 @@ public static class IfcExporter {
             ReportProgress(0.5, StringTable.CachedString715(), ref cancellationToken, progress);
             double maxDeviation = 0.5 * model.MetersToDocScale;
             CutFillResult cutFill = DeviationMapper.CompareMeshes(model.ExistingMesh, terrain, maxDeviation);
-            project.OffsetY = cutFill.CutVolume;
-            project.Rotation = cutFill.FillVolume;
+            project.OffsetY = cutFill.CutVolume * Math.Pow(model.DocToMetersScale, 3);
+            project.Rotation = cutFill.FillVolume * Math.Pow(model.DocToMetersScale, 3);
         }
         if (settings.IncludeWalls && model.FillSections != null) {
             ReportProgress(0.7, StringTable.CachedString522(), ref cancellationToken, progress);

@@ -49,19 +49,26 @@ namespace Rhino
         public static void WriteLine(string format, object arg0) => Console.WriteLine(format, arg0);
         public static void WriteLine(string format, object arg0, object arg1) => Console.WriteLine(format, arg0, arg1);
 
-        /// <summary>Raises Idle; as in Rhino, a handler's exception is reported and the others still run.</summary>
+        /// <summary>Raises Idle; as in Rhino, a handler's exception is reported and the others still run, and
+        /// Idle comes again while handlers added meanwhile wait (Rhino keeps raising it while it waits).</summary>
         internal static void RaiseIdle()
         {
-            foreach (EventHandler handler in Idle?.GetInvocationList() ?? Array.Empty<Delegate>())
+            for (int round = 0; round < 20; round++)
             {
-                try
+                var handlers = Idle?.GetInvocationList() ?? Array.Empty<Delegate>();
+                foreach (EventHandler handler in handlers)
                 {
-                    handler(null, EventArgs.Empty);
+                    try
+                    {
+                        handler(null, EventArgs.Empty);
+                    }
+                    catch (Exception ex)
+                    {
+                        Console.Error.WriteLine("Idle: " + ex);
+                    }
                 }
-                catch (Exception ex)
-                {
-                    Console.Error.WriteLine("Idle: " + ex);
-                }
+                if ((Idle?.GetInvocationList() ?? Array.Empty<Delegate>()).All(handlers.Contains))
+                    break;
             }
         }
 

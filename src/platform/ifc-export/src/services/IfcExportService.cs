@@ -328,7 +328,7 @@ public static class ElementWriter
         };
 
         new GeometryGym.Ifc.IfcRelDefinesByType(product, wallType);
-        IfcPropertyWriter.AddWallPropertySet(database, product, wall, metersPerUnit);
+        IfcPropertyWriter.AddWallPropertySet(database, product, wall, 1.0);
         IfcPropertyWriter.AddWallQuantities(database, product, wall.Length, wall.Pan, metersPerUnit);
     }
 
@@ -366,8 +366,8 @@ public static class ElementWriter
             Name = product.Name + StringTable.CachedString703(),
         };
 
-        IfcPropertyWriter.AddStairFlightPropertySet(database, flight, stair, metersPerUnit);
-        IfcPropertyWriter.AddStairFlightQuantity(database, flight, stair.Volume, metersPerUnit);
+        IfcPropertyWriter.AddStairFlightPropertySet(database, flight, stair, 1.0);
+        IfcPropertyWriter.AddStairFlightQuantity(database, flight, stair.Volume, 1.0);
     }
 
     public static void AddSlabElement(
@@ -397,7 +397,7 @@ public static class ElementWriter
         };
 
         new GeometryGym.Ifc.IfcRelDefinesByType(product, slabType);
-        IfcPropertyWriter.AddObjectPropertySet(database, product, pad, metersPerUnit);
+        IfcPropertyWriter.AddObjectPropertySet(database, product, pad, 1.0);
         IfcPropertyWriter.AddObjectQuantities(database, product, pad.Amount, pad.Start, metersPerUnit);
     }
 
@@ -427,7 +427,7 @@ public static class ElementWriter
         };
 
         new GeometryGym.Ifc.IfcRelDefinesByType(product, pavementType);
-        IfcPropertyWriter.AddObjectPropertySet(database, product, pad, metersPerUnit);
+        IfcPropertyWriter.AddObjectPropertySet(database, product, pad, 1.0);
         IfcPropertyWriter.AddObjectQuantities(database, product, pad.Amount, pad.Start, metersPerUnit);
     }
 
@@ -465,8 +465,8 @@ public static class ElementWriter
             Name = product.Name + StringTable.CachedString703(),
         };
 
-        IfcPropertyWriter.AddRampFlightPropertySet(database, flight, ramp, metersPerUnit);
-        IfcPropertyWriter.AddRampFlightQuantity(database, flight, ramp.Position, metersPerUnit);
+        IfcPropertyWriter.AddRampFlightPropertySet(database, flight, ramp, 1.0);
+        IfcPropertyWriter.AddRampFlightQuantity(database, flight, ramp.Position, 1.0);
     }
 
     private static GeometryGym.Ifc.IfcLocalPlacement CreateRootPlacement(GeometryGym.Ifc.DatabaseIfc database)
