@@ -222,6 +222,14 @@ public class CommandJobTests
 
         Assert.Equal(new[] { 0, 2, 4 }, Sequences.ShiftIndicesFrom(new[] { 0, 1, 3 }, 1));
         Assert.Empty(Sequences.ShiftIndicesFrom(null, 1));
+
+        // A wall passes the command's object filter, and its profile takes the value half-way along the second segment.
+        Guid wall = WallCurves.AddWallCurve(doc, new List<Point3d> { new(0, 0, 0), new(10, 0, 0), new(20, 0, 0) }, new WallData());
+        string kind = TerrainFeatureManager.ClassifyObject(doc.Objects.FindId(wall));
+        Assert.DoesNotContain(kind, new[] { LAG.AG.GRADE_WALL, LAG.AG.GRADE_WALL_SECTION, LAG.AG.SECTION_BASE_LINE });
+        object profile = typeof(InsertNodeCommand).GetMethod("InsertInterpolatedAngle", BindingFlags.NonPublic | BindingFlags.Static)
+            .Invoke(null, new object[] { new[] { 1.0, 2.0, 3.0 }, 1, 0.5, 3 });
+        Assert.Equal(new[] { 1.0, 2.0, 2.5, 3.0 }, profile);
     }
 
     [Fact]
