@@ -96,8 +96,8 @@ namespace App.Commands
             }
 
             Curve[] curve = Mesh.CreateContourCurves(originalMesh,
-                                                    new Point3d(0, 0, Math.Floor(minTriangle)),
-                                                    new Point3d(0, 0, Math.Ceiling(maxTriangle)),
+                                                    new Point3d(0, 0, Math.Floor(minTriangle / contourInterval) * contourInterval),
+                                                    new Point3d(0, 0, Math.Ceiling(maxTriangle / contourInterval) * contourInterval),
                                                     contourInterval, tolerance);
 
             if (curve == null || curve.Length == 0 || ct.IsCancellationRequested)

@@ -1,5 +1,7 @@
+using App.Commands;
 using App.Contours;
 using DxfExport;
+using LandArchGrade.Settings;
 using LandArchGrade.Terrain;
 using Rhino;
 using Rhino.DocObjects;
@@ -48,6 +50,26 @@ public class TerrainPipelineTests
         mesh = GradingConduit.Instance.GetBaseMesh();
         Assert.True(HasVertexAt(mesh, 10, 10, 2));
         Assert.False(HasVertexAt(mesh, 10, 10, 5));
+
+        // Contours lie on multiples of the interval, every fifth one major, whatever the terrain's lowest point.
+        var slope = new Mesh();
+        slope.Vertices.Add(0, 0, 3.4);
+        slope.Vertices.Add(10, 0, 11.6);
+        slope.Vertices.Add(0, 10, 7);
+        slope.Faces.AddFace(0, 1, 2);
+        double interval = PluginSettings.Instance.Contour.Interval;
+        PluginSettings.Instance.Contour.Interval = 2;
+        try
+        {
+            ContourRunner.RunContours(slope, doc);
+        }
+        finally
+        {
+            PluginSettings.Instance.Contour.Interval = interval;
+        }
+        double[] Levels(Curve[][] groups) => groups.Select(g => Math.Round(g[0].PointAtStart.Z, 3)).OrderBy(z => z).ToArray();
+        Assert.Equal(new[] { 4.0, 6, 8 }, Levels(ContourConduit.Instance.GetMinorCurves()));
+        Assert.Equal(new[] { 10.0 }, Levels(ContourConduit.Instance.GetMajorCurves()));
     }
 
     [Fact]
