@@ -148,6 +148,8 @@ public class DxfExportTests
         var inserts = entities.Select((e, i) => (e, i)).Where(x => Dxf.Get(x.e, 0) == "INSERT").ToList();
         Assert.All(inserts, x => Assert.Equal(new[] { "ATTRIB", "SEQEND" }, entities.Skip(x.i + 1).Take(2).Select(e => Dxf.Get(e, 0))));
         Assert.Contains("3.00", entities.Where(e => Dxf.Get(e, 0) == "ATTRIB").Select(e => Dxf.Get(e, 1)));
+        // Major contours every half metre, labelled with their decimals.
+        Assert.Contains("1.5", entities.Where(e => Dxf.Get(e, 8) == "L-SITE-CNTR-TEXT").Select(e => Dxf.Get(e, 1)));
         Assert.Equal(100, plan.MaterialArea("Turf"), 6);
         Assert.Equal(64, plan.MaterialArea("Asphalt"), 6);
 

@@ -87,7 +87,7 @@ namespace DxfExport
             if (length < spacing * 0.5) return;
 
             int count = Math.Max(1, (int)(length / spacing));
-            string text = z.ToString("0");
+            string text = z.ToString("0.##");
 
             for (int i = 0; i < count; i++)
             {
