@@ -853,8 +853,8 @@ namespace App.Commands
             foreach (HullPoint hole in Holes)
             {
                 var (where, e) = Locate(hole, default, false);
-                if (where == Where.InTriangle || where == Where.OnEdge)
-                    Infect(e.Triangle);
+                if (where == Where.InTriangle || where == Where.OnEdge || where == Where.OnVertex)
+                    Infect(e.Triangle); // on a vertex: a triangle of its star, inside the hole with it
             }
 
             var doomed = new List<TriangleFace>();

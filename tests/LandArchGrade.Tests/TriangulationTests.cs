@@ -83,6 +83,7 @@ public class TriangulationTests
         builder.Add(new VertexLoop(Ring((4, 4), (4, 6), (6, 6), (6, 4))), true);
         foreach (var p in Scatter(200, 2, 14))
             builder.Add(new Vertex2D(p.X - 2, p.Y - 2)); // some outside the boundary, some inside the hole
+        builder.Add(new Vertex2D(5, 5)); // a vertex at the hole's point
 
         var mesh = Run(builder);
 
