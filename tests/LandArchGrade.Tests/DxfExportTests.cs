@@ -1,4 +1,5 @@
 using System.Reflection;
+using App.Commands;
 using App.Contours;
 using DxfExport;
 using LandArchGrade.Commands;
@@ -84,8 +85,8 @@ public class DxfExportTests
         ExistingTerrainReference.SaveToDocument(doc, new ExistingTerrainReference { TerrainMesh = flat });
 
         TestHost.Idle();
-        for (int i = 0; i < 100 && ContourConduit.Instance.GetMinorCurves() == null; i++)
-            Thread.Sleep(50);
+        // This site's contours, not an earlier test's still in the conduit.
+        ContourRunner.RunContours(GradingConduit.Instance.CloneBaseMesh(), doc);
         return (doc, asphalt);
     }
 
