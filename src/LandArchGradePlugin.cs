@@ -49,13 +49,14 @@ namespace LandArchGrade
         {
             PluginSettings.Instance.Load();
             LicenseManager.GetInstance().RefreshState();
-            Panels.RegisterPanel(this, typeof(LagPanel), GetType().Assembly.GetName().Name);
+            Panels.RegisterPanel(this, typeof(LagPanel), GetType().Assembly.GetName().Name, GetType().Assembly, "LandArchGrade.EmbeddedResources.LagPanel.ico", PanelType.PerDoc);
 
             var features = TerrainFeatureManager.Instance;
             RhinoDoc.AddRhinoObject += features.OnObjectAdded;
             RhinoDoc.DeleteRhinoObject += features.OnObjectDeleted;
             RhinoDoc.ReplaceRhinoObject += features.OnObjectReplaced;
-            RhinoDoc.ModifyObjectAttributes += features.OnObjectModified;
+            RhinoDoc.UndeleteRhinoObject += features.OnObjectModified;
+            RhinoDoc.ModifyObjectAttributes += (s, e) => features.RefreshObject(e.RhinoObject.Id, e.RhinoObject.Document);
             RhinoDoc.AddRhinoObject += (s, e) => OnFeatureChanged(e.TheObject);
             RhinoDoc.DeleteRhinoObject += (s, e) => OnFeatureChanged(e.TheObject);
             RhinoDoc.ReplaceRhinoObject += (s, e) => OnFeatureChanged(e.NewRhinoObject ?? e.OldRhinoObject);

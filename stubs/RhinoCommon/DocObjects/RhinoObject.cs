@@ -99,6 +99,12 @@ namespace Rhino.DocObjects
         public RhinoObject TheObject { get; }
     }
 
+    public class RhinoModifyObjectAttributesEventArgs : EventArgs
+    {
+        internal RhinoModifyObjectAttributesEventArgs(RhinoObject obj) { RhinoObject = obj; }
+        public RhinoObject RhinoObject { get; }
+    }
+
     public class RhinoReplaceObjectEventArgs : EventArgs
     {
         internal RhinoReplaceObjectEventArgs(RhinoObject oldObject, RhinoObject newObject)

@@ -28,7 +28,11 @@ namespace Rhino
         public static event EventHandler<RhinoObjectEventArgs> AddRhinoObject;
         public static event EventHandler<RhinoObjectEventArgs> DeleteRhinoObject;
         public static event EventHandler<RhinoReplaceObjectEventArgs> ReplaceRhinoObject;
-        public static event EventHandler<RhinoObjectEventArgs> ModifyObjectAttributes;
+        public static event EventHandler<RhinoModifyObjectAttributesEventArgs> ModifyObjectAttributes;
+        /// <summary>Raised when an undo brings a deleted object back; this document keeps no undo history, so it never is.</summary>
+#pragma warning disable CS0067
+        public static event EventHandler<RhinoObjectEventArgs> UndeleteRhinoObject;
+#pragma warning restore CS0067
         public static event EventHandler<RhinoObjectSelectionEventArgs> SelectObjects;
         public static event EventHandler<RhinoObjectSelectionEventArgs> DeselectObjects;
         public static event EventHandler<RhinoDeselectAllObjectsEventArgs> DeselectAllObjects;
@@ -68,7 +72,7 @@ namespace Rhino
 
         internal void OnAdd(RhinoObject obj) => AddRhinoObject?.Invoke(this, new RhinoObjectEventArgs(obj));
         internal void OnDelete(RhinoObject obj) => DeleteRhinoObject?.Invoke(this, new RhinoObjectEventArgs(obj));
-        internal void OnModifyAttributes(RhinoObject obj) => ModifyObjectAttributes?.Invoke(this, new RhinoObjectEventArgs(obj));
+        internal void OnModifyAttributes(RhinoObject obj) => ModifyObjectAttributes?.Invoke(this, new RhinoModifyObjectAttributesEventArgs(obj));
 
         internal void OnReplace(RhinoObject oldObject, RhinoObject newObject)
         {

@@ -5,6 +5,8 @@ namespace Rhino.UI
 {
     public enum ShowPanelReason { Show = 0, Hide = 1 }
 
+    public enum PanelType { PerDoc = 0, System = 1 }
+
     public interface IPanel
     {
         void PanelShown(uint documentSerialNumber, ShowPanelReason reason);
@@ -23,7 +25,9 @@ namespace Rhino.UI
         static readonly Dictionary<Guid, Type> s_types = new();
         static readonly Dictionary<Guid, (object Panel, uint Serial)> s_open = new();
 
-        public static void RegisterPanel(PlugIns.PlugIn plugin, Type panelType, string caption) => s_types[panelType.GUID] = panelType;
+        /// <summary>Registers the panel type; the icon is not looked up (this host draws no art).</summary>
+        public static void RegisterPanel(PlugIns.PlugIn plugIn, Type type, string caption, System.Reflection.Assembly iconAssembly, string iconResourceId, PanelType panelType) =>
+            s_types[type.GUID] = type;
 
         /// <summary>The open panel instances (the host hands URI lines to their web views).</summary>
         internal static IEnumerable<object> OpenPanels => s_open.Values.Select(p => p.Panel).ToList();
