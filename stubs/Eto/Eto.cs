@@ -124,7 +124,7 @@ namespace Eto.Forms
             var line = Console.ReadLine()?.Trim();
             if (string.IsNullOrEmpty(line))
                 return DialogResult.Cancel;
-            FileName = line;
+            FileName = Path.GetFullPath(line);
             return DialogResult.Ok;
         }
     }
