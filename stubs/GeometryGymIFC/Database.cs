@@ -1,7 +1,8 @@
 // Stand-in for GeometryGym.Ifc (GeometryGymIFC, the .NET IFC toolkit): the database, its factory and the STEP writer.
 // Every instance registers with its DatabaseIfc when constructed and gets the next #id; WriteFile writes them all, in
-// creation order, as an ISO 10303-21 file of schema IFC4 (Ifc4Reference) or IFC4X3_ADD2 (Ifc4X3NotAssigned).
+// creation order, as an ISO 10303-21 file (zipped for .ifczip) of schema IFC4 (Ifc4Reference) or IFC4X3_ADD2 (Ifc4X3NotAssigned).
 using System.Globalization;
+using System.IO.Compression;
 using System.Runtime.CompilerServices;
 using System.Text;
 
@@ -35,14 +36,29 @@ public class DatabaseIfc
     public FactoryIfc Factory { get; }
     internal int Register(BaseClassIfc item) { items.Add(item); return items.Count; }
 
+    /// <summary>Writes the STEP file; a name ending in .ifczip gets a zip holding it as one &lt;name&gt;.ifc.</summary>
     public bool WriteFile(string path)
     {
-        using var w = new StreamWriter(path, false, new UTF8Encoding(false));
+        if (!path.EndsWith(".ifczip", StringComparison.OrdinalIgnoreCase))
+        {
+            using var file = new StreamWriter(path, false, new UTF8Encoding(false));
+            Write(file, Path.GetFileName(path));
+            return true;
+        }
+        using var zip = new ZipArchive(File.Create(path), ZipArchiveMode.Create);
+        string name = Path.GetFileNameWithoutExtension(path) + ".ifc";
+        using var entry = new StreamWriter(zip.CreateEntry(name).Open(), new UTF8Encoding(false));
+        Write(entry, name);
+        return true;
+    }
+
+    void Write(StreamWriter w, string fileName)
+    {
         w.NewLine = "\n";
         w.WriteLine("ISO-10303-21;");
         w.WriteLine("HEADER;");
         w.WriteLine($"FILE_DESCRIPTION(('ViewDefinition [{(Ifc4X3 ? "NotAssigned" : "ReferenceView_V1.2")}]'),'2;1');");
-        w.WriteLine($"FILE_NAME({Step.Format(Path.GetFileName(path))},'{DateTime.Now:yyyy-MM-ddTHH:mm:ss}',(''),({Step.Format(Factory.ApplicationDeveloper)}),"
+        w.WriteLine($"FILE_NAME({Step.Format(fileName)},'{DateTime.Now:yyyy-MM-ddTHH:mm:ss}',(''),({Step.Format(Factory.ApplicationDeveloper)}),"
             + $"'GeometryGym.Ifc stand-in',{Step.Format(Factory.ApplicationFullName)},'');");
         w.WriteLine($"FILE_SCHEMA(('{(Ifc4X3 ? "IFC4X3_ADD2" : "IFC4")}'));");
         w.WriteLine("ENDSEC;");
@@ -51,7 +67,6 @@ public class DatabaseIfc
             w.WriteLine($"#{item.StepId}={item.GetType().Name.ToUpperInvariant()}({string.Join(",", item.StepArgs().Select(Step.Format))});");
         w.WriteLine("ENDSEC;");
         w.WriteLine("END-ISO-10303-21;");
-        return true;
     }
 }
 
