@@ -20,6 +20,7 @@ namespace RhinoHost
             foreach (var builtIn in new Command[] { new PointCommand(), new PolylineCommand(), new ImportCommand(), new ExitCommand() })
                 Command.Register(builtIn);
             var plugIn = Load(Path.Combine(AppContext.BaseDirectory, "LandArchGrade.dll"));
+            CommandLine.Navigate = Navigate;
             while (!Exiting)
             {
                 var line = CommandLine.ReadLine("Command");

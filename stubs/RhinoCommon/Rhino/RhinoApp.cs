@@ -43,7 +43,8 @@ namespace Rhino
             return ok;
         }
 
-        public static void Wait() { }
+        /// <summary>As Rhino's message pump: the rhino:// lines already waiting on the input reach the panel now.</summary>
+        public static void Wait() => CommandLine.Pump();
 
         public static void WriteLine(string message) => Console.WriteLine(message);
         public static void WriteLine(string format, object arg0) => Console.WriteLine(format, arg0);
@@ -79,7 +80,11 @@ namespace Rhino
     internal static class CommandLine
     {
         static readonly Queue<string> s_queued = new();
+        static string s_lookahead;
         internal static TextReader In = Console.In;
+
+        /// <summary>Set by the host: hands a URI line to the open panel's web view.</summary>
+        internal static Action<Uri> Navigate;
 
         internal static void Push(IEnumerable<string> words) { foreach (var w in words) s_queued.Enqueue(w); }
 
@@ -96,10 +101,29 @@ namespace Rhino
             }
             RhinoApp.RaiseIdle();
             Console.Write(prompt + ": ");
-            var line = In.ReadLine()?.Trim();
+            var line = s_lookahead ?? In.ReadLine()?.Trim();
+            s_lookahead = null;
             if (Console.IsInputRedirected) Console.WriteLine(line ?? "");
             if (line != null && line.Equals("Cancel", StringComparison.OrdinalIgnoreCase)) RhinoApp.RaiseEscape();
             return line;
+        }
+
+        /// <summary>Hands the rhino:// lines already waiting on the input to the panel, in order; the first other
+        /// line stops it and is kept for ReadLine. Nothing waits for input that has not arrived.</summary>
+        internal static void Pump()
+        {
+            while (s_lookahead == null && s_queued.Count == 0 && Navigate != null &&
+                   (Console.IsInputRedirected || In is StringReader ? In.Peek() >= 0 : Console.KeyAvailable))
+            {
+                var line = In.ReadLine()?.Trim();
+                if (line == null || !Uri.TryCreate(line, UriKind.Absolute, out var uri) || uri.Scheme != "rhino")
+                {
+                    s_lookahead = line;
+                    return;
+                }
+                Console.WriteLine("Command: " + line);
+                Navigate(uri);
+            }
         }
 
         /// <summary>Parses `x,y,z` or `x,y` (z = 0).</summary>
