@@ -107,10 +107,11 @@ public class InsertNodeCommand : Command
                 if (liveCurve == null || !liveCurve.TryGetPolyline(out polyline))
                     break;
 
-                if (!liveCurve.ClosestPoint(pickedPoint, out var t))
+                if (!liveCurve.ClosestPoint(pickedPoint, out var curveT))
                     continue;
 
-                var tangentPoint = liveCurve.PointAt(t);
+                var t = polyline.ClosestParameter(liveCurve.PointAt(curveT));
+                var tangentPoint = polyline.PointAt(t);
 
                 var insertIndex = (int)Math.Floor(t);
                 insertIndex = Math.Max(0, Math.Min(insertIndex, polyline.Count - 2));

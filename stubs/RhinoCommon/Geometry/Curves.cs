@@ -65,6 +65,10 @@ namespace Rhino.Geometry
     public class Polyline : List<Point3d>
     {
         internal Polyline(IEnumerable<Point3d> points) : base(points) { }
+
+        // the parameter is the vertex index, linear inside a segment
+        public double ClosestParameter(Point3d testPoint) => new PolylineCurve(this).ClosestPoint(testPoint, out var t) ? t : 0;
+        public Point3d PointAt(double t) => new PolylineCurve(this).PointAt(t);
     }
 
     public class Curve : GeometryBase
