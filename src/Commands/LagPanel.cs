@@ -1554,6 +1554,7 @@ public class LagPanel : Panel, IPanel
                 target.UserData.Add(new BreakLineData(breakLine.Name, breakLine.Group)
                 {
                     IsEnabled = breakLine.IsEnabled,
+                    IsVisible = breakLine.IsVisible,
                     Indices = breakLine.Indices != null ? (int[])breakLine.Indices.Clone() : null,
                 });
                 return;
@@ -1564,6 +1565,7 @@ public class LagPanel : Panel, IPanel
                 target.UserData.Add(new BoundaryData(boundary.Name, boundary.Group)
                 {
                     IsEnabled = boundary.IsEnabled,
+                    IsVisible = boundary.IsVisible,
                     Indices = boundary.Indices != null ? (int[])boundary.Indices.Clone() : null,
                 });
                 return;
@@ -1574,6 +1576,7 @@ public class LagPanel : Panel, IPanel
                 target.UserData.Add(new HoleData(hole.Name, hole.Group)
                 {
                     IsEnabled = hole.IsEnabled,
+                    IsVisible = hole.IsVisible,
                     Indices = hole.Indices != null ? (int[])hole.Indices.Clone() : null,
                 });
                 return;
@@ -1584,6 +1587,7 @@ public class LagPanel : Panel, IPanel
                 target.UserData.Add(new PadData(pad.Name, pad.Group)
                 {
                     IsEnabled = pad.IsEnabled,
+                    IsVisible = pad.IsVisible,
                     Indices = pad.Indices != null ? (int[])pad.Indices.Clone() : null,
                 });
                 return;
@@ -1601,6 +1605,7 @@ public class LagPanel : Panel, IPanel
                     IsVisible = wall.IsVisible,
                     IsInterior = wall.IsInterior,
                     HasStartCap = wall.HasStartCap,
+                    HasEndCap = wall.HasEndCap,
                     IsCurved = wall.IsCurved,
                     IsClosed = wall.IsClosed,
                     Profile = wall.Profile != null ? (double[])wall.Profile.Clone() : null,
@@ -1626,6 +1631,7 @@ public class LagPanel : Panel, IPanel
                     TreadDepth = stair.TreadDepth,
                     IsEnabled = stair.IsEnabled,
                     HasHandrail = stair.HasHandrail,
+                    HasStringer = stair.HasStringer,
                 });
                 return;
             }
@@ -2769,7 +2775,7 @@ public class LagPanel : Panel, IPanel
                     }
 
                     var curve = new PolylineCurve(points);
-                    curve.UserData.Add(new BreakLineData(name, group) { IsEnabled = locked, Indices = heightIndices });
+                    curve.UserData.Add(new BreakLineData(name, group) { IsEnabled = locked, IsVisible = ReadBool(root, StringTable.CachedString920(), breakLine?.IsVisible ?? false), Indices = heightIndices });
                     var attributes = rhinoObject.Attributes.Duplicate();
                     attributes.Name = string.IsNullOrEmpty(name) ? StringTable.GetString328() : StringTable.GetString327() + name;
                     doc.Objects.ModifyAttributes(rhinoObject, attributes, true);
@@ -2795,7 +2801,7 @@ public class LagPanel : Panel, IPanel
                     }
 
                     var curve = new PolylineCurve(points);
-                    curve.UserData.Add(new BoundaryData(name, group) { IsEnabled = locked, IsLegacy = legacy, Indices = heightIndices });
+                    curve.UserData.Add(new BoundaryData(name, group) { IsEnabled = locked, IsVisible = ReadBool(root, StringTable.CachedString920(), boundary?.IsVisible ?? false), IsLegacy = legacy, Indices = heightIndices });
                     var attributes = rhinoObject.Attributes.Duplicate();
                     attributes.Name = string.IsNullOrEmpty(name) ? StringTable.GetString275() : StringTable.GetString324() + name;
                     doc.Objects.ModifyAttributes(rhinoObject, attributes, true);
@@ -2820,7 +2826,7 @@ public class LagPanel : Panel, IPanel
                     }
 
                     var curve = new PolylineCurve(points);
-                    curve.UserData.Add(new HoleData(name, group) { IsEnabled = locked, Indices = heightIndices });
+                    curve.UserData.Add(new HoleData(name, group) { IsEnabled = locked, IsVisible = ReadBool(root, StringTable.CachedString920(), hole?.IsVisible ?? false), Indices = heightIndices });
                     var attributes = rhinoObject.Attributes.Duplicate();
                     attributes.Name = string.IsNullOrEmpty(name) ? StringTable.GetString276() : StringTable.GetString331() + name;
                     doc.Objects.ModifyAttributes(rhinoObject, attributes, true);
@@ -2845,7 +2851,7 @@ public class LagPanel : Panel, IPanel
                     }
 
                     var curve = new PolylineCurve(points);
-                    curve.UserData.Add(new PadData(name, group) { IsEnabled = locked, Indices = heightIndices });
+                    curve.UserData.Add(new PadData(name, group) { IsEnabled = locked, IsVisible = ReadBool(root, StringTable.CachedString920(), pad?.IsVisible ?? false), Indices = heightIndices });
                     var attributes = rhinoObject.Attributes.Duplicate();
                     attributes.Name = string.IsNullOrEmpty(name) ? StringTable.GetString281() : StringTable.GetString343() + name;
                     doc.Objects.ModifyAttributes(rhinoObject, attributes, true);
@@ -2874,6 +2880,7 @@ public class LagPanel : Panel, IPanel
                         MaterialName = ReadString(root, StringTable.CachedString896(), wall.MaterialName),
                         TextureName = ReadString(root, StringTable.CachedString914(), wall.TextureName),
                         HasStartCap = ReadBool(root, StringTable.CachedString915(), wall.HasStartCap),
+                        HasEndCap = ReadBool(root, StringTable.CachedString920(), wall.HasEndCap),
                         WallThickness = thickness,
                         WallHeight = height,
                         Offset = ReadDouble(root, StringTable.CachedString925(), wall.Offset * scale) * toMeters,
@@ -2974,6 +2981,7 @@ public class LagPanel : Panel, IPanel
                         Name = ReadString(root, StringTable.CachedString896(), stair.Name),
                         Material = ReadString(root, StringTable.CachedString914(), stair.Material),
                         HasHandrail = ReadBool(root, StringTable.CachedString915(), stair.HasHandrail),
+                        HasStringer = ReadBool(root, StringTable.CachedString920(), stair.HasStringer),
                         RiserHeight = ReadDouble(root, StringTable.CachedString935(), stair.RiserHeight * scale) * toMeters,
                         Width = ReadDouble(root, StringTable.CachedString936(), stair.Width * scale) * toMeters,
                         Length = ReadDouble(root, StringTable.CachedString937(), stair.Length * scale) * toMeters,
@@ -3006,6 +3014,7 @@ public class LagPanel : Panel, IPanel
                         Label = ReadString(root, StringTable.CachedString896(), path.Label),
                         Tag = ReadString(root, StringTable.CachedString914(), path.Tag),
                         ShowGrid = ReadBool(root, StringTable.CachedString915(), path.ShowGrid),
+                        ShowContour = ReadBool(root, StringTable.CachedString920(), path.ShowContour),
                         Width = ReadDouble(root, StringTable.CachedString941(), path.Width * scale) * toMeters,
                         Spacing = ReadDouble(root, StringTable.CachedString937(), path.Spacing * scale) * toMeters,
                         Height = ReadDouble(root, StringTable.CachedString939(), path.Height * scale) * toMeters,
@@ -3061,6 +3070,7 @@ public class LagPanel : Panel, IPanel
                         ProfileName = ReadString(root, StringTable.CachedString896(), ramp.ProfileName),
                         Notes = ReadString(root, StringTable.CachedString914(), ramp.Notes),
                         IncludeStart = ReadBool(root, StringTable.CachedString915(), ramp.IncludeStart),
+                        IncludeEnd = ReadBool(root, StringTable.CachedString920(), ramp.IncludeEnd),
                         Width = ReadDouble(root, StringTable.CachedString958(), ramp.Width * scale) * toMeters,
                         Rise = ReadDouble(root, StringTable.CachedString937(), ramp.Rise * scale) * toMeters,
                         MaxGrade = ReadDouble(root, StringTable.CachedString959(), ramp.MaxGrade),

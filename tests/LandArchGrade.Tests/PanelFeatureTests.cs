@@ -145,6 +145,7 @@ public class PanelFeatureTests
         Guid spot = SpotHeightBuilder.AddSpotHeight(doc, new Point3d(1, 1, 3));
         Guid b1 = BreakLineCurveFactory.AddBreakLineCurve(doc, Line(1));
         Guid b2 = BreakLineCurveFactory.AddBreakLineCurve(doc, Line(2));
+        Data<WallData>(doc, wall).HasEndCap = Data<BreakLineData>(doc, b1).IsVisible = true;   // promoted, as MarkPromoted marks them
 
         // updateObject: edits are gathered until idle, the last one per object wins.
         Handler("QueueMaterialValue", wall.ToString(), "{\"thickness\":0.3}");
@@ -152,6 +153,7 @@ public class PanelFeatureTests
         TestHost.Idle();
         Assert.Equal((0.4, 1.5), (Data<WallData>(doc, wall).WallThickness, Data<WallData>(doc, wall).WallHeight));
         Assert.Equal("Wall: North", doc.Objects.FindId(wall).Attributes.Name);
+        Assert.True(Data<WallData>(doc, wall).HasEndCap);
 
         // A spot height is replaced by a new point.
         var moved = (Guid)Handler("ApplyObjectJson", spot, "{\"label\":\"A\",\"z\":7}");
@@ -167,6 +169,7 @@ public class PanelFeatureTests
             Assert.Equal(ObjectMode.Locked, doc.Objects.FindId(id).Attributes.Mode);
         }
         Assert.Equal(new double[] { 2, 2, 2 }, Heights(doc, b2));
+        Assert.Equal((true, false), (Data<BreakLineData>(doc, b1).IsVisible, Data<BreakLineData>(doc, b2).IsVisible));
 
         // A locked feature is unlocked to take an edit; between height-control vertices heights are interpolated.
         Handler("ApplyObjectJson", b1, "{\"locked\":false,\"points\":[[0,0,0],[5,0,9],[10,0,4],[15,0,9],[20,0,0]],\"heightControlIndices\":[2]}");
