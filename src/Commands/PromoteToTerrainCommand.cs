@@ -108,6 +108,14 @@ namespace LandArchGrade.Commands
 
                 for (int i = 0; i < go.ObjectCount; i++)
                 {
+                    // A boundary was already created in this run
+                    if (terrainType == StringTable.GetString275() && count > 0)
+                    {
+                        RhinoApp.WriteLine(StringTable.BoundaryExistsMessage());
+                        skipped++;
+                        continue;
+                    }
+
                     var objRef = go.Object(i);
                     var rhinoObj = objRef.Object();
                     if (rhinoObj == null)
