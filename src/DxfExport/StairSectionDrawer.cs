@@ -59,7 +59,7 @@ namespace DxfExport
 
             double treadSlope = stair.Landing / 100.0;
             int stepCount = Math.Max(1, (int)Math.Round(Math.Abs(totalRise - treadSlope * length) / targetRiser));
-            double riserHeight = totalRise / stepCount;
+            double riserHeight = (totalRise - (stepCount - 1) * treadSlope * (length / stepCount)) / stepCount;
             double treadDepth = length / stepCount;
             double treadFall = treadSlope * treadDepth;
             double titleGap = textHeight * 2.5;
