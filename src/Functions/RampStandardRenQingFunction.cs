@@ -74,7 +74,7 @@ namespace App.RampRules
             }
             else if (input.Length <= 20.000001)
             {
-                double maxDrop = RampMath.Interpolate(input.Length, PrimaryAnchors);
+                double maxDrop = RampMath.Interpolate(Math.Max(input.Length, PrimaryAnchors[0].Item1), PrimaryAnchors);
                 result.Limit = PrimaryLimit;
                 result.Offset = maxDrop;
                 result.Ratio = 0.0;
@@ -115,7 +115,7 @@ namespace App.RampRules
             }
             else if (input.Length <= 33.000001)
             {
-                double maxDrop = RampMath.Interpolate(input.Length, SecondaryAnchors);
+                double maxDrop = RampMath.Interpolate(Math.Max(input.Length, SecondaryAnchors[0].Item1), SecondaryAnchors);
                 result.Offset = maxDrop;
                 result.Ratio = 0.0;
                 int roundedLength = (int)Math.Round(input.Length);
