@@ -392,8 +392,7 @@ namespace App.Commands {
                                 continue;
                             }
 
-                            double z = segStart.Item3 + t * (segEnd.Item3 - segStart.Item3);
-                            insertions.Add((i, seg, t, (vertex.Item1, vertex.Item2, (vertex.Item3 + z) * 0.5)));
+                            insertions.Add((i, seg, t, (vertex.Item1, vertex.Item2, vertex.Item3)));
                         }
                     }
                 }
