@@ -298,9 +298,10 @@ public static class ContourDxfExporter
             string startLabel = descending ? highLabel : lowLabel;
             string endLabel = descending ? lowLabel : highLabel;
             int firstIdx = overlay.InnerCurve == null || overlay.InnerCurve.PointCount < 4 ? 0 : 1;
+            int outerFirstIdx = overlay.OuterCurve == null || overlay.OuterCurve.PointCount < 4 ? 0 : 1;
 
             AddEndLabelledSpotHeights(document, overlay.InnerCurve, startLabel, endLabel, localTol, labelBlock, labelLayer, decimals, firstIdx);
-            AddEndLabelledSpotHeights(document, overlay.OuterCurve, startLabel, endLabel, localTol, labelBlock, labelLayer, decimals, firstIdx);
+            AddEndLabelledSpotHeights(document, overlay.OuterCurve, startLabel, endLabel, localTol, labelBlock, labelLayer, decimals, outerFirstIdx);
             AddGradeBreakSpotHeights(document, overlay.Trace, localTol, labelBlock, labelLayer, decimals);
             AddGradeBreakSpotHeights(document, overlay.Silhouette, localTol, labelBlock, labelLayer, decimals);
         }
