@@ -711,7 +711,7 @@ namespace App.Contours
             int redArgb = rangeColors.Length > 2 ? rangeColors[2].ToArgb() : 0;
             for (int i = 0; i < gradeVerticesArray.Length; i++)
             {
-                if (gradeVerticesArray[i].Color.ToArgb() != redArgb)
+                if (gradeVerticesArray[i].Color.ToArgb() == redArgb)
                 {
                     flaggedList.Add(i);
                 }
