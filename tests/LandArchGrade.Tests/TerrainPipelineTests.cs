@@ -93,4 +93,18 @@ public class TerrainPipelineTests
         }
         Assert.NotNull(GradingConduit.Instance.GetBaseMesh());
     }
+
+    /// <summary>A stair whose treads fall 2 %, in a millimetre document: its mesh stays within the rise, and walked down it has
+    /// as many risers as walked up.</summary>
+    [Fact]
+    public void StairTreadFallStaysWithinTheRiseEitherWay()
+    {
+        RhinoDoc doc = TestHost.NewDocument();
+        doc.ModelUnitSystem = UnitSystem.Millimeters;
+        var stair = new StairData { Landing = 2 };
+        var up = new PolylineCurve(new[] { new Point3d(0, 0, 0), new Point3d(4000, 0, 1000) });
+        var down = new PolylineCurve(new[] { new Point3d(4000, 0, 1000), new Point3d(0, 0, 0) });
+        Assert.InRange(StairBuilder.BuildStairMesh(up, stair).GetBoundingBox(true).Max.Z, 0, 1000 + 1e-6);
+        Assert.Equal(StairBuilder.ComputeRiserPoints(up, stair).Count, StairBuilder.ComputeRiserPoints(down, stair).Count);
+    }
 }

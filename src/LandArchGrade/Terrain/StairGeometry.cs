@@ -164,7 +164,7 @@ namespace App.Contours
 			int numSteps = Math.Max(1, (int)Math.Round(Math.Abs(totalRise - landingRatio * totalRun) / stepHeightDoc));
 			double stepHeight = totalRise / numSteps;
 			double stepTreadRun = totalRun / numSteps;
-			double landingRise = landingRatio * stepTreadRun * scale;
+			double landingRise = landingRatio * stepTreadRun;
 			double thicknessDoc = data.TreadDepth * scale;
 
 			var mesh = new Mesh();
@@ -507,7 +507,7 @@ namespace App.Contours
 			}
 
 			double z0 = guideline.Point(0).Z;
-			double totalRise = guideline.Point(n - 1).Z - z0;
+			double totalRise = Math.Abs(guideline.Point(n - 1).Z - z0);
 			if (Math.Abs(totalRise) < 1e-6)
 			{
 				return risers;
