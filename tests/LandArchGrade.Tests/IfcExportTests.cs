@@ -159,4 +159,24 @@ public class IfcExportTests
         Assert.Equal(0.15, Values(ifc4, "WallThickness").Single(), 6);
         Assert.InRange(Values(ifc4, "FillVolume").Single(), 100, 1000);
     }
+
+    /// <summary>Cut and fill between a flat existing terrain and a plane that crosses it, as the export computes them: exact,
+    /// the triangles that the zero line splits included.</summary>
+    [Fact]
+    public void CutAndFillOfAPlaneCrossingTheGroundAreExact()
+    {
+        Mesh Plane(Func<double, double> z)
+        {
+            var mesh = new Mesh();
+            foreach (var (x, y) in new[] { (0.0, 0.0), (10.0, 0.0), (10.0, 10.0), (0.0, 10.0) })
+                mesh.Vertices.Add(new Point3d(x, y, z(x)));
+            mesh.Faces.AddFace(0, 1, 2);
+            mesh.Faces.AddFace(0, 2, 3);
+            return mesh;
+        }
+
+        var result = DeviationMapper.CompareMeshes(Plane(x => 0), Plane(x => x - 5.1));
+        Assert.Equal(10 * 5.1 * 5.1 / 2, result.CutVolume, 6);
+        Assert.Equal(10 * 4.9 * 4.9 / 2, result.FillVolume, 6);
+    }
 }

@@ -204,7 +204,7 @@ namespace App.Contours
             double restArea = area - loneArea;   // Remaining quad footprint
 
             double loneVol = loneArea * loneAbs / 3;
-            double restVol = restArea * (Math.Abs(first) + Math.Abs(second)) / 3;
+            double restVol = Math.Abs(area * (lone + first + second) / 3 - loneArea * lone / 3);
 
             if (lone >= 0) {
                 fillVol += loneVol; fillArea += loneArea;     // Fill is the lone corner
