@@ -136,6 +136,9 @@ namespace App.Commands
                     return c.Triangle;
                 c.Onext();
             } while (c.Triangle.Id != -1 && !c.Equals(start));
+            for (c = start, c.Oprev(); c.Triangle.Id != -1 && !c.Equals(start); c.Oprev())
+                if (ReferenceEquals(c.Dest(), to))
+                    return c.Triangle;
             return null;
         }
 
