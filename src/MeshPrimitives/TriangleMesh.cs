@@ -330,7 +330,10 @@ namespace App.Commands
                     if (where == Where.Blocked || where == Where.Outside)
                     {
                         if (CanSplit(e))
+                        {
                             Split(e, ref budget);
+                            triangleQueue.Enqueue(t);
+                        }
                         continue;
                     }
                     if (where == Where.OnVertex)
