@@ -483,6 +483,8 @@ namespace App.Contours
                     vertexMap[face.VertexAt(2)]);
             }
 
+            int layerFaceCount = mesh.Faces.Count;
+
             // Add top vertices
             int topOffset = mesh.Vertices.Count;
             foreach (Vertex2D pt in triangulation.Rows)
@@ -537,7 +539,7 @@ namespace App.Contours
             if (mesh.Faces.Count > 0)
             {
                 double signedArea = 0;
-                for (int i = 0; i < mesh.Faces.Count; i++)
+                for (int i = 0; i < layerFaceCount; i++)
                 {
                     var f = mesh.Faces[i];
                     var v0 = mesh.Vertices[f.A];
