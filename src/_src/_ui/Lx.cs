@@ -183,6 +183,7 @@ namespace DxfExport
                 netDxf.Tables.Layer layer = kind == CutFillKind.Cut ? cutLayer : fillLayer;
                 netDxf.Entities.HatchPattern pattern = kind == CutFillKind.Cut ? cutPattern : fillPattern;
 
+                var boundaryPaths = new List<netDxf.Entities.HatchBoundaryPath>();
                 foreach (var loop in loops)
                 {
                     if (loop.Count < 3) continue;
@@ -198,9 +199,13 @@ namespace DxfExport
                         // Fresh closed polyline for hatch boundary
                         var hatchOutline = new netDxf.Entities.Polyline2D(vertices) { Layer = layer, IsClosed = true };
                         var boundaryPath = new netDxf.Entities.HatchBoundaryPath(new[] { (netDxf.Entities.EntityObject)hatchOutline });
-                        var hatch = new netDxf.Entities.Hatch(pattern, new[] { boundaryPath }, false) { Layer = layer };
-                        doc.Entities.Add(hatch);
+                        boundaryPaths.Add(boundaryPath);
                     }
+                }
+                if (pattern != null && boundaryPaths.Count > 0)
+                {
+                    var hatch = new netDxf.Entities.Hatch(pattern, boundaryPaths, false) { Layer = layer };
+                    doc.Entities.Add(hatch);
                 }
 
                 // Volume label at the region centroid
