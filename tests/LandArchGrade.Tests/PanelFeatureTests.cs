@@ -13,7 +13,7 @@ using Xunit;
 
 namespace LandArchGrade.Tests;
 
-/// <summary>The panel's feature, selection and material messages (issue 9). The licensed ones are refused
+/// <summary>The panel's feature, selection and material messages. The licensed ones are refused
 /// here; the code behind the licence check is the handler HandleCommand would call, run by name.</summary>
 public class PanelFeatureTests
 {
