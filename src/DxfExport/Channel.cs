@@ -10,14 +10,14 @@ namespace DxfExport
         private string m_Label = StringTable.GetString128();
         public string Label { get => m_Label; set => m_Label = value; }
 
-        private double m_Gain;
-        public double Gain { get => m_Gain; set => m_Gain = value; }
+        private double m_WallThickness;
+        public double WallThickness { get => m_WallThickness; set => m_WallThickness = value; }
 
-        private double m_Pan;
-        public double Pan { get => m_Pan; set => m_Pan = value; }
+        private double m_WallHeight;
+        public double WallHeight { get => m_WallHeight; set => m_WallHeight = value; }
 
-        private double m_Delay;
-        public double Delay { get => m_Delay; set => m_Delay = value; }
+        private double m_Offset;
+        public double Offset { get => m_Offset; set => m_Offset = value; }
 
         private double m_Length;
         public double Length { get => m_Length; set => m_Length = value; }

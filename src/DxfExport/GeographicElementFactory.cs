@@ -15,14 +15,14 @@ public static class GeographicElementFactory {
         if (meshResult == null) {
             return null;
         }
-        ElementWriter.ApplyColorStyle(db, meshResult.Mesh, track.Source);
+        ElementWriter.ApplyColorStyle(db, meshResult.Mesh, track.DisplayColor);
         IfcGeographicElement element = new IfcGeographicElement(storey, MeshConverter.CreateDefaultPlacement(db), meshResult.ProductShape);
         element.PredefinedType = IfcGeographicElementTypeEnum.USERDEFINED;
         element.ObjectType = StringTable.CachedString710();
         IfcGeographicElement target = element;
         string name;
-        if (!string.IsNullOrEmpty(track.Caption)) {
-            name = string.Concat(StringTable.CachedString711(), track.Caption);
+        if (!string.IsNullOrEmpty(track.MaterialName)) {
+            name = string.Concat(StringTable.CachedString711(), track.MaterialName);
         } else {
             name = StringTable.CachedString712();
         }
@@ -32,7 +32,7 @@ public static class GeographicElementFactory {
         IfcObjectDefinition[] materialTargets = new IfcObjectDefinition[1];
         materialTargets[0] = element;
         new IfcRelAssociatesMaterial(material, materialTargets);
-        if (!string.IsNullOrEmpty(track.Owner)) {
+        if (!string.IsNullOrEmpty(track.ClassificationCode)) {
             IfcClassificationReference reference = GetOrCreateClassificationReference(db, track, references, classifications);
             if (reference is IfcClassificationReference classificationReference) {
                 IfcDefinitionSelect[] classifiedTargets = new IfcDefinitionSelect[1];
@@ -41,7 +41,7 @@ public static class GeographicElementFactory {
             }
         }
         IfcPropertyWriter.AddGeographicElementDetails(db, element, track, scale);
-        IfcPropertyWriter.AddAreaQuantityIfPositive(db, element, track.Level * scale * scale);
+        IfcPropertyWriter.AddAreaQuantityIfPositive(db, element, track.Area * scale * scale);
         return element;
     }
 
@@ -49,31 +49,31 @@ public static class GeographicElementFactory {
         if (materials.TryGetValue(track.Identifier, out IfcMaterial existing)) {
             return existing;
         }
-        string materialName = string.IsNullOrEmpty(track.Category) ? track.Caption : track.Category;
+        string materialName = string.IsNullOrEmpty(track.IfcMaterialName) ? track.MaterialName : track.IfcMaterialName;
         IfcMaterial material = new IfcMaterial(db, string.IsNullOrEmpty(materialName) ? StringTable.CachedString713() : materialName);
-        if (!string.IsNullOrEmpty(track.Unit)) {
-            material.Description = track.Unit;
+        if (!string.IsNullOrEmpty(track.Description)) {
+            material.Description = track.Description;
         }
-        if (!string.IsNullOrEmpty(track.Format)) {
-            material.Category = track.Format;
+        if (!string.IsNullOrEmpty(track.Category)) {
+            material.Category = track.Category;
         }
         materials[track.Identifier] = material;
         return material;
     }
 
     private static IfcClassificationReference GetOrCreateClassificationReference(DatabaseIfc db, Track track, Dictionary<string, IfcClassificationReference> references, Dictionary<string, IfcClassification> classifications) {
-        string key = track.Group + StringTable.GetString24() + track.Owner;
+        string key = track.ClassificationSystem + StringTable.GetString24() + track.ClassificationCode;
         if (references.TryGetValue(key, out IfcClassificationReference existing)) {
             return existing;
         }
-        string systemName = string.IsNullOrEmpty(track.Group) ? StringTable.CachedString714() : track.Group;
+        string systemName = string.IsNullOrEmpty(track.ClassificationSystem) ? StringTable.CachedString714() : track.ClassificationSystem;
         if (!classifications.TryGetValue(systemName, out IfcClassification classification)) {
             classification = new IfcClassification(db, systemName);
             classifications[systemName] = classification;
         }
         IfcClassificationReference reference = new IfcClassificationReference(classification);
-        reference.Identification = track.Owner;
-        reference.Name = track.Caption;
+        reference.Identification = track.ClassificationCode;
+        reference.Name = track.MaterialName;
         references[key] = reference;
         return reference;
     }

@@ -224,7 +224,7 @@ public static class IfcModelBuilder
 
         Report(0, StringTable.CachedString696());
 
-        var database = new GeometryGym.Ifc.DatabaseIfc(project.IsEnabled ? GeometryGym.Ifc.ModelView.Ifc4X3NotAssigned : GeometryGym.Ifc.ModelView.Ifc4Reference);
+        var database = new GeometryGym.Ifc.DatabaseIfc(project.UseIfc4x3 ? GeometryGym.Ifc.ModelView.Ifc4X3NotAssigned : GeometryGym.Ifc.ModelView.Ifc4Reference);
         database.Factory.ApplicationDeveloper = IfcExportNames.ApplicationDeveloper;
         database.Factory.ApplicationFullName = IfcExportNames.ApplicationFullName;
         database.Factory.Options.GenerateOwnerHistory = false;
@@ -234,19 +234,19 @@ public static class IfcModelBuilder
         var building = new GeometryGym.Ifc.IfcBuilding(site, IfcExportNames.SiteSurface);
         var storey = new GeometryGym.Ifc.IfcBuildingStorey(building, "Site Surface", 0);
 
-        if (project.Priority > 0)
+        if (project.EpsgCode > 0)
         {
-            var crs = new GeometryGym.Ifc.IfcProjectedCRS(database, $"{IfcExportNames.ProjectedCrsPrefix}{project.Priority}");
+            var crs = new GeometryGym.Ifc.IfcProjectedCRS(database, $"{IfcExportNames.ProjectedCrsPrefix}{project.EpsgCode}");
             var map = new GeometryGym.Ifc.IfcMapConversion(
                 database.Factory.GeometricRepresentationContext(GeometryGym.Ifc.IfcGeometricRepresentationContext.GeometricContextIdentifier.Model),
                 crs,
-                project.Width,
-                project.Height,
-                project.Depth)
+                project.OriginEasting,
+                project.OriginNorthing,
+                project.OrthogonalHeight)
             {
                 Scale = 1,
             };
-            double angle = project.OffsetX * Math.PI / 180.0;
+            double angle = project.RotationDegrees * Math.PI / 180.0;
             map.XAxisAbscissa = Math.Cos(angle);
             map.XAxisOrdinate = Math.Sin(angle);
         }
@@ -257,7 +257,7 @@ public static class IfcModelBuilder
         var rampType = new GeometryGym.Ifc.IfcRampType(database, IfcExportNames.RampType, GeometryGym.Ifc.IfcRampTypeEnum.STRAIGHT_RUN_RAMP);
 
         double metersPerUnit = project.Scale;
-        if (project.IsLocked && project.Tracks.Count > 0)
+        if (project.SplitByMaterial && project.Tracks.Count > 0)
         {
             var materialsById = new Dictionary<Guid, GeometryGym.Ifc.IfcMaterial>();
             var classificationRefsByName = new Dictionary<string, GeometryGym.Ifc.IfcClassificationReference>();
@@ -274,27 +274,27 @@ public static class IfcModelBuilder
                     classificationRefsByName,
                     classificationsByName));
         }
-        else if (project.Data != null)
+        else if (project.TerrainSamples != null)
         {
             Report(0.1, "Exporting terrain mesh");
-            GeographicElementFactory2.CreateGeographicElement(database, storey, project.Data, metersPerUnit, geographicType, project.Name, project.OffsetY, project.Rotation);
+            GeographicElementFactory2.CreateGeographicElement(database, storey, project.TerrainSamples, metersPerUnit, geographicType, project.TerrainColor, project.CutVolume, project.FillVolume);
         }
 
-        ReportValues(0.5, "Exporting wall faces", project.Channels, wall => ElementWriter.AddWallElement(database, storey, wall, metersPerUnit, wallType, project.Label));
-        ReportValues(0.65, "Exporting stair flights", project.Lanes, stair => ElementWriter.AddStairElement(database, storey, stair, metersPerUnit, stairType, project.Tag));
+        ReportValues(0.5, "Exporting wall faces", project.Channels, wall => ElementWriter.AddWallElement(database, storey, wall, metersPerUnit, wallType, project.WallColor));
+        ReportValues(0.65, "Exporting stair flights", project.Lanes, stair => ElementWriter.AddStairElement(database, storey, stair, metersPerUnit, stairType, project.StairColor));
 
-        if (project.IsEnabled)
+        if (project.UseIfc4x3)
         {
             var pavementType = new GeometryGym.Ifc.IfcPavementType(database, IfcExportNames.PavementType, GeometryGym.Ifc.IfcPavementTypeEnum.NOTDEFINED);
-            ReportValues(0.80, "Exporting paved areas", project.Regions, pad => ElementWriter.AddPavementElement(database, storey, pad, metersPerUnit, pavementType, project.Notes));
+            ReportValues(0.80, "Exporting paved areas", project.Regions, pad => ElementWriter.AddPavementElement(database, storey, pad, metersPerUnit, pavementType, project.PathColor));
         }
         else
         {
             var slabType = new GeometryGym.Ifc.IfcSlabType(database, IfcExportNames.PavementType, GeometryGym.Ifc.IfcSlabTypeEnum.PAVING);
-            ReportValues(0.80, "Exporting paved areas", project.Regions, pad => ElementWriter.AddSlabElement(database, storey, pad, metersPerUnit, slabType, project.Notes));
+            ReportValues(0.80, "Exporting paved areas", project.Regions, pad => ElementWriter.AddSlabElement(database, storey, pad, metersPerUnit, slabType, project.PathColor));
         }
 
-        ReportValues(0.90, "Exporting ramp flights", project.Markers, ramp => ElementWriter.AddRampElement(database, storey, ramp, metersPerUnit, rampType, project.Comment));
+        ReportValues(0.90, "Exporting ramp flights", project.Markers, ramp => ElementWriter.AddRampElement(database, storey, ramp, metersPerUnit, rampType, project.RampColor));
         return database;
     }
 
@@ -329,7 +329,7 @@ public static class ElementWriter
 
         new GeometryGym.Ifc.IfcRelDefinesByType(product, wallType);
         IfcPropertyWriter.AddWallPropertySet(database, product, wall, 1.0);
-        IfcPropertyWriter.AddWallQuantities(database, product, wall.Length, wall.Pan, metersPerUnit);
+        IfcPropertyWriter.AddWallQuantities(database, product, wall.Length, wall.WallHeight, metersPerUnit);
     }
 
     public static void AddStairElement(
@@ -367,7 +367,7 @@ public static class ElementWriter
         };
 
         IfcPropertyWriter.AddStairFlightPropertySet(database, flight, stair, 1.0);
-        IfcPropertyWriter.AddStairFlightQuantity(database, flight, stair.Volume, 1.0);
+        IfcPropertyWriter.AddStairFlightQuantity(database, flight, stair.RiserHeight, 1.0);
     }
 
     public static void AddSlabElement(
@@ -398,7 +398,7 @@ public static class ElementWriter
 
         new GeometryGym.Ifc.IfcRelDefinesByType(product, slabType);
         IfcPropertyWriter.AddObjectPropertySet(database, product, pad, 1.0);
-        IfcPropertyWriter.AddObjectQuantities(database, product, pad.Amount, pad.Start, metersPerUnit);
+        IfcPropertyWriter.AddObjectQuantities(database, product, pad.Area, pad.Width, metersPerUnit);
     }
 
     public static void AddPavementElement(
@@ -428,7 +428,7 @@ public static class ElementWriter
 
         new GeometryGym.Ifc.IfcRelDefinesByType(product, pavementType);
         IfcPropertyWriter.AddObjectPropertySet(database, product, pad, 1.0);
-        IfcPropertyWriter.AddObjectQuantities(database, product, pad.Amount, pad.Start, metersPerUnit);
+        IfcPropertyWriter.AddObjectQuantities(database, product, pad.Area, pad.Width, metersPerUnit);
     }
 
     public static void AddRampElement(
@@ -466,7 +466,7 @@ public static class ElementWriter
         };
 
         IfcPropertyWriter.AddRampFlightPropertySet(database, flight, ramp, 1.0);
-        IfcPropertyWriter.AddRampFlightQuantity(database, flight, ramp.Position, 1.0);
+        IfcPropertyWriter.AddRampFlightQuantity(database, flight, ramp.Width, 1.0);
     }
 
     private static GeometryGym.Ifc.IfcLocalPlacement CreateRootPlacement(GeometryGym.Ifc.DatabaseIfc database)

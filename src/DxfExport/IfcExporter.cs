@@ -48,18 +48,18 @@ public static class IfcExporter {
         created.Title = string.IsNullOrEmpty(model.ModelName) ? StringTable.CachedString704() : model.ModelName;
         created.Description = string.IsNullOrEmpty(model.ModelName) ? StringTable.CachedString681() : model.ModelName;
         created.Scale = model.DocToMetersScale;
-        created.IsEnabled = settings.UseIfc4x3;
-        created.Name = settings.ColorTerrain;
-        created.Label = settings.ColorWall;
-        created.Tag = settings.ColorStair;
-        created.Notes = settings.ColorPath;
-        created.Comment = settings.ColorRamp;
+        created.UseIfc4x3 = settings.UseIfc4x3;
+        created.TerrainColor = settings.ColorTerrain;
+        created.WallColor = settings.ColorWall;
+        created.StairColor = settings.ColorStair;
+        created.PathColor = settings.ColorPath;
+        created.RampColor = settings.ColorRamp;
         Project project = created;
         if (model.Georeferencing != null) {
-            project.Priority = model.Georeferencing.EpsgCode;
-            project.Width = model.Georeferencing.OriginEasting;
-            project.Height = model.Georeferencing.OriginNorthing;
-            project.OffsetX = model.Georeferencing.RotationDegrees;
+            project.EpsgCode = model.Georeferencing.EpsgCode;
+            project.OriginEasting = model.Georeferencing.OriginEasting;
+            project.OriginNorthing = model.Georeferencing.OriginNorthing;
+            project.RotationDegrees = model.Georeferencing.RotationDegrees;
         }
         Mesh terrain = null;
         if (settings.IncludeTerrainMesh) {
@@ -82,31 +82,31 @@ public static class IfcExporter {
                         List<Track> tracks = project.Tracks;
                         Track track = new Track();
                         track.Identifier = entry.Key;
-                        track.Caption = material.Name;
-                        track.Source = material.DisplayColor;
-                        track.Weight = material.Thickness;
-                        track.Unit = material.Description;
-                        track.Format = material.Category;
-                        track.Kind = material.Manufacturer;
-                        track.Category = string.IsNullOrEmpty(material.IfcMaterialName) ? material.Name : material.IfcMaterialName;
-                        track.Group = material.IfcClassificationSystem;
-                        track.Owner = material.IfcClassificationCode;
+                        track.MaterialName = material.Name;
+                        track.DisplayColor = material.DisplayColor;
+                        track.Thickness = material.Thickness;
+                        track.Description = material.Description;
+                        track.Category = material.Category;
+                        track.Manufacturer = material.Manufacturer;
+                        track.IfcMaterialName = string.IsNullOrEmpty(material.IfcMaterialName) ? material.Name : material.IfcMaterialName;
+                        track.ClassificationSystem = material.IfcClassificationSystem;
+                        track.ClassificationCode = material.IfcClassificationCode;
                         track.Samples = samples;
-                        track.Level = area;
+                        track.Area = area;
                         tracks.Add(track);
                     }
                 }
-                project.IsLocked = true;
+                project.SplitByMaterial = true;
             } else if (terrain != null) {
-                project.Data = ToSampleData(terrain);
+                project.TerrainSamples = ToSampleData(terrain);
             }
         }
         if (terrain != null && model.ExistingMesh != null) {
             ReportProgress(0.5, StringTable.CachedString715(), ref cancellationToken, progress);
             double maxDeviation = 0.5 * model.MetersToDocScale;
             CutFillResult cutFill = DeviationMapper.CompareMeshes(model.ExistingMesh, terrain, maxDeviation);
-            project.OffsetY = cutFill.CutVolume * Math.Pow(model.DocToMetersScale, 3);
-            project.Rotation = cutFill.FillVolume * Math.Pow(model.DocToMetersScale, 3);
+            project.CutVolume = cutFill.CutVolume * Math.Pow(model.DocToMetersScale, 3);
+            project.FillVolume = cutFill.FillVolume * Math.Pow(model.DocToMetersScale, 3);
         }
         if (settings.IncludeWalls && model.FillSections != null) {
             ReportProgress(0.7, StringTable.CachedString522(), ref cancellationToken, progress);
@@ -118,9 +118,9 @@ public static class IfcExporter {
                         Channel channel = new Channel();
                         channel.Name = wall.MaterialName;
                         channel.Label = wall.TextureName;
-                        channel.Gain = wall.WallThickness;
-                        channel.Pan = wall.WallHeight;
-                        channel.Delay = wall.Offset;
+                        channel.WallThickness = wall.WallThickness;
+                        channel.WallHeight = wall.WallHeight;
+                        channel.Offset = wall.Offset;
                         channel.Length = section.Outline?.GetLength() ?? 0.0;
                         channel.Samples = ToSampleData(section.SurfaceMesh);
                         walls.Add(channel);
@@ -138,10 +138,10 @@ public static class IfcExporter {
                         Lane lane = new Lane();
                         lane.Name = stair.Name;
                         lane.Label = stair.Material;
-                        lane.Volume = stair.RiserHeight;
-                        lane.Balance = stair.Width;
-                        lane.Attack = stair.Landing;
-                        lane.Release = stair.TreadDepth;
+                        lane.RiserHeight = stair.RiserHeight;
+                        lane.Width = stair.Width;
+                        lane.Landing = stair.Landing;
+                        lane.TreadDepth = stair.TreadDepth;
                         lane.Samples = ToSampleData(section.FilledMesh);
                         stairs.Add(lane);
                     }
@@ -159,12 +159,12 @@ public static class IfcExporter {
                         Region region = new Region();
                         region.Title = path.Label;
                         region.Subtitle = path.Tag;
-                        region.Start = path.Width;
-                        region.Count = path.Steps;
-                        region.Duration = path.Offset;
-                        region.Offset = path.Height;
+                        region.Width = path.Width;
+                        region.Steps = path.Steps;
+                        region.Offset = path.Offset;
+                        region.Height = path.Height;
                         region.Samples = ToSampleData(activeMesh, out double area);
-                        region.Amount = area;
+                        region.Area = area;
                         paths.Add(region);
                     }
                 }
@@ -180,12 +180,12 @@ public static class IfcExporter {
                         Marker marker = new Marker();
                         marker.Text = ramp.ProfileName;
                         marker.Note = ramp.Notes;
-                        marker.Position = ramp.Width;
-                        marker.Tempo = ramp.MaxGrade;
-                        marker.Velocity = ramp.LandingLength;
-                        marker.Pitch = ramp.Tolerance;
-                        marker.Decay = ramp.SlopeFactor;
-                        marker.Sustain = ramp.Offset;
+                        marker.Width = ramp.Width;
+                        marker.MaxGrade = ramp.MaxGrade;
+                        marker.LandingLength = ramp.LandingLength;
+                        marker.Tolerance = ramp.Tolerance;
+                        marker.SlopeFactor = ramp.SlopeFactor;
+                        marker.Offset = ramp.Offset;
                         marker.Samples = BuildRampSamples(section);
                         ramps.Add(marker);
                     }

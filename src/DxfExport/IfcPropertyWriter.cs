@@ -29,9 +29,9 @@ namespace DxfExport
             List<IfcProperty> properties = new() {
                 new IfcPropertySingleValue(db, StringTable.GetString317(), new IfcLabel(data.Name)),
                 new IfcPropertySingleValue(db, StringTable.GetString318(), new IfcLabel(data.Label)),
-                new IfcPropertySingleValue(db, StringTable.CachedString410(), new IfcLengthMeasure(data.Gain * scale)),
-                new IfcPropertySingleValue(db, StringTable.CachedString409(), new IfcLengthMeasure(data.Pan * scale)),
-                new IfcPropertySingleValue(db, StringTable.CachedString411(), new IfcLengthMeasure(data.Delay * scale))
+                new IfcPropertySingleValue(db, StringTable.CachedString410(), new IfcLengthMeasure(data.WallThickness * scale)),
+                new IfcPropertySingleValue(db, StringTable.CachedString409(), new IfcLengthMeasure(data.WallHeight * scale)),
+                new IfcPropertySingleValue(db, StringTable.CachedString411(), new IfcLengthMeasure(data.Offset * scale))
             };
             IfcPropertySet pSet = new(StringTable.CachedString725(), properties);
             new IfcRelDefinesByProperties(wall, pSet);
@@ -42,10 +42,10 @@ namespace DxfExport
             List<IfcProperty> properties = new() {
                 new IfcPropertySingleValue(db, StringTable.GetString317(), new IfcLabel(data.Name)),
                 new IfcPropertySingleValue(db, StringTable.GetString318(), new IfcLabel(data.Label)),
-                new IfcPropertySingleValue(db, StringTable.CachedString402(), new IfcLengthMeasure(data.Volume * scale)),
-                new IfcPropertySingleValue(db, StringTable.CachedString403(), new IfcLengthMeasure(data.Balance * scale)),
-                new IfcPropertySingleValue(db, StringTable.CachedString404(), new IfcReal(data.Attack)),
-                new IfcPropertySingleValue(db, StringTable.GetString348(), new IfcLengthMeasure(data.Release * scale))
+                new IfcPropertySingleValue(db, StringTable.CachedString402(), new IfcLengthMeasure(data.RiserHeight * scale)),
+                new IfcPropertySingleValue(db, StringTable.CachedString403(), new IfcLengthMeasure(data.Width * scale)),
+                new IfcPropertySingleValue(db, StringTable.CachedString404(), new IfcReal(data.Landing)),
+                new IfcPropertySingleValue(db, StringTable.GetString348(), new IfcLengthMeasure(data.TreadDepth * scale))
             };
             IfcPropertySet pSet = new(StringTable.CachedString726(), properties);
             new IfcRelDefinesByProperties(stair, pSet);
@@ -56,10 +56,10 @@ namespace DxfExport
             List<IfcProperty> properties = new() {
                 new IfcPropertySingleValue(db, StringTable.GetString317(), new IfcLabel(data.Title)),
                 new IfcPropertySingleValue(db, StringTable.GetString318(), new IfcLabel(data.Subtitle)),
-                new IfcPropertySingleValue(db, StringTable.GetString345(), new IfcLengthMeasure(data.Start * scale)),
-                new IfcPropertySingleValue(db, StringTable.GetString349(), new IfcLabel(data.Count == 0 ? StringTable.CachedString513() : data.Count == 1 ? StringTable.CachedString728() : StringTable.CachedString727())),
-                new IfcPropertySingleValue(db, StringTable.GetString350(), new IfcReal(data.Duration)),
-                new IfcPropertySingleValue(db, StringTable.GetString348(), new IfcLengthMeasure(data.Offset * scale))
+                new IfcPropertySingleValue(db, StringTable.GetString345(), new IfcLengthMeasure(data.Width * scale)),
+                new IfcPropertySingleValue(db, StringTable.GetString349(), new IfcLabel(data.Steps == 0 ? StringTable.CachedString513() : data.Steps == 1 ? StringTable.CachedString728() : StringTable.CachedString727())),
+                new IfcPropertySingleValue(db, StringTable.GetString350(), new IfcReal(data.Offset)),
+                new IfcPropertySingleValue(db, StringTable.GetString348(), new IfcLengthMeasure(data.Height * scale))
             };
             IfcPropertySet pSet = new(StringTable.CachedString729(), properties);
             new IfcRelDefinesByProperties(basin, pSet);
@@ -70,12 +70,12 @@ namespace DxfExport
             List<IfcProperty> properties = new() {
                 new IfcPropertySingleValue(db, StringTable.GetString317(), new IfcLabel(data.Text)),
                 new IfcPropertySingleValue(db, StringTable.GetString318(), new IfcLabel(data.Note)),
-                new IfcPropertySingleValue(db, StringTable.GetString372(), new IfcLengthMeasure(data.Position * scale)),
-                new IfcPropertySingleValue(db, StringTable.CachedString373(), new IfcReal(data.Tempo)),
-                new IfcPropertySingleValue(db, StringTable.CachedString374(), new IfcReal(data.Velocity)),
-                new IfcPropertySingleValue(db, StringTable.CachedString378(), new IfcLengthMeasure(data.Pitch * scale)),
-                new IfcPropertySingleValue(db, StringTable.CachedString376(), new IfcLengthMeasure(data.Decay * scale)),
-                new IfcPropertySingleValue(db, StringTable.GetString348(), new IfcLengthMeasure(data.Sustain * scale))
+                new IfcPropertySingleValue(db, StringTable.GetString372(), new IfcLengthMeasure(data.Width * scale)),
+                new IfcPropertySingleValue(db, StringTable.CachedString373(), new IfcReal(data.MaxGrade)),
+                new IfcPropertySingleValue(db, StringTable.CachedString374(), new IfcReal(data.LandingLength)),
+                new IfcPropertySingleValue(db, StringTable.CachedString378(), new IfcLengthMeasure(data.Tolerance * scale)),
+                new IfcPropertySingleValue(db, StringTable.CachedString376(), new IfcLengthMeasure(data.SlopeFactor * scale)),
+                new IfcPropertySingleValue(db, StringTable.GetString348(), new IfcLengthMeasure(data.Offset * scale))
             };
             IfcPropertySet pSet = new(StringTable.CachedString730(), properties);
             new IfcRelDefinesByProperties(ramp, pSet);
@@ -89,11 +89,11 @@ namespace DxfExport
             new IfcRelDefinesByProperties(terrain, pSet);
         }
 
-        public static void AddWallQuantities(DatabaseIfc db, IfcWall wall, double length, double area, double scale)
+        public static void AddWallQuantities(DatabaseIfc db, IfcWall wall, double length, double height, double scale)
         {
             IfcElementQuantity pSet = new(StringTable.CachedString733(), new IfcPhysicalQuantity[] {
                 new IfcQuantityLength(db, StringTable.CachedString734(), length * scale),
-                new IfcQuantityLength(db, StringTable.CachedString735(), area)
+                new IfcQuantityLength(db, StringTable.CachedString735(), height)
             });
             new IfcRelDefinesByProperties(wall, pSet);
         }
@@ -106,11 +106,11 @@ namespace DxfExport
             new IfcRelDefinesByProperties(stair, pSet);
         }
 
-        public static void AddObjectQuantities(DatabaseIfc db, IfcObjectDefinition basin, double area, double depth, double scale)
+        public static void AddObjectQuantities(DatabaseIfc db, IfcObjectDefinition basin, double area, double width, double scale)
         {
             IfcElementQuantity pSet = new(StringTable.CachedString738(), new IfcPhysicalQuantity[] {
                 new IfcQuantityArea(db, StringTable.CachedString732(), area * scale * scale),
-                new IfcQuantityLength(db, StringTable.CachedString739(), depth)
+                new IfcQuantityLength(db, StringTable.CachedString739(), width)
             });
             new IfcRelDefinesByProperties(basin, pSet);
         }
@@ -126,31 +126,31 @@ namespace DxfExport
         public static void AddGeographicElementDetails(DatabaseIfc db, IfcGeographicElement element, Track data, double scale)
         {
             List<IfcProperty> properties = new() {
-                new IfcPropertySingleValue(db, StringTable.CachedString552(), new IfcLabel(data.Caption ?? string.Empty))
+                new IfcPropertySingleValue(db, StringTable.CachedString552(), new IfcLabel(data.MaterialName ?? string.Empty))
             };
-            if (!string.IsNullOrEmpty(data.Owner))
+            if (!string.IsNullOrEmpty(data.ClassificationCode))
             {
-                properties.Add(new IfcPropertySingleValue(db, StringTable.CachedString553(), new IfcLabel(data.Group + StringTable.GetString24() + data.Owner)));
+                properties.Add(new IfcPropertySingleValue(db, StringTable.CachedString553(), new IfcLabel(data.ClassificationSystem + StringTable.GetString24() + data.ClassificationCode)));
             }
-            if (data.Level > 0)
+            if (data.Area > 0)
             {
-                properties.Add(new IfcPropertySingleValue(db, StringTable.CachedString732(), new IfcAreaMeasure(data.Level * scale * scale)));
+                properties.Add(new IfcPropertySingleValue(db, StringTable.CachedString732(), new IfcAreaMeasure(data.Area * scale * scale)));
             }
-            if (data.Weight > 0)
+            if (data.Thickness > 0)
             {
-                properties.Add(new IfcPropertySingleValue(db, StringTable.CachedString741(), new IfcLengthMeasure(data.Weight)));
+                properties.Add(new IfcPropertySingleValue(db, StringTable.CachedString741(), new IfcLengthMeasure(data.Thickness)));
             }
-            if (!string.IsNullOrEmpty(data.Kind))
+            if (!string.IsNullOrEmpty(data.Manufacturer))
             {
-                properties.Add(new IfcPropertySingleValue(db, StringTable.CachedString742(), new IfcLabel(data.Kind)));
+                properties.Add(new IfcPropertySingleValue(db, StringTable.CachedString742(), new IfcLabel(data.Manufacturer)));
             }
-            if (!string.IsNullOrEmpty(data.Format))
+            if (!string.IsNullOrEmpty(data.Category))
             {
-                properties.Add(new IfcPropertySingleValue(db, StringTable.CachedString743(), new IfcLabel(data.Format)));
+                properties.Add(new IfcPropertySingleValue(db, StringTable.CachedString743(), new IfcLabel(data.Category)));
             }
-            if (!string.IsNullOrEmpty(data.Unit))
+            if (!string.IsNullOrEmpty(data.Description))
             {
-                properties.Add(new IfcPropertySingleValue(db, StringTable.CachedString744(), new IfcText(data.Unit)));
+                properties.Add(new IfcPropertySingleValue(db, StringTable.CachedString744(), new IfcText(data.Description)));
             }
             IfcPropertySet pSet = new(StringTable.CachedString745(), properties);
             new IfcRelDefinesByProperties(element, pSet);

@@ -10,16 +10,16 @@ namespace DxfExport
         public string Name { get => m_Name; set => m_Name = value; }
         public string Label { get => m_Label; set => m_Label = value; }
 
-        private double m_Volume;
-        private double m_Balance;
-        private double m_Attack;
-        private double m_Release;
+        private double m_RiserHeight;
+        private double m_Width;
+        private double m_Landing;
+        private double m_TreadDepth;
         private SampleData m_Samples;
 
-        public double Volume { get => m_Volume; set => m_Volume = value; }
-        public double Balance { get => m_Balance; set => m_Balance = value; }
-        public double Attack { get => m_Attack; set => m_Attack = value; }
-        public double Release { get => m_Release; set => m_Release = value; }
+        public double RiserHeight { get => m_RiserHeight; set => m_RiserHeight = value; }
+        public double Width { get => m_Width; set => m_Width = value; }
+        public double Landing { get => m_Landing; set => m_Landing = value; }
+        public double TreadDepth { get => m_TreadDepth; set => m_TreadDepth = value; }
         public SampleData Samples { get => m_Samples; set => m_Samples = value; }
     }
 }

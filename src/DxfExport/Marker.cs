@@ -10,20 +10,20 @@ namespace DxfExport
         public string Text { get => m_Text; set => m_Text = value; }
         public string Note { get => m_Note; set => m_Note = value; }
 
-        private double m_Position;
-        private double m_Tempo;
-        private double m_Velocity;
-        private double m_Pitch;
-        private double m_Decay;
-        private double m_Sustain;
+        private double m_Width;
+        private double m_MaxGrade;
+        private double m_LandingLength;
+        private double m_Tolerance;
+        private double m_SlopeFactor;
+        private double m_Offset;
         private SampleData m_Samples;
 
-        public double Position { get => m_Position; set => m_Position = value; }
-        public double Tempo { get => m_Tempo; set => m_Tempo = value; }
-        public double Velocity { get => m_Velocity; set => m_Velocity = value; }
-        public double Pitch { get => m_Pitch; set => m_Pitch = value; }
-        public double Decay { get => m_Decay; set => m_Decay = value; }
-        public double Sustain { get => m_Sustain; set => m_Sustain = value; }
+        public double Width { get => m_Width; set => m_Width = value; }
+        public double MaxGrade { get => m_MaxGrade; set => m_MaxGrade = value; }
+        public double LandingLength { get => m_LandingLength; set => m_LandingLength = value; }
+        public double Tolerance { get => m_Tolerance; set => m_Tolerance = value; }
+        public double SlopeFactor { get => m_SlopeFactor; set => m_SlopeFactor = value; }
+        public double Offset { get => m_Offset; set => m_Offset = value; }
         public SampleData Samples { get => m_Samples; set => m_Samples = value; }
     }
 }

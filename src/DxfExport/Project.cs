@@ -18,38 +18,38 @@ namespace DxfExport
 
         public double Scale { get => m_Scale; set => m_Scale = value; }
 
-        private bool m_IsEnabled;
-        private int m_Priority;
-        private double m_Width;
-        private double m_Height;
-        private double m_Depth;
-        private double m_OffsetX;
-        private double m_OffsetY;
-        private double m_Rotation;
-        private SampleData m_Data;
-        private bool m_IsLocked;
+        private bool m_UseIfc4x3;
+        private int m_EpsgCode;
+        private double m_OriginEasting;
+        private double m_OriginNorthing;
+        private double m_OrthogonalHeight;
+        private double m_RotationDegrees;
+        private double m_CutVolume;
+        private double m_FillVolume;
+        private SampleData m_TerrainSamples;
+        private bool m_SplitByMaterial;
 
-        public bool IsEnabled { get => m_IsEnabled; set => m_IsEnabled = value; }
-        public int Priority { get => m_Priority; set => m_Priority = value; }
-        public double Width { get => m_Width; set => m_Width = value; }
-        public double Height { get => m_Height; set => m_Height = value; }
-        public double Depth { get => m_Depth; set => m_Depth = value; }
-        public double OffsetX { get => m_OffsetX; set => m_OffsetX = value; }
-        public double OffsetY { get => m_OffsetY; set => m_OffsetY = value; }
-        public double Rotation { get => m_Rotation; set => m_Rotation = value; }
-        public SampleData Data { get => m_Data; set => m_Data = value; }
+        public bool UseIfc4x3 { get => m_UseIfc4x3; set => m_UseIfc4x3 = value; }
+        public int EpsgCode { get => m_EpsgCode; set => m_EpsgCode = value; }
+        public double OriginEasting { get => m_OriginEasting; set => m_OriginEasting = value; }
+        public double OriginNorthing { get => m_OriginNorthing; set => m_OriginNorthing = value; }
+        public double OrthogonalHeight { get => m_OrthogonalHeight; set => m_OrthogonalHeight = value; }
+        public double RotationDegrees { get => m_RotationDegrees; set => m_RotationDegrees = value; }
+        public double CutVolume { get => m_CutVolume; set => m_CutVolume = value; }
+        public double FillVolume { get => m_FillVolume; set => m_FillVolume = value; }
+        public SampleData TerrainSamples { get => m_TerrainSamples; set => m_TerrainSamples = value; }
 
-        private string m_Name = StringTable.CachedString705();
-        private string m_Label = StringTable.CachedString706();
-        private string m_Tag = StringTable.CachedString707();
-        private string m_Notes = StringTable.CachedString708();
-        private string m_Comment = StringTable.CachedString709();
+        private string m_TerrainColor = StringTable.CachedString705();
+        private string m_WallColor = StringTable.CachedString706();
+        private string m_StairColor = StringTable.CachedString707();
+        private string m_PathColor = StringTable.CachedString708();
+        private string m_RampColor = StringTable.CachedString709();
 
-        public string Name { get => m_Name; set => m_Name = value; }
-        public string Label { get => m_Label; set => m_Label = value; }
-        public string Tag { get => m_Tag; set => m_Tag = value; }
-        public string Notes { get => m_Notes; set => m_Notes = value; }
-        public string Comment { get => m_Comment; set => m_Comment = value; }
+        public string TerrainColor { get => m_TerrainColor; set => m_TerrainColor = value; }
+        public string WallColor { get => m_WallColor; set => m_WallColor = value; }
+        public string StairColor { get => m_StairColor; set => m_StairColor = value; }
+        public string PathColor { get => m_PathColor; set => m_PathColor = value; }
+        public string RampColor { get => m_RampColor; set => m_RampColor = value; }
 
         private List<Channel> m_Channels = new List<Channel>();
         private List<Lane> m_Lanes = new List<Lane>();
@@ -61,7 +61,7 @@ namespace DxfExport
         public List<Lane> Lanes { get => m_Lanes; set => m_Lanes = value; }
         public List<Region> Regions { get => m_Regions; set => m_Regions = value; }
         public List<Marker> Markers { get => m_Markers; set => m_Markers = value; }
-        public bool IsLocked { get => m_IsLocked; set => m_IsLocked = value; }
+        public bool SplitByMaterial { get => m_SplitByMaterial; set => m_SplitByMaterial = value; }
         public List<Track> Tracks { get => m_Tracks; set => m_Tracks = value; }
     }
 }

@@ -10,18 +10,18 @@ namespace DxfExport
         public string Title { get => m_Title; set => m_Title = value; }
         public string Subtitle { get => m_Subtitle; set => m_Subtitle = value; }
 
-        private double m_Start;
-        private int m_Count;
-        private double m_Duration;
+        private double m_Width;
+        private int m_Steps;
         private double m_Offset;
-        private double m_Amount;
+        private double m_Height;
+        private double m_Area;
         private SampleData m_Samples;
 
-        public double Start { get => m_Start; set => m_Start = value; }
-        public int Count { get => m_Count; set => m_Count = value; }
-        public double Duration { get => m_Duration; set => m_Duration = value; }
+        public double Width { get => m_Width; set => m_Width = value; }
+        public int Steps { get => m_Steps; set => m_Steps = value; }
         public double Offset { get => m_Offset; set => m_Offset = value; }
-        public double Amount { get => m_Amount; set => m_Amount = value; }
+        public double Height { get => m_Height; set => m_Height = value; }
+        public double Area { get => m_Area; set => m_Area = value; }
         public SampleData Samples { get => m_Samples; set => m_Samples = value; }
     }
 }

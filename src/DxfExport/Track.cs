@@ -9,36 +9,36 @@ namespace DxfExport
          
         public Guid Identifier { get => m_Identifier; set => m_Identifier = value; }
 
-        private string m_Caption = StringTable.GetString128();
+        private string m_MaterialName = StringTable.GetString128();
 
-        public string Caption { get => m_Caption; set => m_Caption = value; }
+        public string MaterialName { get => m_MaterialName; set => m_MaterialName = value; }
 
-        private string m_Source = StringTable.CachedString444();
+        private string m_DisplayColor = StringTable.CachedString444();
 
-        public string Source { get => m_Source; set => m_Source = value; }
+        public string DisplayColor { get => m_DisplayColor; set => m_DisplayColor = value; }
 
-        private double m_Weight;
+        private double m_Thickness;
 
-        public double Weight { get => m_Weight; set => m_Weight = value; }
+        public double Thickness { get => m_Thickness; set => m_Thickness = value; }
 
-        private string m_Unit = StringTable.GetString128();
-        private string m_Format = StringTable.GetString128();
-        private string m_Kind = StringTable.GetString128();
+        private string m_Description = StringTable.GetString128();
         private string m_Category = StringTable.GetString128();
-        private string m_Group = StringTable.GetString128();
-        private string m_Owner = StringTable.GetString128();
+        private string m_Manufacturer = StringTable.GetString128();
+        private string m_IfcMaterialName = StringTable.GetString128();
+        private string m_ClassificationSystem = StringTable.GetString128();
+        private string m_ClassificationCode = StringTable.GetString128();
 
-        public string Unit { get => m_Unit; set => m_Unit = value; }
-        public string Format { get => m_Format; set => m_Format = value; }
-        public string Kind { get => m_Kind; set => m_Kind = value; }
+        public string Description { get => m_Description; set => m_Description = value; }
         public string Category { get => m_Category; set => m_Category = value; }
-        public string Group { get => m_Group; set => m_Group = value; }
-        public string Owner { get => m_Owner; set => m_Owner = value; }
+        public string Manufacturer { get => m_Manufacturer; set => m_Manufacturer = value; }
+        public string IfcMaterialName { get => m_IfcMaterialName; set => m_IfcMaterialName = value; }
+        public string ClassificationSystem { get => m_ClassificationSystem; set => m_ClassificationSystem = value; }
+        public string ClassificationCode { get => m_ClassificationCode; set => m_ClassificationCode = value; }
 
         private SampleData m_Samples;
-        private double m_Level;
+        private double m_Area;
 
         public SampleData Samples { get => m_Samples; set => m_Samples = value; }
-        public double Level { get => m_Level; set => m_Level = value; }
+        public double Area { get => m_Area; set => m_Area = value; }
     }
 }
