@@ -43,14 +43,14 @@ namespace DxfExport {
 
     // 線ポリライン描画ヘルパー
     internal static void AddOffsetPolyline(DxfDocument doc,
-      double[] xCoords, double[] crossDists,
+      double[] xCoords, double[] heights,
       double baseY, double drawOriginY,
       Layer layer, Linetype linetype = null) {
       int n = xCoords.Length;
       var verts = new System.Collections.Generic.List<Polyline2DVertex>(n);
       for (int k = 0; k < n; k++) {
         double lx = xCoords[k];
-        double ly = drawOriginY + crossDists[k] - baseY;
+        double ly = drawOriginY + heights[k] - baseY;
         verts.Add(new Polyline2DVertex(lx, ly));
       }
       var poly = new Polyline2D(verts) { Layer = layer };
@@ -60,24 +60,24 @@ namespace DxfExport {
 
     // ブロックインサート配置ヘルパー
     internal static void AddBlockInserts(DxfDocument doc,
-      double[] xCoords, double[] crossDists,
+      double[] xCoords, double[] heights,
       double baseY, double drawOriginY,
       Block block, Layer layer, int textFieldIndex,
       string placementSuffix) {
-      var sampleIndices = FindBreakIndices(xCoords.Length, crossDists, xCoords);
+      var sampleIndices = FindBreakIndices(xCoords.Length, heights, xCoords);
       foreach (int k in sampleIndices) {
         double lx = xCoords[k];
-        double ly = drawOriginY + crossDists[k] - baseY;
-        AddBlockInsert(doc, block, layer, lx, ly, crossDists[k], textFieldIndex, placementSuffix);
+        double ly = drawOriginY + heights[k] - baseY;
+        AddBlockInsert(doc, block, layer, lx, ly, heights[k], textFieldIndex, placementSuffix);
       }
     }
 
     // ブロックを 1 つ挿入
     internal static void AddBlockInsert(DxfDocument doc,
       Block block, Layer layer,
-      double x, double y, double dist,
+      double x, double y, double height,
       int textFieldIndex, string placementSuffix) {
-      string value = dist.ToString(StringTable.CachedString498() + textFieldIndex);
+      string value = height.ToString(StringTable.CachedString498() + textFieldIndex);
       if (placementSuffix != null) value = placementSuffix + StringTable.GetString112() + value;
       var ins = new Insert(block, new Vector2(x, y)) { Layer = layer };
       foreach (netDxf.Entities.Attribute att in ins.Attributes) {
@@ -88,12 +88,12 @@ namespace DxfExport {
 
 
     // 勾配変化点のサンプリングインデックスを算出
-    internal static List<int> FindBreakIndices(int count, double[] crossDists, double[] heights, double thresholdPercent = 0.5) {
+    internal static List<int> FindBreakIndices(int count, double[] heights, double[] stations, double thresholdPercent = 0.5) {
       var indices = new List<int> { 0 };
       if (count >= 3) {
-        double prevSlope = ComputeSlopePercent(heights[0], crossDists[0], heights[1], crossDists[1]);
+        double prevSlope = ComputeSlopePercent(stations[0], heights[0], stations[1], heights[1]);
         for (int k = 1; k < count - 1; k++) {
-          double slope = ComputeSlopePercent(heights[k], crossDists[k], heights[k + 1], crossDists[k + 1]);
+          double slope = ComputeSlopePercent(stations[k], heights[k], stations[k + 1], heights[k + 1]);
           if (Math.Abs(slope - prevSlope) > thresholdPercent) {
             indices.Add(k);
             prevSlope = slope;
