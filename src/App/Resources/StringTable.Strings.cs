@@ -120,7 +120,7 @@ namespace App.Resources
 		public static string GetString254() => ", matched: ";
 		public static string GetString256() => "The convex hull of the input has fewer than three points.";
 
-		// Input clean-up report (HeightPointProcessor)
+		// Input clean-up report (SurfaceBuilder)
 		public static string GetString257() => "Removed ";
 		public static string GetString258() => " invalid point(s).";
 		public static string GetString259() => "Removed the closing duplicate of ";

@@ -2,7 +2,7 @@ namespace App.Resources
 {
 	internal partial class StringTable
 	{
-		// Cache of the decoded entries read by the generated accessors in LandArchGrade.cs.
+		// Cache of the decoded entries read by the generated accessors in StringTable.Accessors.cs.
 		internal static readonly string[] CachedStrings = new string[1108];
 
 		// The encoded blob is not part of the source: entry texts come from EntryText.
