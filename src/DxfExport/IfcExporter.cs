@@ -44,17 +44,16 @@ public static class IfcExporter {
     }
 
     public static Project ExportModel(ModelSnapshot model, PluginSettings.IfcExportSettings settings, CancellationToken cancellationToken, IProgress<ProgressUpdate> progress) {
-        Project created = new Project();
-        created.Title = string.IsNullOrEmpty(model.ModelName) ? StringTable.CachedString704() : model.ModelName;
-        created.Description = string.IsNullOrEmpty(model.ModelName) ? StringTable.CachedString681() : model.ModelName;
-        created.Scale = model.DocToMetersScale;
-        created.UseIfc4x3 = settings.UseIfc4x3;
-        created.TerrainColor = settings.ColorTerrain;
-        created.WallColor = settings.ColorWall;
-        created.StairColor = settings.ColorStair;
-        created.PathColor = settings.ColorPath;
-        created.RampColor = settings.ColorRamp;
-        Project project = created;
+        Project project = new Project();
+        project.Title = string.IsNullOrEmpty(model.ModelName) ? StringTable.CachedString704() : model.ModelName;
+        project.Description = string.IsNullOrEmpty(model.ModelName) ? StringTable.CachedString681() : model.ModelName;
+        project.Scale = model.DocToMetersScale;
+        project.UseIfc4x3 = settings.UseIfc4x3;
+        project.TerrainColor = settings.ColorTerrain;
+        project.WallColor = settings.ColorWall;
+        project.StairColor = settings.ColorStair;
+        project.PathColor = settings.ColorPath;
+        project.RampColor = settings.ColorRamp;
         if (model.Georeferencing != null) {
             project.EpsgCode = model.Georeferencing.EpsgCode;
             project.OriginEasting = model.Georeferencing.OriginEasting;
@@ -79,7 +78,6 @@ public static class IfcExporter {
                     Mesh regionMesh = entry.Value;
                     if (regionMesh != null && regionMesh.Faces.Count != 0) {
                         SampleData samples = ToSampleData(regionMesh, out double area);
-                        List<Track> tracks = project.Tracks;
                         Track track = new Track();
                         track.Identifier = entry.Key;
                         track.MaterialName = material.Name;
@@ -93,7 +91,7 @@ public static class IfcExporter {
                         track.ClassificationCode = material.IfcClassificationCode;
                         track.Samples = samples;
                         track.Area = area;
-                        tracks.Add(track);
+                        project.Tracks.Add(track);
                     }
                 }
                 project.SplitByMaterial = true;
@@ -114,7 +112,6 @@ public static class IfcExporter {
                 cancellationToken.ThrowIfCancellationRequested();
                 if (section.SurfaceMesh != null) {
                     if (section.UserData is WallData wall) {
-                        List<Channel> walls = project.Channels;
                         Channel channel = new Channel();
                         channel.Name = wall.MaterialName;
                         channel.Label = wall.TextureName;
@@ -123,7 +120,7 @@ public static class IfcExporter {
                         channel.Offset = wall.Offset;
                         channel.Length = section.Outline?.GetLength() ?? 0.0;
                         channel.Samples = ToSampleData(section.SurfaceMesh);
-                        walls.Add(channel);
+                        project.Channels.Add(channel);
                     }
                 }
             }
@@ -134,7 +131,6 @@ public static class IfcExporter {
                 cancellationToken.ThrowIfCancellationRequested();
                 if (section.FilledMesh != null) {
                     if (section.UserData is StairData stair) {
-                        List<Lane> stairs = project.Lanes;
                         Lane lane = new Lane();
                         lane.Name = stair.Name;
                         lane.Label = stair.Material;
@@ -143,7 +139,7 @@ public static class IfcExporter {
                         lane.Landing = stair.Landing;
                         lane.TreadDepth = stair.TreadDepth;
                         lane.Samples = ToSampleData(section.FilledMesh);
-                        stairs.Add(lane);
+                        project.Lanes.Add(lane);
                     }
                 }
             }
@@ -155,7 +151,6 @@ public static class IfcExporter {
                 Mesh activeMesh = section.GetActiveMesh();
                 if (activeMesh != null) {
                     if (section.UserData is PathData path) {
-                        List<Region> paths = project.Regions;
                         Region region = new Region();
                         region.Title = path.Label;
                         region.Subtitle = path.Tag;
@@ -165,7 +160,7 @@ public static class IfcExporter {
                         region.Height = path.Height;
                         region.Samples = ToSampleData(activeMesh, out double area);
                         region.Area = area;
-                        paths.Add(region);
+                        project.Regions.Add(region);
                     }
                 }
             }
@@ -176,7 +171,6 @@ public static class IfcExporter {
                 cancellationToken.ThrowIfCancellationRequested();
                 if (section.WireMesh != null) {
                     if (section.UserData is RampData ramp) {
-                        List<Marker> ramps = project.Markers;
                         Marker marker = new Marker();
                         marker.Text = ramp.ProfileName;
                         marker.Note = ramp.Notes;
@@ -187,7 +181,7 @@ public static class IfcExporter {
                         marker.SlopeFactor = ramp.SlopeFactor;
                         marker.Offset = ramp.Offset;
                         marker.Samples = BuildRampSamples(section);
-                        ramps.Add(marker);
+                        project.Markers.Add(marker);
                     }
                 }
             }
