@@ -606,16 +606,15 @@ public static class ContourDxfExporter
         int decimals,
         int firstIdx = 0)
     {
-        var poly = curve;
-        if (poly == null || poly.PointCount < 2) return;
+        if (curve == null || curve.PointCount < 2) return;
 
-        int n = poly.PointCount;
+        int n = curve.PointCount;
         int iBeginning = firstIdx;
         int iEnd = n - 1 - firstIdx;
 
-        foreach (int idx in FindGradeBreaks(n, i => poly.Point(i), localTol))
+        foreach (int idx in FindGradeBreaks(n, i => curve.Point(i), localTol))
         {
-            Point3d p = poly.Point(idx);
+            Point3d p = curve.Point(idx);
             string? label = null;
             if (idx == iBeginning)
                 label = startLabel;
@@ -633,12 +632,11 @@ public static class ContourDxfExporter
         Layer labelLayer,
         int decimals)
     {
-        var poly = curve;
-        if (poly == null || poly.PointCount < 2) return;
+        if (curve == null || curve.PointCount < 2) return;
 
-        foreach (int idx in FindGradeBreaks(poly.PointCount, i => poly.Point(i), localTol))
+        foreach (int idx in FindGradeBreaks(curve.PointCount, i => curve.Point(i), localTol))
         {
-            Point3d p = poly.Point(idx);
+            Point3d p = curve.Point(idx);
             AddSpotHeight(document, labelBlock, labelLayer, p.X, p.Y, p.Z, decimals, null);
         }
     }
@@ -651,22 +649,21 @@ public static class ContourDxfExporter
         Layer labelLayer,
         int decimals)
     {
-        var poly = curve;
-        if (poly == null || poly.PointCount < 3) return;
+        if (curve == null || curve.PointCount < 3) return;
 
-        Point3d first = poly.Point(0);
-        Point3d last = poly.Point(poly.PointCount - 1);
+        Point3d first = curve.Point(0);
+        Point3d last = curve.Point(curve.PointCount - 1);
         int uniqueCount = Math.Abs(first.X - last.X) < 1e-9 && Math.Abs(first.Y - last.Y) < 1e-9
-            ? poly.PointCount - 1
-            : poly.PointCount;
+            ? curve.PointCount - 1
+            : curve.PointCount;
         if (uniqueCount < 3) return;
 
         var bearings = new double[uniqueCount];
         for (int i = 0; i < uniqueCount; i++)
         {
-            Point3d p0 = poly.Point((i + uniqueCount - 1) % uniqueCount);
-            Point3d p1 = poly.Point(i);
-            Point3d p2 = poly.Point((i + 1) % uniqueCount);
+            Point3d p0 = curve.Point((i + uniqueCount - 1) % uniqueCount);
+            Point3d p1 = curve.Point(i);
+            Point3d p2 = curve.Point((i + 1) % uniqueCount);
             double d1x = p1.X - p0.X, d1y = p1.Y - p0.Y;
             double d2x = p2.X - p1.X, d2y = p2.Y - p1.Y;
             double mag1 = Math.Sqrt(d1x * d1x + d1y * d1y);
@@ -723,7 +720,7 @@ public static class ContourDxfExporter
             transitionPairs.Add((startLocalIdx, endLocalIdx));
         }
 
-        var crinkles = FindGradeBreaks(uniqueCount, i => poly.Point(i), localTol);
+        var crinkles = FindGradeBreaks(uniqueCount, i => curve.Point(i), localTol);
         crinkles.Remove(0); crinkles.Remove(uniqueCount - 1);
 
         int ui = 0;
@@ -748,7 +745,7 @@ public static class ContourDxfExporter
         if (induced.Count == 0) induced.Add(0);
         foreach (int idx in induced)
         {
-            Point3d p = poly.Point(idx);
+            Point3d p = curve.Point(idx);
             AddSpotHeight(document, labelBlock, labelLayer, p.X, p.Y, p.Z, decimals, null);
         }
     }
